@@ -1,0 +1,7 @@
+namespace LORVEVEL.Core
+{
+    public enum EditModeEnum
+    {
+        edit, view, cancel
+    }
+}

@@ -1,0 +1,8 @@
+namespace LORVEVEL.Core;
+
+public enum Severity
+{
+    Warning,
+    Error,
+    None
+}
