@@ -13,6 +13,7 @@ namespace LORVEVEL.Core
         DECM,
         DOE,
         GAO,
-        Belrovel
+        Belrovel,
+        Unknown
     }
 }

@@ -2,13 +2,6 @@ using System.Collections.Immutable;
 
 namespace LORVEVEL.Core;
 
-public enum Severity
-{
-    Warning,
-    Error,
-    None
-}
-
 public interface IMetric
 {
     Guid Id { get; }

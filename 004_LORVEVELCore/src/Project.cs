@@ -49,27 +49,4 @@ namespace LORVEVEL.Core
             return Id;
         }
     }
-
-
-    /// <summary>
-    /// Holds a selected data date and unverified snapshots. No duplicate or ordering checks are
-    /// applied here.
-    /// </summary>
-    public class UnverifiedProject
-    {
-        public int Id { get; }
-        public string Name { get; }
-        public ImmutableList<Categories> SelectedCategories { get; }
-        public DateTime SelectedDataDate { get; }
-        public ImmutableList<UnverifiedSnapshot> Snapshots { get; }
-
-        public UnverifiedProject(int id, string name, ImmutableList<Categories> selectedCategories, DateTime selectedDataDate, ImmutableList<UnverifiedSnapshot> snapshots)
-        {
-            Id = id;
-            Name = name;
-            SelectedCategories = selectedCategories;
-            SelectedDataDate = selectedDataDate;
-            Snapshots = snapshots;
-        }
-    }
 }

@@ -1,7 +1,0 @@
-namespace LORVEVEL.Core
-{
-    public enum EditModeEnum
-    {
-        edit, view, cancel
-    }
-}
