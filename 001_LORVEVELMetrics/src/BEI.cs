@@ -5,9 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using LORVEVEL.Core;
 using Primavera;
-using Primavera.EPS;
 using Primavera.WBS;
-using UtilFs;
 using UtilFs.Collections;
 
 namespace LORVEVEL.Metrics
@@ -23,10 +21,10 @@ namespace LORVEVEL.Metrics
 
         public string Name => "14. Baseline Execution Index (BEI)";
 
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
         public ImmutableArray<Categories> Categories => categories;
 
-        public readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CurrentValue, Column.Count);
+        public readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActualFinish, Column.BaselinePlannedFinish);
         public ImmutableArray<Column> Columns => columns;
 
         public bool IsConfigurable => false;

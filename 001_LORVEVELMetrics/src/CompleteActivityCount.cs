@@ -15,8 +15,8 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.CompleteActivityCount;
         public string Name => "Complete Activity Count";
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Status);
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Count);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActualFinish);
 
         public ImmutableArray<Categories> Categories => categories;
         public ImmutableArray<Column> Columns => columns;

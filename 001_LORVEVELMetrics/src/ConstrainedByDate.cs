@@ -15,8 +15,8 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.ConstrainedByDate;
         public string Name => "Activities Constrained By Date";
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Status);
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Percentage);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityConstraint);
 
         public ImmutableArray<Categories> Categories => categories;
         public ImmutableArray<Column> Columns => columns;

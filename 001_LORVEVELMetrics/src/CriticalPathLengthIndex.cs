@@ -6,10 +6,7 @@ using LORVEVEL.Core;
 using Primavera;
 using System.Diagnostics;
 using Primavera.Scheduling;
-using UtilFs;
-using Primavera.EPS;
 using Primavera.WBS;
-using Primavera.Global;
 
 namespace LORVEVEL.Metrics
 {
@@ -22,8 +19,8 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.CriticalPathLengthIndex;
         public string Name => "13. Critical Path Length Index";
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic);
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Threshold, Column.Percentage, Column.Grade);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsTotalFloat, Column.PlannedFinish);
 
         public ImmutableArray<Categories> Categories => categories;
         public ImmutableArray<Column> Columns => columns;
@@ -48,7 +45,7 @@ namespace LORVEVEL.Metrics
             }
             catch (Exception) { }
 
-            // Runs two other metrics first; a Red grade on either means the critical path cannot
+            // Runs two other metrics first; a Fail grade on either means the critical path cannot
             // be trusted, so the result is 0 with nothing flagged.
             var logicMetric = new Logic();
             var logicResults = logicMetric.Calculate(currentInput, previousInput, baselineInput, metricSettings);
@@ -60,7 +57,7 @@ namespace LORVEVEL.Metrics
             var criticalpathResults = criticaltesting.Calculate(currentInput, previousInput, baselineInput, metricSettings);
             var criticaltestGrade = GradingScheme.TwoGradeDecreasing(0, true).Grade(criticalpathResults.NumericValue);
 
-            if (logicGrade == Grade.Red || criticaltestGrade == Grade.Red)
+            if (logicGrade == Grade.Fail || criticaltestGrade == Grade.Fail)
             {
                 return new ActivityDoubleCalculation(0, ImmutableArray.ToImmutableArray<int>(Enumerable.Empty<int>()), stopwatch.ElapsedMilliseconds);
             }

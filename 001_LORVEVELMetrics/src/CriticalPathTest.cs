@@ -6,7 +6,6 @@ using Primavera;
 using Primavera.Scheduling;
 using System.Diagnostics;
 using Primavera.WBS;
-using Primavera.EPS;
 using System.Collections.Generic;
 
 namespace LORVEVEL.Metrics
@@ -19,8 +18,8 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.CriticalPathTest;
         public string Name => "12. Critical Path Test";
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic);
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Coumt_LowerBound, Column.Percentage, Column.Grade);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityConstraint, Column.Successors);
 
         public ImmutableArray<Categories> Categories => categories;
         public ImmutableArray<Column> Columns => columns;

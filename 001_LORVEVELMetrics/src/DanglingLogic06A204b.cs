@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using LORVEVEL.Core;
 using Primavera;
-using Primavera.EPS;
 using Primavera.WBS;
 using System.Diagnostics;
-using Primavera.Global;
 
 namespace LORVEVEL.Metrics
 {
@@ -23,10 +21,10 @@ namespace LORVEVEL.Metrics
 
         public string Name => "06A204b Dangling Logic";
 
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic_CPM_Calculations);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
         public ImmutableArray<Categories> Categories => categories;
 
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Index, Column.CurrentValue, Column.Percentage_LowerBound, Column.Coumt_LowerBound);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors, Column.Successors);
         public ImmutableArray<Column> Columns => columns;
 
         public bool IsConfigurable => false;

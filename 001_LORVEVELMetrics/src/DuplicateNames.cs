@@ -15,7 +15,7 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.DuplicateNames;
         public string Name => "Duplicate Names";
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Status);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
         private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;
 
         public ImmutableArray<Categories> Categories => categories;

@@ -16,8 +16,8 @@ namespace LORVEVEL.Metrics
     /// </summary>
     public class DurationGreaterThan20 : IMetric
     {
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.ActivityDetails);
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Code, Column.Duration);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.OriginalDuration);
 
         private int durationThreshold;
 

@@ -22,8 +22,8 @@ public class EffortActivityCount : IMetric
 
     public bool IsConfigurable => false;
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.ActivityDetails);
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Code);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.OriginalDuration);
 
     public Calculation Calculate(MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput, MetricSettings metricSettings)
     {

@@ -24,8 +24,8 @@ public class ErroneousRelationshipTypes : IMetric
 
     public bool IsConfigurable => false;
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.ActivityDetails);
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityId, Column.Name, Column.TotalFloat, Column.OriginalDuration);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsTotalFloat, Column.OriginalDuration);
 
     public Calculation Calculate(MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput, MetricSettings metricSettings)
     {

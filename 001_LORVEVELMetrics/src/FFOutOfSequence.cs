@@ -18,11 +18,11 @@ public class FFOutOfSequence : IMetric
 
     public string Name => "FF Out of Sequence Activities";
 
-    private readonly ImmutableArray<Categories> categories;
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns;
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsFinish, Column.Successors, Column.SuccessorCalculatedFieldsFinish);
 
     public ImmutableArray<Column> Columns => columns;
 

@@ -17,8 +17,8 @@ public class FFOutOfSequenceActivities06A212a : IMetric
 
     public string Name => "06A212a FF Out of Sequence Activities";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.ProgressAnalysis);
-    public readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Name, Column.Finish, Column.ActualStart, Column.OriginalDuration);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
+    public readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsFinish, Column.ActualStart, Column.OriginalDuration);
 
     public ImmutableArray<Categories> Categories => categories;
 

@@ -13,9 +13,9 @@ public class FSOutOfSequence: IMetric
 {
     public Guid Id => MetricIds.FSOutOfSequence;
     public string Name => "FS Out of Sequence Activities";
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Uncategorized);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.FollowsPredecessors);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Successors, Column.SuccessorCalculatedFieldsStart);
     public ImmutableArray<Column> Columns => columns;
     public bool IsConfigurable => true;
 

@@ -13,9 +13,9 @@ public class FSOutOfSequenceActivities06A212a: IMetric
 {
     public Guid Id => MetricIds.FSOutOfSequenceActivities06A212a;
     public string Name => "06A212a FS Out of Sequence Activities";
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Uncategorized);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
     public ImmutableArray<Categories> Categories => categories;
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.FollowsPredecessors);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Successors, Column.SuccessorCalculatedFieldsStart);
     public ImmutableArray<Column> Columns => columns;
     public bool IsConfigurable => false;
     

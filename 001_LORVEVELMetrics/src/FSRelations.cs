@@ -13,9 +13,9 @@ public class FSRelations: IMetric
 {
     public Guid Id => MetricIds.FSRelations;
     public string Name => "04. Relationship Types";
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Uncategorized);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
     public ImmutableArray<Categories> Categories => categories;
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Relationship);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors);
     public ImmutableArray<Column> Columns => columns;
     public bool IsConfigurable => false;
 

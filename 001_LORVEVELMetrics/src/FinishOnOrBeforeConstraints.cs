@@ -18,8 +18,8 @@ public class FinishOnOrBeforeConstraints : IMetric
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.ActivityDetails);
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ConstraintType);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityConstraint);
 
     public ImmutableArray<Column> Columns => columns;
 

@@ -17,7 +17,7 @@ public class ForecastDatesRidingStatusDate06A506c : IMetric
 
     public string Name => "06A506c Forecast Dates Riding Status Date";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.DurationHygiene, Categories.ProgressAnalysis);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
 
     public ImmutableArray<Categories> Categories => categories;
 
@@ -120,7 +120,7 @@ public class ForecastDatesRidingStatusDate06A506c : IMetric
                                 && currentStart.Value.AddDays(-5) <= currentStatusDate
                                 && previousActivity.ActualStart.IsNone
                                 && previousCalculatedFields[prevActIndex].Start.IsSome
-                                && previousCalculatedFields[prevActIndex].Start.Value.AddDays(-5) <= currentStatusDate)
+                                && previousCalculatedFields[prevActIndex].Start.Value.AddDays(-5) <= previousStatusDate)
                             {
                                 return true;
                             }

@@ -19,8 +19,8 @@ public class FractionalDurations : IMetric
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.ActivityDetails);
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Code, Column.Duration);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.OriginalDuration, Column.RemainingDuration);
     public ImmutableArray<Column> Columns => columns;
 
 

@@ -14,9 +14,9 @@ public class HardConstraints: IMetric
 {
     public Guid Id => MetricIds.HardConstraints;
     public string Name => "05. Hard Constraint";
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Uncategorized);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
     public ImmutableArray<Categories> Categories => categories;
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ItemCount);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityConstraint);
     public ImmutableArray<Column> Columns => columns;
     public bool IsConfigurable => false;
 

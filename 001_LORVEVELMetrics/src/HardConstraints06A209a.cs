@@ -14,9 +14,9 @@ public class HardConstraints06A209a: IMetric
 {
     public Guid Id => MetricIds.HardConstraints06A209a;
     public string Name => "06A209a Hard Constraints";
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.SFCCompliance);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
     public ImmutableArray<Categories> Categories => categories;
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ItemCount);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityConstraint);
     public ImmutableArray<Column> Columns => columns;
     public bool IsConfigurable => false;
 

@@ -11,9 +11,9 @@ namespace LORVEVEL.Metrics;
 /// </summary>
 public class HighDuration: IMetric
 {
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Uncategorized);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
     public ImmutableArray<Categories> Categories => categories;
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.MaxDuration);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.OriginalDuration);
     public ImmutableArray<Column> Columns => columns;
     public Guid Id => MetricIds.HighDuration;
     public string Name => "08. High Duration";

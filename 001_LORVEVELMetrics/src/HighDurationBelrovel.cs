@@ -11,10 +11,10 @@ namespace LORVEVEL.Metrics;
 public class HighDurationBelrovel: IMetric
 {
     private readonly ImmutableArray<Categories> categories =
-        ImmutableArray.Create(Categories.ScheduleConfigurationProtocol);
+        ImmutableArray.Create(Core.Categories.Belrovel);
 
     public ImmutableArray<Categories> Categories => categories;
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.MaxDuration);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.OriginalDuration);
     public ImmutableArray<Column> Columns => columns;
     public Guid Id => MetricIds.HighDurationBelrovel;
     public string Name => "High Duration";

@@ -13,10 +13,10 @@ namespace LORVEVEL.Metrics;
 public class HighFloat: IMetric
 {
     private readonly ImmutableArray<Categories> categories =
-        ImmutableArray.Create(Categories.Uncategorized);
+        ImmutableArray.Create(Core.Categories.DCMA);
 
     public ImmutableArray<Categories> Categories => categories;
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.TotalFloat);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsTotalFloat);
     public ImmutableArray<Column> Columns => columns;
     public Guid Id => MetricIds.HighFloat;
     public string Name => "06. High Float";

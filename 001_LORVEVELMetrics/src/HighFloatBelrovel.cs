@@ -20,10 +20,10 @@ public class HighFloatBelrovel : IMetric
     public Guid Id => MetricIds.HighFloatBelrovel;
     public string Name => "High Float";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Belrovel);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
     
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Compliance);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsTotalFloat);
     public ImmutableArray<Column> Columns => columns;
     
     public bool IsConfigurable => true;

@@ -17,10 +17,10 @@ public class InProgressActivityCount : IMetric
     public Guid Id => MetricIds.InProgressActivityCount;
     public string Name => "In-Progress Activity Count";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Belrovel);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Informational);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActualStart);
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

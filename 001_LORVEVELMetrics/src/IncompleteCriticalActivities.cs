@@ -23,10 +23,10 @@ public class IncompleteCriticalActivities : IMetric
     public Guid Id => MetricIds.IncompleteCriticalActivities;
     public string Name => "Incomplete Critical Activities";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Belrovel);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Compliance);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsTotalFloat);
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

@@ -30,10 +30,10 @@ public class InvalidActualDates : IMetric
     public Guid Id => MetricIds.InvalidActualDates;
     public string Name => "09. Invalid Actual Dates";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.SG4);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Invalid, Column.Logic);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActualStart, Column.ActualFinish);
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

@@ -28,10 +28,10 @@ public class InvalidActualDates06A506a : IMetric
     public Guid Id => MetricIds.InvalidActualDates06A506a;
     public string Name => "06A506a Invalid Actual Dates";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.EIA748C);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Invalid, Column.Logic);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActualStart, Column.ActualFinish);
     public ImmutableArray<Column> Columns => columns;
     
     public bool IsConfigurable => false;

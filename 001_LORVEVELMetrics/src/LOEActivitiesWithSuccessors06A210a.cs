@@ -22,10 +22,10 @@ public class LOEActivitiesWithSuccessors06A210a : IMetric
     public Guid Id => MetricIds.LOEActivitiesWithSuccessors06A210a;
     public string Name => "06A210a LOE Activities With Successors";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.EIA748C);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Relationship);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Successors, Column.SuccessorActivityType);
     public ImmutableArray<Column> Columns => columns;
     
     public bool IsConfigurable => false;

@@ -20,10 +20,10 @@ public class Lags : IMetric
     public Guid Id => MetricIds.Lags;
     public string Name => "03. Lags";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.SG4);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Logic);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors);
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

@@ -23,10 +23,10 @@ public class Lags06A205a : IMetric
     public Guid Id =>  MetricIds.Lags06A205a;
     public string Name => "06A205a Lags";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.EIA748C);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Logic);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors);
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

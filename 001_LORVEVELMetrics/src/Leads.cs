@@ -16,10 +16,10 @@ public class Leads : IMetric
     public Guid Id => MetricIds.Leads;
     public string Name => "02. Leads";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.SG4);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Logic);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors);
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

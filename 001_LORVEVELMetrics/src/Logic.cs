@@ -16,10 +16,10 @@ namespace LORVEVEL.Metrics
         public ImmutableArray<Categories> Categories => categories;
         public ImmutableArray<Column> Columns => columns;
 
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Health);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
 
         private readonly ImmutableArray<Column> columns =
-            ImmutableArray.Create(Core.Column.UnavoidablySHidden01A401c, Core.Column.UnavoidablyFHidden01A403c);
+            ImmutableArray.Create(Column.Predecessors, Column.Successors);
         public bool IsConfigurable => false;
 
         public Calculation Calculate(MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput, MetricSettings metricSettings)

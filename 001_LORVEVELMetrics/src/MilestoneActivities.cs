@@ -15,7 +15,7 @@ namespace LORVEVEL.Metrics
         public ImmutableArray<Categories> Categories => categories;
         public ImmutableArray<Column> Columns => columns;
 
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Execution);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
 
         private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;
         public bool IsConfigurable => false;

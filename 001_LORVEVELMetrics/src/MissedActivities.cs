@@ -14,11 +14,10 @@ public class MissedActivities : IMetric
     public Guid Id => MetricIds.MissedActivities;
     public string Name => "11. Missed Activities";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Execution);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
 
     private readonly ImmutableArray<Column> columns =
-        ImmutableArray.Create(Column.StartDelayed11A001a, Column.PartialFinished11A002a,
-            Column.Complete11A002a);
+        ImmutableArray.Create(Column.BaselinePlannedFinish, Column.ActualFinish, Column.CalculatedFieldsFinish);
     public ImmutableArray<Categories> Categories => categories;
     public ImmutableArray<Column> Columns => columns;
     public bool IsConfigurable => false;

@@ -13,11 +13,11 @@ public class MissingBaselineDates06A501a : IMetric
 {
     public Guid Id => MetricIds.MissingBaselineDates06A501a;
     public string Name => "06A501a Missing Baseline Dates";
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Health);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
     public ImmutableArray<Categories> Categories => categories;
 
     private readonly ImmutableArray<Column> columns =
-        ImmutableArray.Create(Column.MissingStart06A501a1, Column.MissingFinish06A501a2);
+        ImmutableArray.Create(Column.BaselinePlannedStart, Column.BaselinePlannedFinish);
     public ImmutableArray<Column> Columns => columns;
     public bool IsConfigurable => false;
 

@@ -14,11 +14,11 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.MissingPredecessors;
         public string Name => "Missing Predecessors";
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Execution);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
         public ImmutableArray<Categories> Categories => categories;
 
         private readonly ImmutableArray<Column> columns =
-            ImmutableArray.Create(Column.UnavoidablyFHidden00A401a);
+            ImmutableArray.Create(Column.Predecessors);
         public ImmutableArray<Column> Columns => columns;
         public bool IsConfigurable => false;
 

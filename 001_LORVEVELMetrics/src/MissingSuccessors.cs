@@ -15,13 +15,11 @@ public class MissingSuccessors : IMetric
 
     public string Name => "Missing Successors";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(
-        Categories.Logic);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(
-        Column.Id);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Successors);
 
     public ImmutableArray<Column> Columns => columns;
 
@@ -50,7 +48,7 @@ public class MissingSuccessors : IMetric
             if (EvaluateActivity(activity))
                 activitiesWithCount.Add(activity.Id);
 
-            if (activity.ActualFinish is null
+            if (activity.ActualFinish.IsNone
                 && activity.ActivityType != ActivityType.LOE
                 && activity.ActivityType != ActivityType.WBS)
             {
@@ -70,7 +68,7 @@ public class MissingSuccessors : IMetric
         bool EvaluateActivity(Activity activity)
         {
             // Can only be missing successors if there are no Actual Finish
-            if (activity.ActualFinish is not null) return false;
+            if (activity.ActualFinish.IsSome) return false;
 
             // Can only be missing successor if not a LOE/WBS
             if (activity.ActivityType == ActivityType.LOE

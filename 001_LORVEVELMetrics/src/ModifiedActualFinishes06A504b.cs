@@ -17,13 +17,11 @@ public class ModifiedActualFinishes06A504b : IMetric
 
     public string Name => "06A504b Modified Actual Finishes";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(
-        Categories.Performance);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(
-        Column.Percent, Column.Sla);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActualFinish, Column.PreviousActualFinish);
 
     public ImmutableArray<Column> Columns => columns;
 
@@ -62,7 +60,7 @@ public class ModifiedActualFinishes06A504b : IMetric
         var previousMonthActualFinishDictionary = previousActivities
             .Where(pm => pm.ActivityType != ActivityType.LOE
                 && pm.ActivityType != ActivityType.WBS
-                && pm.ActualFinish is not null)
+                && pm.ActualFinish.IsSome)
             .ToDictionary(p => p.Code, p => p.ActualFinish!.Value);
 
         // This also guards the division below, so count is never zero there.

@@ -17,13 +17,11 @@ public class ModifiedActualStarts06A504a : IMetric
 
     public string Name => "06A504a Modified Actual Starts";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(
-        Categories.Performance);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(
-        Column.Start, Column.PreviousActualStart);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActualStart, Column.PreviousActualStart);
 
     public ImmutableArray<Column> Columns => columns;
 
@@ -59,7 +57,7 @@ public class ModifiedActualStarts06A504a : IMetric
         // Active activities in the previous month with Actual Start
         var previousMonthActualStartDictionary = previousActivities
             .Where(pm => pm.ActivityType != ActivityType.WBS &&
-                pm.ActualStart is not null)
+                pm.ActualStart.IsSome)
             .ToDictionary(p => p.Code, p => p.ActualStart!.Value);
 
         // Returning early here keeps the percentage below from dividing by zero.

@@ -17,13 +17,11 @@ public class ModifiedOriginalDuration : IMetric
 
     public string Name => "Modified Original Duration";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(
-        Categories.Logic);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(
-        Column.PreviousOriginalDuration, Column.OriginalDuration, Column.Duration);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.PreviousOriginalDuration, Column.OriginalDuration);
 
     public ImmutableArray<Column> Columns => columns;
 

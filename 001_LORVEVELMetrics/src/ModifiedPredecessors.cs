@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Diagnostics;
-using UtilFs;
 using Primavera;
 using LORVEVEL.Core;
 using UtilFs.Collections;
@@ -17,13 +16,11 @@ public class ModifiedPredecessors : IMetric
 
     public string Name => "Modified Predecessors";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(
-        Categories.Logic);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(
-        Column.Id, Column.Predecessor);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors, Column.PreviousPredecessors);
 
     public ImmutableArray<Column> Columns => columns;
 

@@ -17,13 +17,11 @@ public class ModifiedRemainingDuration : IMetric
 
     public string Name => "Modified Remaining Duration";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(
-        Categories.Logic);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
 
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(
-        Column.RemainingDuration, Column.Duration);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.RemainingDuration, Column.PreviousRemainingDuration);
 
     public ImmutableArray<Column> Columns => columns;
 

@@ -10,8 +10,8 @@ namespace LORVEVEL.Metrics;
 /// </summary>
 public class ModifiedSuccessors : IMetric
 {
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic);
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityId, Column.ActivityName);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Successors, Column.PreviousSuccessors);
 
     public Guid Id => MetricIds.ModifiedSuccessors;
 
@@ -90,15 +90,15 @@ public class ModifiedSuccessors : IMetric
                 return true;
             }
 
-            // Relationships are compared as (predecessor code, type, lag) tuples, so a change in
+            // Relationships are compared as (successor code, type, lag) tuples, so a change in
             // any of the three counts, while pure Id renumbering does not.
             var previousValues = previousSuccessors.Select(rel => (
-                PredCode: previousIdToCodeDictionary[rel.PredActId],
+                SuccCode: previousIdToCodeDictionary[rel.SuccActId],
                 RelType: rel.RelType,
                 rel.Lag)).ToHashSet();
 
             var thisValues = successor.Select(rel => (
-                PredCode: thisIdToCodeDictionary[rel.PredActId],
+                SuccCode: thisIdToCodeDictionary[rel.SuccActId],
                 RelType: rel.RelType,
                 rel.Lag)).ToHashSet();
 

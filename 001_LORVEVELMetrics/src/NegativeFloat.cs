@@ -10,8 +10,8 @@ namespace LORVEVEL.Metrics;
 /// </summary>
 public class NegativeFloat : IMetric
 {
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Quality);
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.TotalFloat);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsTotalFloat);
 
     public Guid Id => MetricIds.NegativeFloat;
 

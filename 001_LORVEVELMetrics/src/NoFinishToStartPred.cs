@@ -10,8 +10,8 @@ namespace LORVEVEL.Metrics;
 /// </summary>
 public class NoFinishToStartPred : IMetric
 {
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic);
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.PredecessorDetail);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors);
 
     public Guid Id => MetricIds.NoFinishToStartPred;
 

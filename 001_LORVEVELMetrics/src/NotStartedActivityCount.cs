@@ -10,7 +10,7 @@ namespace LORVEVEL.Metrics;
 /// </summary>
 public class NotStartedActivityCount : IMetric
 {
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;
 
     public Guid Id => MetricIds.NotStartedActivityCount;

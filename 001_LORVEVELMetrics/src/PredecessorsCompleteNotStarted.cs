@@ -10,8 +10,8 @@ namespace LORVEVEL.Metrics;
 /// </summary>
 public class PredecessorsCompleteNotStarted : IMetric
 {
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic);
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.PredecessorDetail, Column.Start, Column.Finish);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors, Column.CalculatedFieldsStart, Column.CalculatedFieldsFinish);
 
     public Guid Id => MetricIds.PredecessorsCompleteNotStarted;
 

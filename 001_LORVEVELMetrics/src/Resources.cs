@@ -16,7 +16,7 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id { get => MetricIds.Resources; }
         public string Name { get => "10. Resources"; }
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Logic);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DCMA);
         public ImmutableArray<Categories> Categories { get => categories; }
 
         private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;

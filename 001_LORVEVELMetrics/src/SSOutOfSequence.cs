@@ -18,7 +18,7 @@ namespace LORVEVEL.Metrics
 
         public string Name { get => "SS Out of Sequence Activities"; }
 
-        private readonly ImmutableArray<Categories> categories = ImmutableArray<Categories>.Empty;
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
         public ImmutableArray<Categories> Categories { get => categories; }
 
         private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;

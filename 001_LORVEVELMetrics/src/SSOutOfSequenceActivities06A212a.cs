@@ -19,10 +19,10 @@ namespace LORVEVEL.Metrics
         public string Name { get => "06A212a SS Out of Sequence Activities"; }
 
 
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Cat1_06A212a);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.DECM);
         public ImmutableArray<Categories> Categories { get => categories; }
 
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityId, Column.ActivityDescription, Column.Start, Column.Finish);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsStart, Column.CalculatedFieldsFinish);
         public ImmutableArray<Column> Columns { get => columns; }
         public bool IsConfigurable { get => false; }
 

@@ -17,10 +17,10 @@ namespace LORVEVEL.Metrics
 
         public string Name { get => "Should Start Activities"; }
 
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Astron);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
         public ImmutableArray<Categories> Categories { get => categories; }
 
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.TargetStart);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.CalculatedFieldsStart);
         public ImmutableArray<Column> Columns { get => columns; }
         public bool IsConfigurable { get => false; }
 

@@ -17,10 +17,10 @@ namespace LORVEVEL.Metrics
         public Guid Id { get => MetricIds.StartOnOrBeforeConstraints; }
 
         public string Name { get => "Start On or Before Constraints"; }
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Astron);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
         public ImmutableArray<Categories> Categories { get => categories; }
 
-        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ConstraintType);
+        private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActivityConstraint);
         public ImmutableArray<Column> Columns { get => columns; }
         public bool IsConfigurable { get => false; }
 

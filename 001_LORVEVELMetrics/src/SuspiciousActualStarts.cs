@@ -18,7 +18,7 @@ namespace LORVEVEL.Metrics
 
         public string Name { get => "Suspicious Actual Starts"; }
 
-        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Astron);
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
         public ImmutableArray<Categories> Categories { get => categories; }
 
         private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.ActualStart);

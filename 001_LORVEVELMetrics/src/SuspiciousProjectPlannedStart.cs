@@ -16,7 +16,7 @@ public class SuspiciousProjectPlannedStart : IMetric
 
     public string Name => "Suspicious Project Planned Start";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Project);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
 
     private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;

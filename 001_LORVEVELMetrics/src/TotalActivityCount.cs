@@ -14,7 +14,7 @@ public class TotalActivityCount : IMetric
 
     public string Name => "Activity Count";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Project);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
 
     private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;

@@ -13,7 +13,7 @@ public class TotalAllActivityCount : IMetric
 
     public string Name => "All Activity Count";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Schedule);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
 
     private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;

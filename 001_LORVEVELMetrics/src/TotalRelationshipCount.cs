@@ -14,10 +14,10 @@ public class TotalRelationshipCount : IMetric
 
     public string Name => "Total Relationship Count";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Project);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.BehindSchedule, Column.NotStarted);
+    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Predecessors, Column.Successors);
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

@@ -14,10 +14,10 @@ public class TotalRemainingActivityCount : IMetric
 
     public string Name => "All Remaining Activity Count";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Project);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.Remaining);
+    private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

@@ -13,10 +13,10 @@ public class WBSActivityCount : IMetric
 
     public string Name => "WBS Activity Count";
 
-    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Categories.Project);
+    private readonly ImmutableArray<Categories> categories = ImmutableArray.Create(Core.Categories.Belrovel);
     public ImmutableArray<Categories> Categories => categories;
 
-    private readonly ImmutableArray<Column> columns = ImmutableArray.Create(Column.BehindTarget);
+    private readonly ImmutableArray<Column> columns = ImmutableArray<Column>.Empty;
     public ImmutableArray<Column> Columns => columns;
 
     public bool IsConfigurable => false;

@@ -33,7 +33,7 @@ namespace LORVEVEL
 
         private string dateFormatString = "g";
 
-        private double addSnapshotWindowOpacity;
+        private double addSnapshotWindowOpacity = 1;
 
 		private bool isProjectNameEditable;
 
@@ -210,7 +210,7 @@ namespace LORVEVEL
         /// The first tuple item is true on cancel or when there are no snapshots; on acceptance it
         /// is false and carries the chosen snapshots, their row models and the delete flag.
         /// </summary>
-        public (bool success, string projectName, List<Snapshot>, List<SelectionViewModel<Snapshot>>, bool) ShowDialog(bool isProjectNameEditable, IEnumerable<Snapshot> snapshots, string? name, List<string>? names, List<SelectionViewModel<Snapshot>>? snapshotVMs)
+        public (bool success, string projectName, List<Snapshot>, List<SelectionViewModel<Snapshot>>, bool) ShowDialog(bool isProjectNameEditable, IEnumerable<Snapshot> snapshots, string? name, List<string>? names, List<SelectionViewModel<Snapshot>>? snapshotVMs = null)
         {
             // Uniqueness is checked only against supplied names and only when the name is
             // editable; otherwise an empty list makes every name unique.

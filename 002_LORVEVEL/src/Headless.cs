@@ -58,7 +58,7 @@ public static class Headless
     /// One list is passed both to Core.Project and to CreateOutputItems.
     /// </summary>
     private static readonly ImmutableList<Core.Categories> defaultCategories =
-        [Core.Categories.EVM, Core.Categories.Schedule, Core.Categories.Change, Core.Categories.Float];
+        [Core.Categories.DCMA, Core.Categories.DECM, Core.Categories.DOE, Core.Categories.GAO, Core.Categories.Belrovel];
 
     private const string productName = "Belrovel Project Analyzer for P6";
 
@@ -406,7 +406,7 @@ public static class Headless
                 Path.GetFileNameWithoutExtension(outputPath),
                 defaultCategories,
                 snapshots,
-                Core.Status.NotStarted);
+                0);
 
             var selectedSnapshot = snapshots[snapshotIndex];
             // "g" is the general short date and time format, used when no date format is saved.
@@ -425,7 +425,7 @@ public static class Headless
 
                 // Rows that aren't ScorecardRowViewModel, including nulls, are dropped.
                 var scorecardRows = analysis.MetricSeries
-                    .Select(series => ScorecardBuilder.CreateScorecardRow(series, snapshotIndex, snapshots, showRawValues: false, dateFormatString))
+                    .Select(series => ScorecardBuilder.CreateScorecardRow(series, snapshotIndex, snapshots, doShowTips: false, dateFormatString))
                     .OfType<ScorecardRowViewModel>()
                     .ToList();
 
@@ -433,9 +433,9 @@ public static class Headless
 
                 outputItems = await ScorecardBuilder.CreateOutputItems(
                     scorecardRows, project, selectedSnapshot, defaultCategories, metricVisibility,
-                    showNotes: true, showDifferences: true, newSnapshot: null,
+                    doDetail: true, doCoach: true, mvm: null,
                     procurer: procurer, gradingSchemeService: gradingSchemeService,
-                    persistenceService: persistenceService, gradeAgainstAbsolute: true);
+                    persistenceService: persistenceService, throwOnDetailError: true);
             } catch (HeadlessFailure) {
                 throw;
             } catch (Exception ex) {
@@ -457,7 +457,7 @@ public static class Headless
             try {
                 var outputService = new Services.OutputService(
                     appName, Services.OutputService.OutputType.Excel, project, selectedSnapshot, outputItems,
-                    snapshotIndex, dateFormatString, outputPath);
+                    snapshotIndex, dateFormatString) { FileName = outputPath };
 
                 outputService.OutputExcel();
             } catch (Exception ex) {

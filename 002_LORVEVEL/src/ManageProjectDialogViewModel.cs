@@ -2,7 +2,6 @@ using LORVEVEL.Core;
 using LORVEVEL.Services;
 using Framework;
 using Microsoft.Win32;
-using Primavera.Shared;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -297,14 +296,14 @@ namespace LORVEVEL
 
             // Snapshots are ordered by data date, oldest first, before the project is built.
             addedSnaps.Sort((s1, s2) => s1.DataDate.CompareTo(s2.DataDate));
-            Project newProject = new Project(file, InitializeSelectedCategories(), addedSnaps.ToImmutableList());
+            Project newProject = new Project(file, InitializeSelectedCategories(), addedSnaps.ToImmutableList(), 0);
             Log.Logger.IncrementCounter("Project created");
             return newProject;
         }
 
         private static ImmutableList<Categories> InitializeSelectedCategories()
         {
-            return ImmutableList.Create(new Categories[] { Categories.Float, Categories.Duration, Categories.Percent });
+            return ImmutableList.Create(new Categories[] { Categories.DCMA, Categories.DECM, Categories.DOE, Categories.GAO, Categories.Belrovel });
         }
 
         private void DeleteSnapshot()

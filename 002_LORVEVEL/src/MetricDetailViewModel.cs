@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Collections.Immutable;
 using System.Collections;
-using Helper = LORVEVEL.Core.Helper;
 using System.Threading.Tasks;
 using LORVEVEL.Core;
 using LORVEVEL.Services;
@@ -101,6 +100,10 @@ namespace LORVEVEL
 
         private readonly Snapshot snapshot;
         private readonly ImmutableList<Snapshot> snapshots;
+        /// <summary>
+        /// The project read where Mvm is null (the export path passes no MainViewModel).
+        /// </summary>
+        private readonly Project? project;
 
         private Enum editMode;
         public Enum EditMode
@@ -142,9 +145,11 @@ namespace LORVEVEL
             MainViewModel mvm,
             DataProcurer procurer,
             GradingSchemeService gradingSchemeService,
-            PersistenceService persistenceService)
+            PersistenceService persistenceService,
+            Project? project = null)
         {
             this.procurer = procurer;
+            this.project = project;
             this.gradingSchemeService = gradingSchemeService;
             this.persistenceService = persistenceService;
 
@@ -155,7 +160,7 @@ namespace LORVEVEL
             // Editing is allowed when a modified scheme must remain resettable, or when there is
             // more than one grading element to adjust.
             IsThresholdEditable = IsThresholdModified || metricRow.GradingSchemeElements.Length > 1;
-            editMode = EditModeEnum.DisplayMode;
+            editMode = EditModeEnum.view;
             coachContent = GetCoachContent(Row.Guid.ToString());
             // An empty result means no help page exists for this metric, so a shared placeholder
             // page is shown instead.
@@ -212,13 +217,13 @@ namespace LORVEVEL
         /// <summary>
         /// Rows start empty and are filled asynchronously by this call after construction.
         /// </summary>
-        public Task Init(DataProcurer dataProcurer)
+        public Task Init(DataProcurer dataProcurer, bool rethrow = false)
         {
-            return setRows(dataProcurer);
+            return setRows(dataProcurer, rethrow);
         }
 
 
-        private async Task setRows(DataProcurer dataProcurer)
+        private async Task setRows(DataProcurer dataProcurer, bool rethrow)
         {
             try
             {
@@ -250,6 +255,8 @@ namespace LORVEVEL
             catch (Exception ex)
             {
                 Log.Error(ex, "setRows error - " + Row.Series.Metric.Name);
+                // Command-line mode opens no window: the caller handles the error.
+                if (rethrow) throw;
                 MessageBox.Show(
                 "Unable to get matching rows for this metric.",
                 "Error - " + snapshot.ProjectId,
@@ -360,7 +367,7 @@ namespace LORVEVEL
 
         private void EditThreshold()
         {
-            EditMode = EditModeEnum.EditMode;
+            EditMode = EditModeEnum.edit;
         }
 
         private void ResetThreshold()
@@ -381,12 +388,12 @@ namespace LORVEVEL
         /// </summary>
         private void CancelThreshold()
         {
-            EditMode = EditModeEnum.Canceled;
+            EditMode = EditModeEnum.cancel;
         }
 
         private void OKThreshold()
         {
-            EditMode = EditModeEnum.DisplayMode;
+            EditMode = EditModeEnum.view;
         }
 
         public async Task<ImmutableArray<ActivityRowViewModel>> GetActivityDetails(ImmutableArray<int> ids, Snapshot snapshot, DataProcurer dataProcurer)
@@ -398,7 +405,8 @@ namespace LORVEVEL
                 {
                     // With no selected project the baseline and previous schedules cannot be
                     // procured, so an empty result is returned.
-                    if (Mvm.SelectedProject == null)
+                    var selectedProject = Mvm != null ? Mvm.SelectedProject?.Project : project;
+                    if (selectedProject == null)
                     {
                         return ImmutableArray<ActivityRowViewModel>.Empty;
                     }
@@ -427,9 +435,9 @@ namespace LORVEVEL
                     Schedule? basicBaseline = null;
                     // The baseline schedule is fetched only when an original start or finish
                     // column is shown, which avoids an extra load for other metrics.
-                    if (columns.Any(c => c == Core.Column.OriginalFinish || c == Core.Column.OriginalStart))
+                    if (columns.Any(c => c == Core.Column.BaselinePlannedFinish || c == Core.Column.BaselinePlannedStart))
                     {
-                        basicBaseline = await dataProcurer.ProcureBaselineSchedule(Mvm.SelectedProject.Project, snapshot);
+                        basicBaseline = await dataProcurer.ProcureBaselineSchedule(selectedProject, snapshot);
                     }
 
                     Schedule? previousSchedule = null;
@@ -438,12 +446,12 @@ namespace LORVEVEL
                     // The previous snapshot's schedule is fetched only if a "previous" column is
                     // displayed. Its relationship tables are kept only for the previous
                     // relationship-type columns.
-                    if (columns.Any(c => c == Core.Column.PreviousActualFinish || c == Core.Column.PreviousActualStart || c == Core.Column.PreviousStart || c == Core.Column.PreviousRemainingDuration || c == Core.Column.PreviousOriginalDuration || c == Core.Column.PreviousPredRelType || c == Core.Column.PreviousSuccRelType))
+                    if (columns.Any(c => c == Core.Column.PreviousActualFinish || c == Core.Column.PreviousActualStart || c == Core.Column.PreviousCalculatedFieldsStart || c == Core.Column.PreviousRemainingDuration || c == Core.Column.PreviousOriginalDuration || c == Core.Column.PreviousPredecessors || c == Core.Column.PreviousSuccessors))
                     {
-                        previousSchedule = await dataProcurer.ProcurePreviousSchedule(Mvm.SelectedProject.Project, snapshot);
+                        previousSchedule = await dataProcurer.ProcurePreviousSchedule(selectedProject, snapshot);
                         if (previousSchedule != null)
                         {
-                            if (columns.Any(c => c == Core.Column.PreviousPredRelType || c == Core.Column.PreviousSuccRelType))
+                            if (columns.Any(c => c == Core.Column.PreviousPredecessors || c == Core.Column.PreviousSuccessors))
                             {
                                 previousPreds = previousSchedule.Predecessors;
                                 previousSuccs = previousSchedule.Successors;
@@ -482,34 +490,34 @@ namespace LORVEVEL
                             activity.ActivityType,
                             columns.Contains(Core.Column.ActualStart) ? activity.ActualStart.IsNone ? DateTime.MinValue : activity.ActualStart.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.ActualFinish) ? activity.ActualFinish.IsNone ? DateTime.MinValue : activity.ActualFinish.Value : DateTime.MinValue,
-                            columns.Contains(Core.Column.PredRelType) && activity.Id < preds.Length ? String.Join("**||** ", ReturnPredecessorValues(schedule, preds[activity.Id], Core.Column.PredRelType, durationString, dayDuration)) : "",
-                            columns.Contains(Core.Column.SuccRelType) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorValues(schedule, succs[activity.Id], Core.Column.SuccRelType, durationString, dayDuration)) : "",
-                            columns.Contains(Core.Column.ConstraintType) ? GetConstraintString(activity, dateString) : "",
+                            columns.Contains(Core.Column.Predecessors) && activity.Id < preds.Length ? String.Join("**||** ", ReturnPredecessorValues(schedule, preds[activity.Id], Core.Column.Predecessors, durationString, dayDuration)) : "",
+                            columns.Contains(Core.Column.Successors) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorValues(schedule, succs[activity.Id], Core.Column.Successors, durationString, dayDuration)) : "",
+                            columns.Contains(Core.Column.ActivityConstraint) ? GetConstraintString(activity, dateString) : "",
                             columns.Contains(Core.Column.OriginalDuration) ? getDurationString(activity.OriginalDuration, durationString, dayDuration) : "",
                             columns.Contains(Core.Column.PlannedFinish) ? activity.PlannedFinish.IsNone ? DateTime.MinValue : activity.PlannedFinish.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.RemainingDuration) ? getDurationString(activity.RemainingDuration, durationString, dayDuration) : "",
-                            columns.Contains(Core.Column.WBSCode) ? GetWBSFullCode(schedule, activity.WbsId) : "",
-                            columns.Contains(Core.Column.Start) && activity.Id < calculatedFields.Length ? calculatedFields[activity.Id].Start.IsNone ? DateTime.MinValue : calculatedFields[activity.Id].Start.Value : DateTime.MinValue,
-                            columns.Contains(Core.Column.Finish) && activity.Id < calculatedFields.Length ? calculatedFields[activity.Id].Finish.IsNone ? DateTime.MinValue : calculatedFields[activity.Id].Finish.Value : DateTime.MinValue,
-                            columns.Contains(Core.Column.Float) && activity.Id < calculatedFields.Length ? getDurationString(calculatedFields[activity.Id].TotalFloat.Value, durationString, dayDuration) : "",
-                            columns.Contains(Core.Column.OriginalFinish) && basicBaselineActivity != null ? basicBaselineActivity.PlannedFinish.IsNone ? DateTime.MinValue : basicBaselineActivity.PlannedFinish.Value : DateTime.MinValue,
-                            columns.Contains(Core.Column.OriginalStart) && basicBaselineActivity != null ? basicBaselineActivity.PlannedStart.IsNone ? DateTime.MinValue : basicBaselineActivity.PlannedStart.Value : DateTime.MinValue,
-                            columns.Contains(Core.Column.Predecessor) && activity.Id < preds.Length ? String.Join("**||** ", ReturnPredecessorValues(schedule, preds[activity.Id], Core.Column.Predecessor, durationString, dayDuration)) : "",
-                            columns.Contains(Core.Column.PredecessorFinish) && activity.Id < preds.Length ? String.Join("**||** ", ReturnPredecessorDateValues(schedule, preds[activity.Id], Core.Column.PredecessorFinish, dateString)) : "",
-                            columns.Contains(Core.Column.SuccessorFinish) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorDateValues(schedule, succs[activity.Id], Core.Column.SuccessorFinish, dateString)) : "",
-                            columns.Contains(Core.Column.SuccessorStart) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorDateValues(schedule, succs[activity.Id], Core.Column.SuccessorStart, dateString)) : "",
-                            columns.Contains(Core.Column.SuccessorRemainingStartDate) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorDateValues(schedule, succs[activity.Id], Core.Column.SuccessorRemainingStartDate, dateString)) : "",
-                            columns.Contains(Core.Column.SuccessorRemainingFinishDate) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorDateValues(schedule, succs[activity.Id], Core.Column.SuccessorRemainingFinishDate, dateString)) : "",
-                            columns.Contains(Core.Column.Successor) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorValues(schedule, succs[activity.Id], Core.Column.Successor, durationString, dayDuration)) : "",
+                            columns.Contains(Core.Column.WBS) ? GetWBSFullCode(schedule, activity.WbsId) : "",
+                            columns.Contains(Core.Column.CalculatedFieldsStart) && activity.Id < calculatedFields.Length ? calculatedFields[activity.Id].Start.IsNone ? DateTime.MinValue : calculatedFields[activity.Id].Start.Value : DateTime.MinValue,
+                            columns.Contains(Core.Column.CalculatedFieldsFinish) && activity.Id < calculatedFields.Length ? calculatedFields[activity.Id].Finish.IsNone ? DateTime.MinValue : calculatedFields[activity.Id].Finish.Value : DateTime.MinValue,
+                            columns.Contains(Core.Column.CalculatedFieldsTotalFloat) && activity.Id < calculatedFields.Length ? getDurationString(calculatedFields[activity.Id].TotalFloat.Value, durationString, dayDuration) : "",
+                            columns.Contains(Core.Column.BaselinePlannedFinish) && basicBaselineActivity != null ? basicBaselineActivity.PlannedFinish.IsNone ? DateTime.MinValue : basicBaselineActivity.PlannedFinish.Value : DateTime.MinValue,
+                            columns.Contains(Core.Column.BaselinePlannedStart) && basicBaselineActivity != null ? basicBaselineActivity.PlannedStart.IsNone ? DateTime.MinValue : basicBaselineActivity.PlannedStart.Value : DateTime.MinValue,
+                            columns.Contains(Core.Column.PredecessorActivityType) && activity.Id < preds.Length ? String.Join("**||** ", ReturnPredecessorValues(schedule, preds[activity.Id], Core.Column.PredecessorActivityType, durationString, dayDuration)) : "",
+                            columns.Contains(Core.Column.PredecessorActualFinish) && activity.Id < preds.Length ? String.Join("**||** ", ReturnPredecessorDateValues(schedule, preds[activity.Id], Core.Column.PredecessorActualFinish, dateString)) : "",
+                            columns.Contains(Core.Column.SuccessorActualFinish) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorDateValues(schedule, succs[activity.Id], Core.Column.SuccessorActualFinish, dateString)) : "",
+                            columns.Contains(Core.Column.SuccessorActualStart) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorDateValues(schedule, succs[activity.Id], Core.Column.SuccessorActualStart, dateString)) : "",
+                            columns.Contains(Core.Column.SuccessorCalculatedFieldsStart) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorDateValues(schedule, succs[activity.Id], Core.Column.SuccessorCalculatedFieldsStart, dateString)) : "",
+                            columns.Contains(Core.Column.SuccessorCalculatedFieldsFinish) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorDateValues(schedule, succs[activity.Id], Core.Column.SuccessorCalculatedFieldsFinish, dateString)) : "",
+                            columns.Contains(Core.Column.SuccessorActivityType) && activity.Id < succs.Length ? String.Join("**||** ", ReturnSuccessorValues(schedule, succs[activity.Id], Core.Column.SuccessorActivityType, durationString, dayDuration)) : "",
 
                             columns.Contains(Core.Column.PreviousActualStart) && previousSnapshotActivity != null ? previousSnapshotActivity.ActualStart.IsNone ? DateTime.MinValue : previousSnapshotActivity.ActualStart.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.PreviousActualFinish) && previousSnapshotActivity != null ? previousSnapshotActivity.ActualFinish.IsNone ? DateTime.MinValue : previousSnapshotActivity.ActualFinish.Value : DateTime.MinValue,
-                            columns.Contains(Core.Column.PreviousStart) && previousSnapshotActivityId != 0 && previousSnapshotActivityId < previousSchedule.ActivityCalculatedFields.Length ? previousSchedule.ActivityCalculatedFields[previousSnapshotActivityId].Start.IsNone ? DateTime.MinValue : previousSchedule.ActivityCalculatedFields[previousSnapshotActivityId].Start.Value : DateTime.MinValue,
+                            columns.Contains(Core.Column.PreviousCalculatedFieldsStart) && previousSnapshotActivityId != 0 && previousSnapshotActivityId < previousSchedule.ActivityCalculatedFields.Length ? previousSchedule.ActivityCalculatedFields[previousSnapshotActivityId].Start.IsNone ? DateTime.MinValue : previousSchedule.ActivityCalculatedFields[previousSnapshotActivityId].Start.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.PreviousRemainingDuration) && previousSnapshotActivity != null ?getDurationString(previousSnapshotActivity.RemainingDuration,durationString,dayDuration) : "",
                             columns.Contains(Core.Column.PreviousOriginalDuration) && previousSnapshotActivity != null ? getDurationString(previousSnapshotActivity.OriginalDuration, durationString, dayDuration) : "",
 
-                            columns.Contains(Core.Column.PreviousPredRelType) && previousSnapshotActivity != null && activity.Id < previousPreds.Length ? String.Join("**||** ", ReturnPredecessorValues(previousSchedule, previousPreds[activity.Id], Core.Column.PredRelType, durationString, dayDuration)) : "",
-                            columns.Contains(Core.Column.PreviousSuccRelType) && previousSnapshotActivity != null && activity.Id < previousSuccs.Length ? String.Join("**||** ", ReturnSuccessorValues(previousSchedule, previousSuccs[activity.Id], Core.Column.SuccRelType, durationString, dayDuration)) : "",
+                            columns.Contains(Core.Column.PreviousPredecessors) && previousSnapshotActivity != null && activity.Id < previousPreds.Length ? String.Join("**||** ", ReturnPredecessorValues(previousSchedule, previousPreds[activity.Id], Core.Column.Predecessors, durationString, dayDuration)) : "",
+                            columns.Contains(Core.Column.PreviousSuccessors) && previousSnapshotActivity != null && activity.Id < previousSuccs.Length ? String.Join("**||** ", ReturnSuccessorValues(previousSchedule, previousSuccs[activity.Id], Core.Column.Successors, durationString, dayDuration)) : "",
 
                             GetSparkline(activity.Code),
                             getTooltip(activity, durationString, dateString, dayDuration)));
@@ -712,7 +720,7 @@ namespace LORVEVEL
                 Activity act = GetActivity(schedule, pred.PredActId);
                 switch (column)
                 {
-                    case Core.Column.PredRelType:
+                    case Core.Column.Predecessors:
                         // The lag is stored in minutes and uses the same unit conversion as
                         // getDurationString. A positive lag is labelled "(Lag)" and a negative one
                         // "(Lead)". A zero lag adds nothing after the relationship type.
@@ -723,7 +731,7 @@ namespace LORVEVEL
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, pred.RelType.ToString() +
                             (pred.Lag != 0 ? " " + lagString + (pred.Lag > 0 ? " (Lag)" : " (Lead)") : ""), "", count));
                         break;
-                    case Core.Column.Predecessor:
+                    case Core.Column.PredecessorActivityType:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, Helper.SplitCamelCaseString(act.ActivityType.ToString()), "Activity Type", count));
                         break;
                 }
@@ -739,7 +747,7 @@ namespace LORVEVEL
             List<object> list = new List<object>();
             // Only the predecessor-finish column is produced here. Any other column returns an
             // empty list.
-            if (column != Core.Column.PredecessorFinish)
+            if (column != Core.Column.PredecessorActualFinish)
             {
                 return list;
             }
@@ -751,7 +759,7 @@ namespace LORVEVEL
 
                 switch (column)
                 {
-                    case Core.Column.PredecessorFinish:
+                    case Core.Column.PredecessorActualFinish:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, act.ActualFinish.IsNone ? "N/A" : act.ActualFinish.Value.ToString(dateString), "Actual Finish", count));
                         break;
                 }
@@ -772,7 +780,7 @@ namespace LORVEVEL
                 Activity act = GetActivity(schedule, succ.SuccActId);
                 switch (column)
                 {
-                    case Core.Column.SuccRelType:
+                    case Core.Column.Successors:
                         // This uses the same minute-based conversion as the predecessor branch. A
                         // negative lag is reported as a lead.
                         var lagString = succ.Lag != 0 ?
@@ -782,19 +790,19 @@ namespace LORVEVEL
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, succ.RelType.ToString() +
                             (succ.Lag != 0 ? " " + lagString + (succ.Lag > 0 ? " (Lag)" : " (Lead)") : ""), "", count));
                         break;
-                    case Core.Column.Successor:
+                    case Core.Column.SuccessorActivityType:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, Helper.SplitCamelCaseString(act.ActivityType.ToString()), "Activity Type", count));
                         break;
-                    case Core.Column.SuccessorFinish:
+                    case Core.Column.SuccessorActualFinish:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, act.ActualFinish.IsNone ? "N/A" : act.ActualFinish.Value.ToString(), "Actual Finish", count));
                         break;
-                    case Core.Column.SuccessorStart:
+                    case Core.Column.SuccessorActualStart:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, act.ActualStart.IsNone ? "N/A" : act.ActualStart.Value.ToString(), "Actual Start", count));
                         break;
-                    case Core.Column.SuccessorRemainingFinishDate:
+                    case Core.Column.SuccessorCalculatedFieldsFinish:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, calculatedFields[succ.SuccActId].Finish.IsNone ? "N/A" : calculatedFields[succ.SuccActId].Finish.Value.ToString(), "Finish", count));
                         break;
-                    case Core.Column.SuccessorRemainingStartDate:
+                    case Core.Column.SuccessorCalculatedFieldsStart:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, calculatedFields[succ.SuccActId].Start.IsNone ? "N/A" : calculatedFields[succ.SuccActId].Start.Value.ToString(), "Start", count));
                         break;
 
@@ -809,7 +817,7 @@ namespace LORVEVEL
             List<object> list = new List<object>();
             // Only the four successor date columns are handled. Other columns return an empty
             // list.
-            if (column != Core.Column.SuccessorFinish && column != Core.Column.SuccessorStart && column != Core.Column.SuccessorRemainingFinishDate && column != Core.Column.SuccessorRemainingStartDate)
+            if (column != Core.Column.SuccessorActualFinish && column != Core.Column.SuccessorActualStart && column != Core.Column.SuccessorCalculatedFieldsFinish && column != Core.Column.SuccessorCalculatedFieldsStart)
             {
                 return list;
             }
@@ -822,16 +830,16 @@ namespace LORVEVEL
 
                 switch (column)
                 {
-                    case Core.Column.SuccessorFinish:
+                    case Core.Column.SuccessorActualFinish:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, act.ActualFinish.IsNone ? "N/A" : act.ActualFinish.Value.ToString(dateString), "Actual Finish", count));
                         break;
-                    case Core.Column.SuccessorStart:
+                    case Core.Column.SuccessorActualStart:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, act.ActualStart.IsNone ? "N/A" : act.ActualStart.Value.ToString(dateString), "Actual Start", count));
                         break;
-                    case Core.Column.SuccessorRemainingFinishDate:
+                    case Core.Column.SuccessorCalculatedFieldsFinish:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, calculatedFields[succ.SuccActId].Finish.IsNone ? "N/A" : calculatedFields[succ.SuccActId].Finish.Value.ToString(dateString), "Finish", count));
                         break;
-                    case Core.Column.SuccessorRemainingStartDate:
+                    case Core.Column.SuccessorCalculatedFieldsStart:
                         list.Add(SuccessorOrPredecessorString(act.Code, act.Name, calculatedFields[succ.SuccActId].Start.IsNone ? "N/A" : calculatedFields[succ.SuccActId].Start.Value.ToString(dateString), "Start", count));
                         break;
 
@@ -908,7 +916,7 @@ namespace LORVEVEL
             // A metric whose highest reachable grade is not A is treated as pass/fail. Being
             // matched in a snapshot is then a failure (red), and not being matched is a pass
             // (green). Otherwise the sample is only informational: grey "found" or "not found".
-            if (Row.Series.GradingScheme.HighestGrade != Core.Grade.A)
+            if (Row.Series.GradingScheme.HighestGrade != Core.Grade.None)
             {
                 foundString = "fail";
                 notFoundString = "pass";
@@ -927,9 +935,9 @@ namespace LORVEVEL
             var gradingScheme = new GradingScheme(
                 ImmutableArray.ToImmutableArray(new List<GradingScheme.Threshold>
                 {
-                            new GradingScheme.Threshold(0.5, true, Core.Grade.F),
+                            new GradingScheme.Threshold(0.5, true, Core.Grade.Fail),
                 }),
-                Core.Grade.C
+                Core.Grade.Pass
             );
 
             // The sample index is used to pick the snapshot, so the series samples and the

@@ -1,6 +1,5 @@
 namespace LORVEVEL;
 
-using LORVEVEL.Controls;
 using LORVEVEL.Core;
 using LORVEVEL.Services;
 using System;

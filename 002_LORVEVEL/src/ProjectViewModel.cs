@@ -30,7 +30,7 @@ namespace LORVEVEL
                 // Categories are always listed in this fixed order, whatever order the assigned
                 // Project used. Duplicates in the assigned Project collapse to one entry.
                 List<Categories> selectedTypes = new List<Categories>();
-                if (IsBelrovelChecked) selectedTypes.Add(Categories.BelroVel);
+                if (IsBelrovelChecked) selectedTypes.Add(Categories.Belrovel);
                 if (IsDCMAChecked) selectedTypes.Add(Categories.DCMA);
                 if (IsDECMChecked) selectedTypes.Add(Categories.DECM);
                 if (IsGAOChecked) selectedTypes.Add(Categories.GAO);
@@ -43,7 +43,7 @@ namespace LORVEVEL
             {
                 Project project = value;
                 Name = project.Name;
-                IsBelrovelChecked = project.SelectedCategories.Contains(Categories.BelroVel);
+                IsBelrovelChecked = project.SelectedCategories.Contains(Categories.Belrovel);
                 IsDCMAChecked = project.SelectedCategories.Contains(Categories.DCMA);
                 IsDECMChecked = project.SelectedCategories.Contains(Categories.DECM);
                 IsGAOChecked = project.SelectedCategories.Contains(Categories.GAO);
@@ -135,7 +135,7 @@ namespace LORVEVEL
         public ImmutableList<Categories> GetSelectedCategories()
         {
             List<Categories> selectedTypes = new List<Categories>();
-            if (IsBelrovelChecked) selectedTypes.Add(Categories.BelroVel);
+            if (IsBelrovelChecked) selectedTypes.Add(Categories.Belrovel);
             if (IsDCMAChecked) selectedTypes.Add(Categories.DCMA);
             if (IsDECMChecked) selectedTypes.Add(Categories.DECM);
             if (IsGAOChecked) selectedTypes.Add(Categories.GAO);

@@ -31,10 +31,10 @@ namespace LORVEVEL
             switch (grade)
             {
                 case Grade.None: return Media.Brushes.White;
-                case Grade.F: return Media.Brushes.Red;
-                case Grade.D: return (Media.Brush)new Media.BrushConverter().ConvertFromString("#fcc42a") ?? Media.Brushes.Yellow;
-                case Grade.C: return Media.Brushes.Green;
-                case Grade.B: return Media.Brushes.Blue;
+                case Grade.Fail: return Media.Brushes.Red;
+                case Grade.Borderline: return (Media.Brush)new Media.BrushConverter().ConvertFromString("#fcc42a") ?? Media.Brushes.Yellow;
+                case Grade.Pass: return Media.Brushes.Green;
+                case Grade.TooGoodToBeTrue: return Media.Brushes.Blue;
                 default: throw new InvalidEnumArgumentException(nameof(grade));
             }
         }
@@ -43,10 +43,10 @@ namespace LORVEVEL
             switch (grade)
             {
                 case Grade.None: return Media.Brushes.Gray;
-                case Grade.F: return Media.Brushes.Red;
-                case Grade.D: return (Media.Brush)new Media.BrushConverter().ConvertFromString("#fcc42a") ?? Media.Brushes.Yellow;
-                case Grade.C: return Media.Brushes.Green;
-                case Grade.B: return Media.Brushes.Blue;
+                case Grade.Fail: return Media.Brushes.Red;
+                case Grade.Borderline: return (Media.Brush)new Media.BrushConverter().ConvertFromString("#fcc42a") ?? Media.Brushes.Yellow;
+                case Grade.Pass: return Media.Brushes.Green;
+                case Grade.TooGoodToBeTrue: return Media.Brushes.Blue;
                 default: throw new InvalidEnumArgumentException(nameof(grade));
             }
         }
@@ -77,10 +77,10 @@ namespace LORVEVEL
             Media.Brush gradeBrush = GetGradeBrush(selectedSample.Grade);
             // Ascending sort puts B first and C second, then ungraded rows ahead of D, then F and
             // anything else last.
-            int gradeSortOrder = selectedSample.Grade == Grade.B ? 0 :
-                                selectedSample.Grade == Grade.C ? 1 :
+            int gradeSortOrder = selectedSample.Grade == Grade.TooGoodToBeTrue ? 0 :
+                                selectedSample.Grade == Grade.Pass ? 1 :
                                 selectedSample.Grade == Grade.None ? 2 :
-                                selectedSample.Grade == Grade.D ? 3 :
+                                selectedSample.Grade == Grade.Borderline ? 3 :
                                 4;
             Media.Brush gradeOutlineBrush = GetGradeOutlineBrush(selectedSample.Grade);
             ImmutableArray<Categories> categories = series.Metric.Categories;
@@ -183,7 +183,7 @@ namespace LORVEVEL
             {
                 foreach (ScorecardRowViewModel r in filteredRows)
                 {
-                    MetricDetailViewModel mdvm = new MetricDetailViewModel(selectedSnapshot, project, r, mvm, procurer, gradingSchemeService, persistenceService);
+                    MetricDetailViewModel mdvm = new MetricDetailViewModel(selectedSnapshot, project.Snapshots, r, mvm, procurer, gradingSchemeService, persistenceService, project);
 
                     // Details are built one row at a time. throwOnDetailError decides whether a
                     // failure in Init propagates.
@@ -202,7 +202,7 @@ namespace LORVEVEL
                                                 vm.Row.Name,
                                                 vm.Row.Score,
                                                 vm.Row.Series,
-                                                vm.Row.Categories.ToString(),
+                                                String.Join(",", vm.Row.Categories),
                                                 vm.Row.Series.Metric.Columns,
                                                 vm.Rows.Select(r => r.ToExcelDetailRows()).ToImmutableArray(),
                                                 doCoach ? vm.CoachContent : "");

@@ -437,15 +437,15 @@ namespace LORVEVEL
         {
             switch (grade)
             {
-                case Grade.NoGrade:
+                case Grade.None:
                     return Colors.White;
-                case Grade.Bad:
+                case Grade.Fail:
                     return Colors.Red;
-                case Grade.Fair:
+                case Grade.Borderline:
                     return (Color)ColorConverter.ConvertFromString("#FCC42A");
-                case Grade.Good:
+                case Grade.Pass:
                     return Colors.Green;
-                case Grade.Excellent:
+                case Grade.TooGoodToBeTrue:
                     return Colors.Blue;
                 default:
                     // Any grade value not listed throws instead of picking a colour.

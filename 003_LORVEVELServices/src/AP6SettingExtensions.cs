@@ -1,7 +1,7 @@
 using System.Linq;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using PersistenceService;
+using static LORVEVEL.Services.PersistenceService;
 
 namespace LORVEVEL.Services;
 

@@ -114,6 +114,9 @@ public class DataProcurer
             { MetricIds.TotalRelationshipCount, new Metrics.TotalRelationshipCount() },
             { MetricIds.WBSActivityCount, new Metrics.WBSActivityCount() },
             { MetricIds.FractionalDurations, new Metrics.FractionalDurations() },
+            { MetricIds.RatioOfDetailToMilestones, new Metrics.RatioOfDetailToMilestones() },
+            { MetricIds.TotalAllActivityCount, new Metrics.TotalAllActivityCount() },
+            { MetricIds.TotalRemainingActivityCount, new Metrics.TotalRemainingActivityCount() },
         };
         sw.Stop();
     }
@@ -245,7 +248,7 @@ public class DataProcurer
             var (schedule, error) = GetScheduleFromProjectInfo(snapshot.ProjectInfo);
             if (schedule != null)
             {
-                return new SnapshotValidationError("", Severity.Success);
+                return new SnapshotValidationError("", Severity.None);
             }
             else
             {

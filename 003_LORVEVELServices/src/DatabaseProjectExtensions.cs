@@ -22,7 +22,7 @@ namespace LORVEVEL.Services
                                "Select ID, Name, SelectedCategories, SelectedDataDate from Projects")
                            .Select(v => new UnverifiedProject(v.Item1, v.Item2,
                                v.Item3.Split(',').Select(itm => (Categories) Enum.Parse(typeof(Categories), itm, true))
-                                   .ToImmutableList(), v.Item4)).ToList() ?? new List<UnverifiedProject>();
+                                   .ToImmutableList(), v.Item4, ImmutableList<UnverifiedSnapshot>.Empty)).ToList() ?? new List<UnverifiedProject>();
             }
             catch (Exception)
             {
@@ -44,7 +44,7 @@ namespace LORVEVEL.Services
             return result.Any()
                 ? result.Select(v => new UnverifiedProject(v.Item1, v.Item2,
                     v.Item3.Split(',').Select(itm => (Categories) Enum.Parse(typeof(Categories), itm, true))
-                        .ToImmutableList(), v.Item4)).FirstOrDefault()
+                        .ToImmutableList(), v.Item4, ImmutableList<UnverifiedSnapshot>.Empty)).FirstOrDefault()
                 : null;
         }
         public static List<UnverifiedSnapshot> GetDatabaseSnapshotsForProject(this UnverifiedProject project, SqliteConnection connection)

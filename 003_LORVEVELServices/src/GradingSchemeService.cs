@@ -92,7 +92,11 @@ public class GradingSchemeService
             (MetricIds.SuspiciousActualStarts, persistenceService.ReadSavedGradingScheme(MetricIds.SuspiciousActualStarts) ?? GradingScheme.NoGrade()),
             (MetricIds.SuspiciousProjectPlannedStart, persistenceService.ReadSavedGradingScheme(MetricIds.SuspiciousProjectPlannedStart) ?? GradingScheme.TwoGradeDecreasing(0.0, true)),
             (MetricIds.TotalRelationshipCount, persistenceService.ReadSavedGradingScheme(MetricIds.TotalRelationshipCount) ?? GradingScheme.NoGrade()),
-            (MetricIds.WBSActivityCount, persistenceService.ReadSavedGradingScheme(MetricIds.WBSActivityCount) ?? GradingScheme.NoGrade())
+            (MetricIds.WBSActivityCount, persistenceService.ReadSavedGradingScheme(MetricIds.WBSActivityCount) ?? GradingScheme.NoGrade()),
+            (MetricIds.FractionalDurations, persistenceService.ReadSavedGradingScheme(MetricIds.FractionalDurations) ?? GradingScheme.NoGrade()),
+            (MetricIds.RatioOfDetailToMilestones, persistenceService.ReadSavedGradingScheme(MetricIds.RatioOfDetailToMilestones) ?? GradingScheme.NoGrade()),
+            (MetricIds.TotalAllActivityCount, persistenceService.ReadSavedGradingScheme(MetricIds.TotalAllActivityCount) ?? GradingScheme.NoGrade()),
+            (MetricIds.TotalRemainingActivityCount, persistenceService.ReadSavedGradingScheme(MetricIds.TotalRemainingActivityCount) ?? GradingScheme.NoGrade())
         };
     }
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using PersistenceService;
+using static LORVEVEL.Services.PersistenceService;
 
 namespace LORVEVEL.Services;
 
@@ -10,7 +10,7 @@ namespace LORVEVEL.Services;
 /// Configuration rows are keyed by MetricGuid plus ConfigurationName; one metric can have several
 /// entries.
 /// </summary>
-public class MetricConfigurationExtensions
+public static class MetricConfigurationExtensions
 {
     public static List<MetricConfigurationSetting> GetDbValues(SqliteConnection connection, MetricConfigurationSetting setting)
     {
@@ -44,7 +44,7 @@ public class MetricConfigurationExtensions
     /// Each insert runs as its own statement with no transaction, so a failure midway leaves the
     /// earlier rows saved.
     /// </summary>
-    public static void AddDbValues(List<MetricConfigurationSetting> settings, SqliteConnection connection)
+    public static void AddDbValues(this List<MetricConfigurationSetting> settings, SqliteConnection connection)
     {
         foreach(var setting in settings) {
             connection.Query(@"INSERT INTO MetricConfigurationSettings (MetricGuid, ConfigurationName, Type, Message, Value) VALUES (@Guid, @ConfigurationName, @Type, @Message, @Value)", setting);

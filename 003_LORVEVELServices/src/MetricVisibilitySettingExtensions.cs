@@ -2,14 +2,14 @@ using System.Collections.Generic;
 using System.Linq;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using PersistenceService;
+using static LORVEVEL.Services.PersistenceService;
 
 namespace LORVEVEL.Services;
 
 /// <summary>
 /// The table holds only hidden metrics, so a GUID that is absent means the metric is visible.
 /// </summary>
-public class MetricVisibilitySettingExtensions
+public static class MetricVisibilitySettingExtensions
 {
     public static List<MetricVisibilitySetting> GetDbValues(SqliteConnection connection)
     {
@@ -23,7 +23,7 @@ public class MetricVisibilitySettingExtensions
         connection.Query(@"Delete from MetricVisibilityHiddenSettings");
     }
 
-    public static void AddDbValues(List<MetricVisibilitySetting> settings, SqliteConnection connection)
+    public static void AddDbValues(this List<MetricVisibilitySetting> settings, SqliteConnection connection)
     {
         foreach(var setting in settings) {
             // Dapper binds @Guid from the setting's Guid property.

@@ -457,13 +457,13 @@ namespace LORVEVEL.Services {
 
         private Pen getGradePen(Grade grade) {
             switch (grade) {
-                case Grade.Green:
+                case Grade.Pass:
                     return new Pen(Brushes.Green, 2);
-                case Grade.Yellow:
+                case Grade.Borderline:
                     return new Pen(Color.FromArgb(0xFC, 0xC4, 0x2A), 2);
-                case Grade.Red:
+                case Grade.Fail:
                     return new Pen(Brushes.Red, 2);
-                case Grade.Blue:
+                case Grade.TooGoodToBeTrue:
                     return new Pen(Brushes.Blue, 2);
                 default:
                     return new Pen(Brushes.Gray, 2);
@@ -569,15 +569,15 @@ namespace LORVEVEL.Services {
 
         private Color getColor(Grade grade) {
             switch (grade) {
-                case Grade.Grey:
+                case Grade.None:
                     return Color.FromArgb(255, 128, 128, 128);
-                case Grade.Red:
+                case Grade.Fail:
                     return Color.Red;
-                case Grade.Yellow:
+                case Grade.Borderline:
                     return Color.FromArgb(0xFC, 0xC4, 0x2A);
-                case Grade.Green:
+                case Grade.Pass:
                     return Color.Green;
-                case Grade.Blue:
+                case Grade.TooGoodToBeTrue:
                     return Color.Blue;
                 default:
                     return Color.White;
@@ -587,7 +587,7 @@ namespace LORVEVEL.Services {
         private void DrawThreshold(IXLCell cell, IXLWorksheet ws, EvaluatedMetricSeries series, int c, bool isMain) {
             var grading = series.GradingScheme;
             // A scheme whose top grade is Grey, or one with no thresholds, has no bar to draw.
-            if (grading.HighestGrade == Grade.Grey || grading.Thresholds.Length == 0) {
+            if (grading.HighestGrade == Grade.None || grading.Thresholds.Length == 0) {
                 return;
             }
             var baseWidth = 260;
@@ -663,9 +663,9 @@ namespace LORVEVEL.Services {
 
             var orange = Color.FromArgb(0xFC, 0xC4, 0x2A);
             var fill = dashGrade switch {
-                Grade.Green => Color.Green,
-                Grade.Red => Color.Red,
-                Grade.Blue => Color.Blue,
+                Grade.Pass => Color.Green,
+                Grade.Fail => Color.Red,
+                Grade.TooGoodToBeTrue => Color.Blue,
                 _ => orange,
             };
             gr.FillRectangle(new SolidBrush(fill), new Rectangle((alert.X), alert.Y, dimension.Width, dimension.Height));

@@ -9,7 +9,6 @@ using LORVEVEL.Metrics;
 using Dapper;
 using DbUp;
 using DbUp.Engine;
-using DbUp.SQLite.Helpers;
 using Microsoft.Data.Sqlite;
 
 namespace LORVEVEL.Services;
@@ -18,11 +17,22 @@ public class PersistenceService
 {
     public bool Validated => validated;
 
-    public PersistenceService()
+    private readonly string dbFile;
+
+    public PersistenceService() : this(SqLiteBaseRepository.DbFile)
     {
+    }
+
+    /// <summary>
+    /// Works on the given database file (Headless passes a working copy); everything this service
+    /// creates or reads goes to that file.
+    /// </summary>
+    public PersistenceService(string dbFile)
+    {
+        this.dbFile = dbFile;
         // Reading DbFile also creates the folder if it is missing, so this check never fails
         // because of a missing directory.
-        if (!File.Exists(SqLiteBaseRepository.DbFile))
+        if (!File.Exists(dbFile))
         {
             CreateDatabase();
             // A newly created database is treated as valid, because CreateDatabase throws instead
@@ -39,11 +49,11 @@ public class PersistenceService
     /// This runs both scripts in order, tables first, because the populate script inserts into
     /// MetricConfigurationSettings.
     /// </summary>
-    private static void CreateDatabase()
+    private void CreateDatabase()
     {
         var upgradeEngineBuilder =
             DeployChanges.To
-                .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString())
+                .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString(dbFile))
                 .WithScripts(migrations)
                 .LogToConsole();
         // The engine is kept in the shared static field. Each later build overwrites it.
@@ -59,7 +69,7 @@ public class PersistenceService
     {
         var upgradeEngineBuilder =
             DeployChanges.To
-                .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString())
+                .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString(dbFile))
                 .WithScripts(migrations)
                 .LogToConsole();
         DbUpEngine = upgradeEngineBuilder.Build();
@@ -70,7 +80,7 @@ public class PersistenceService
         {
             try
             {
-                using var connection = SqLiteBaseRepository.SimpleDbConnection();
+                using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
                 //make sure the tables are created but do not modify what is there
                 var settingsTableColumnNames =
                     connection.Query<string>("SELECT UPPER(NAME) FROM pragma_table_info('Settings')");
@@ -215,7 +225,7 @@ public class PersistenceService
                 // A new engine is built because the scripts differ from the ones the initial
                 // IsUpgradeRequired check was based on.
                 var updateEngineBuilder = DeployChanges.To
-                        .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString())
+                        .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString(dbFile))
                         .WithScripts(migrationsCommands)
                         .LogToConsole();
                 DbUpEngine = updateEngineBuilder.Build();
@@ -242,7 +252,7 @@ public class PersistenceService
         // that script.
         var newConfigurationUpgradeEngineBuilder =
             DeployChanges.To
-                .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString())
+                .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString(dbFile))
                 .WithScripts(newConfigurationVerificationScript)
                 .WithTransactionPerScript()
                 .LogToConsole();
@@ -265,8 +275,7 @@ public class PersistenceService
     public void RecreateDatabase()
     {
         //extension of CreateDatabase
-        var configurationDb = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "Belrovel Software") + @"\AP6Settings.sqlite";
+        var configurationDb = dbFile;
         if (File.Exists(configurationDb))
         {
             try
@@ -317,8 +326,8 @@ public class PersistenceService
         /// Each call returns a new, unopened connection. Dapper opens and closes it around each
         /// query.
         /// </summary>
-        public static SqliteConnection SimpleDbConnection() => new($"Data Source={DbFile}");
-        public static string SqliteConnectionString() => $"Data Source={DbFile}";
+        public static SqliteConnection SimpleDbConnection(string? dbFile = null) => new($"Data Source={dbFile ?? DbFile}");
+        public static string SqliteConnectionString(string? dbFile = null) => $"Data Source={dbFile ?? DbFile}";
     }
     private static string PopulateMetricConfigurationTableSql()
     {
@@ -569,7 +578,7 @@ public class PersistenceService
 
     public bool SaveModifiedGradingScheme(Guid guid, GradingScheme gradingScheme)
     {
-        using (var connection = SqLiteBaseRepository.SimpleDbConnection())
+        using (var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile))
         {
             // The id 0 is a placeholder. The scheme is looked up by its GUID.
             var gradingSchemeSetting = new GradingSchemeSetting(0, guid.ToString(), (int)gradingScheme.HighestGrade);
@@ -584,7 +593,7 @@ public class PersistenceService
     
     public bool DeleteModifiedGradingScheme(Guid guid)
     {
-        using (var connection = SqLiteBaseRepository.SimpleDbConnection())
+        using (var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile))
         {
             var gradingSchemeSetting = new GradingSchemeSetting(guid.ToString());
             gradingSchemeSetting.DeleteIfFound(connection);
@@ -596,7 +605,7 @@ public class PersistenceService
 
     public GradingScheme? ReadSavedGradingScheme(Guid guid)
     {
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         var initialGradingScheme = new GradingSchemeSetting(guid.ToString()).GetDbValue(connection);
         if (initialGradingScheme == null)
         {
@@ -637,7 +646,7 @@ public class PersistenceService
 
     public string? ReadSetting(AP6Setting setting)
     {
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         var response = setting.GetDbValue(connection);
         return response;
     }
@@ -646,7 +655,7 @@ public class PersistenceService
     {
         try
         {
-            using var connection = SqLiteBaseRepository.SimpleDbConnection();
+            using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
             if (setting.ExistsInDb(connection))
             {
                 setting.SaveAP6Setting(connection);
@@ -666,7 +675,7 @@ public class PersistenceService
 
     public ImmutableArray<Guid> ReadMetricVisibilitySetting()
     {
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         // Guid.Parse throws on any stored value that is not a well-formed GUID.
         return MetricVisibilitySettingExtensions.GetDbValues(connection).Select(v => Guid.Parse(v.Guid)).ToImmutableArray();
     }
@@ -677,7 +686,7 @@ public class PersistenceService
     {
         try
         {
-            using var connection = SqLiteBaseRepository.SimpleDbConnection();
+            using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
             // The hidden set is replaced wholesale. An empty array leaves no metric hidden.
             MetricVisibilitySettingExtensions.DeleteAllDbValues(connection);
             var metricSettings = guidsToHide.Select(g => new MetricVisibilitySetting(g.ToString())).ToList();
@@ -694,13 +703,13 @@ public class PersistenceService
     /// </summary>
     public List<MetricConfigurationSetting>? ReadMetricConfigurationSettings(MetricConfigurationSetting setting)
     {
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         var response = MetricConfigurationExtensions.GetDbValues(connection, setting);
         return response;
     }
     public List<MetricConfigurationSetting>? ReadAllConfigurationSettings()
     {
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         var response = MetricConfigurationExtensions.GetAllDbValues(connection);
         return response;
     }
@@ -709,7 +718,7 @@ public class PersistenceService
     {
         try
         {
-            using var connection = SqLiteBaseRepository.SimpleDbConnection();
+            using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
             // Only rows matching both the GUID and the configuration name of the given settings
             // are removed before they are re-added, so other options stay as they are.
             MetricConfigurationExtensions.DeleteByGuidAndConfigurationNameDbValues(connection, settings);
@@ -725,7 +734,7 @@ public class PersistenceService
     public UnverifiedProject? ReadProjectByName(string name)
     {
         var proj = new UnverifiedProject(0, name, null, DateTime.MinValue, null);
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         var project = proj.GetProjectByName(connection);
         // A project without snapshots is reported as not found.
         var snapshots = project.GetDatabaseSnapshotsForProject(connection).ToImmutableList();
@@ -740,7 +749,7 @@ public class PersistenceService
     public ImmutableArray<UnverifiedProject> ReadSavedProjects()
     {
         var retValue = new List<UnverifiedProject>();
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         //get list of projects
         var projectList = DatabaseProjectExtensions.GetDbValues(connection);
         if (projectList.Count == 0)
@@ -766,7 +775,7 @@ public class PersistenceService
 
     public bool SaveProjects(List<(Project project, DateTime lastSelectedDataDate)> projects)
     {
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         foreach (var (project, lastSelectedDataDate) in projects)
         {
             var projectForProjectList = new UnverifiedProject(project.Id, project.Name, project.SelectedCategories, lastSelectedDataDate, null);
@@ -786,7 +795,7 @@ public class PersistenceService
 
     public bool SaveNewProject(Project project)
     {
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         // Last() throws when the project has no snapshots, so a new project needs at least one.
         // The last snapshot's data date becomes the selected one, and the id 1 is ignored because
         // the database assigns it.
@@ -803,7 +812,7 @@ public class PersistenceService
 
     public bool DeleteProject(Project project)
     {
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         var lastSelectedDataDate = DateTime.MinValue;
         // This guard lets a project without snapshots be deleted without Last() throwing.
         if(project.Snapshots.Count > 0)
@@ -821,7 +830,7 @@ public class PersistenceService
         var defaultCategory = ImmutableList.Create(Categories.Unknown);
        
         var project = new UnverifiedProject(1, projectName, defaultCategory, DateTime.MinValue, null);
-        using var connection = SqLiteBaseRepository.SimpleDbConnection();
+        using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
         var id = project.getIdIfProjectNameFound(connection);
         // An id above zero means a project with this name was found.
         if (id > 0)

@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Input;
+using Framework;
+using LORVEVEL.Core;
+using LORVEVEL.Services;
+
+namespace LORVEVEL
+{
+    /// <summary>
+    /// View model of MainWindow: the saved projects, the scorecard of the selected project's
+    /// selected snapshot, and the detail pane of one metric.
+    /// </summary>
+    public class MainViewModel : ViewModel
+    {
+        private readonly DataProcurer dataProcurer;
+        private readonly GradingSchemeService gradingSchemeService;
+        private readonly PersistenceService persistenceService;
+        private readonly string productName;
+        private readonly string version;
+        private readonly AppManager appManager;
+
+        /// <summary>
+        /// Projects with a saved snapshot whose file could not be read. They are left out of the
+        /// save on closing, so the database keeps the snapshots that were not loaded.
+        /// </summary>
+        private readonly HashSet<string> incompleteProjects = new HashSet<string>();
+
+        private string selectedProjectName = "";
+        private MetricDetailViewModel? detailMetricVM;
+        private bool isDetailOpen;
+        private Visibility overviewVisibility = Visibility.Visible;
+
+        /// <summary>
+        /// Counts scoring runs, so the result of a run overtaken by a later one is dropped.
+        /// </summary>
+        private int scoringRun;
+
+        public MainViewModel(DataProcurer dataProcurer, GradingSchemeService gradingSchemeService, PersistenceService persistenceService, string productName, string version, AppManager appManager)
+        {
+            this.dataProcurer = dataProcurer;
+            this.gradingSchemeService = gradingSchemeService;
+            this.persistenceService = persistenceService;
+            this.productName = productName;
+            this.version = version;
+            this.appManager = appManager;
+
+            ClosingCommand = new RelayCommand(_ => ExecuteClosing(), CanExecute);
+            OpenDetailCommand = new RelayCommand(p => _ = OpenDetail(p as ScorecardRowViewModel), CanExecute);
+
+            load();
+        }
+
+        public string Title => productName + " " + version;
+
+        public ObservableCollection<ProjectViewModel> Projects { get; } = new ObservableCollection<ProjectViewModel>();
+
+        /// <summary>
+        /// The project named by SelectedProjectName, so a project taken out of Projects and added
+        /// again (MetricDetailViewModel does so) is selected again.
+        /// </summary>
+        public ProjectViewModel? SelectedProject
+        {
+            get => Projects.FirstOrDefault(p => p.Name == selectedProjectName);
+            set
+            {
+                // A picker whose list is cleared writes null; the name is kept.
+                if (value == null) return;
+                SelectedProjectName = value.Name;
+            }
+        }
+
+        public string SelectedProjectName
+        {
+            get => selectedProjectName;
+            set
+            {
+                SetField(ref selectedProjectName, value);
+                SelectedSnapshotPropertyChanged();
+            }
+        }
+
+        /// <summary>
+        /// The selected project's selected snapshot. A picker whose list changes writes null,
+        /// which is ignored.
+        /// </summary>
+        public Snapshot? SelectedSnapshot
+        {
+            get => SelectedProject?.SelectedSnapshot;
+            set
+            {
+                var projectVM = SelectedProject;
+                if (projectVM == null || value == null) return;
+                projectVM.SelectedSnapshot = value;
+            }
+        }
+
+        public MetricDetailViewModel? DetailMetricVM
+        {
+            get => detailMetricVM;
+            set => SetField(ref detailMetricVM, value);
+        }
+
+        public bool IsDetailOpen
+        {
+            get => isDetailOpen;
+            set => SetField(ref isDetailOpen, value);
+        }
+
+        public Visibility OverviewVisibility
+        {
+            get => overviewVisibility;
+            set => SetField(ref overviewVisibility, value);
+        }
+
+        #region Commands
+        // Each command is an ICommand property set in the constructor; further commands (the
+        // dialogs) are added here the same way.
+
+        public ICommand ClosingCommand { get; }
+
+        /// <summary>
+        /// Opens the detail pane for the scorecard row given as the parameter.
+        /// </summary>
+        public ICommand OpenDetailCommand { get; }
+
+        private bool CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// Saves the projects, then closes the window. It runs inside Window_Closing, which
+        /// cancels that request; the Close queued here is the second request, which goes through.
+        /// </summary>
+        private void ExecuteClosing()
+        {
+            try
+            {
+                persistenceService.SaveProjects(Projects
+                    .Where(p => !incompleteProjects.Contains(p.Name))
+                    .Select(p => (p.Project, p.SelectedSnapshot?.DataDate ?? DateTime.MinValue))
+                    .ToList());
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "ClosingCommand error");
+                MessageBox.Show("Unable to save the projects.", "Error", MessageBoxButton.OK);
+            }
+
+            var window = Application.Current.MainWindow;
+            window?.Dispatcher.BeginInvoke(new Action(window.Close));
+        }
+
+        private async Task OpenDetail(ScorecardRowViewModel? row)
+        {
+            var projectVM = SelectedProject;
+            if (row == null || projectVM?.SelectedSnapshot == null) return;
+
+            try
+            {
+                var detail = new MetricDetailViewModel(projectVM.SelectedSnapshot, projectVM.Snapshots, row, this, dataProcurer, gradingSchemeService, persistenceService);
+                // Set before the pane shows: MainWindow reads its columns when the pane becomes
+                // visible.
+                DetailMetricVM = detail;
+                OverviewVisibility = Visibility.Collapsed;
+                IsDetailOpen = true;
+                await detail.Init(dataProcurer);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "OpenDetail error");
+                MessageBox.Show("Unable to show the detail of this metric.", "Error - " + row.Name, MessageBoxButton.OK);
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// Scores the selected project at its selected snapshot and shows the rows of its
+        /// selected categories that are not hidden. An open detail pane follows the new scores.
+        /// </summary>
+        public async void SelectedSnapshotPropertyChanged()
+        {
+            var run = ++scoringRun;
+            SignalDerivedPropertyChanged(nameof(SelectedProject));
+            SignalDerivedPropertyChanged(nameof(SelectedSnapshot));
+
+            var projectVM = SelectedProject;
+            if (projectVM == null) return;
+
+            var snapshots = projectVM.Snapshots;
+            if (projectVM.SelectedSnapshot == null || !snapshots.Contains(projectVM.SelectedSnapshot))
+            {
+                // Setting it raises SelectedSnapshotChanged, which scores again.
+                if (snapshots.Count > 0) projectVM.SelectedSnapshot = snapshots.Last();
+                return;
+            }
+
+            try
+            {
+                var snapshotIndex = snapshots.IndexOf(projectVM.SelectedSnapshot);
+                var analysis = await dataProcurer.ProcureMetricSeries(snapshots);
+                if (run != scoringRun) return;
+
+                // Errors is null when every metric was calculated; otherwise it holds one entry per
+                // metric, empty where that metric had no problem, and no series come back.
+                var errors = analysis.Errors?.Where(e => e.Length > 0).Distinct().ToList();
+                if (errors != null && errors.Count > 0)
+                {
+                    MessageBox.Show(string.Join(Environment.NewLine, errors), "Error - " + projectVM.Name, MessageBoxButton.OK);
+                }
+
+                var dateFormatString = persistenceService.ReadSetting(new PersistenceService.AP6Setting("DateFormat")) ?? "g";
+                var rows = analysis.MetricSeries
+                    .Select(series => ScorecardBuilder.CreateScorecardRow(series, snapshotIndex, snapshots, doShowTips: true, dateFormatString))
+                    .OfType<ScorecardRowViewModel>()
+                    .ToList();
+                var hiddenMetrics = persistenceService.ReadMetricVisibilitySetting();
+
+                projectVM.DisplayedRows = new ListCollectionView(rows)
+                {
+                    Filter = r => ScorecardBuilder.IsRowShown((ScorecardRowViewModel)r, projectVM.GetSelectedCategories(), hiddenMetrics)
+                };
+
+                if (DetailMetricVM != null)
+                {
+                    var detailRow = rows.FirstOrDefault(r => r.Guid == DetailMetricVM.Row.Guid);
+                    if (detailRow != null)
+                    {
+                        await OpenDetail(detailRow);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "SelectedSnapshotPropertyChanged error");
+                MessageBox.Show("Unable to score this project.", "Error - " + projectVM.Name, MessageBoxButton.OK);
+            }
+        }
+
+        /// <summary>
+        /// Loads the grading schemes, then the saved projects, each snapshot rebuilt from its
+        /// file, and selects the first project.
+        /// </summary>
+        private async void load()
+        {
+            try
+            {
+                await gradingSchemeService.LoadScheme();
+
+                foreach (var saved in persistenceService.ReadSavedProjects())
+                {
+                    var snapshots = new List<Snapshot>();
+                    foreach (var s in saved.Snapshots)
+                    {
+                        var (info, error) = await dataProcurer.ProcureProjectInfoByXerId(s.Path, s.XerId);
+                        if (info == null)
+                        {
+                            Log.Warning("saved snapshot not loaded: {error}", s.Path + ": " + error);
+                            incompleteProjects.Add(saved.Name);
+                            continue;
+                        }
+                        snapshots.Add(new Snapshot(s.DataDate, s.Path, info.ProjectName, info.ProjectId, s.XerId, new ProjectInfoForLORVEVEL(info), s.Rebaselined));
+                    }
+                    if (snapshots.Count == 0) continue;
+
+                    var ordered = snapshots.OrderBy(s => s.DataDate).ToImmutableList();
+                    var projectVM = new ProjectViewModel(new Project(saved.Name, saved.SelectedCategories, ordered, saved.Id));
+                    projectVM.SelectedSnapshot = ordered.LastOrDefault(s => s.DataDate == saved.SelectedDataDate) ?? ordered.Last();
+                    add(projectVM);
+                }
+
+                SelectedProjectName = Projects.FirstOrDefault()?.Name ?? "";
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "MainViewModel load error");
+                MessageBox.Show("Unable to load the saved projects.", "Error", MessageBoxButton.OK);
+            }
+        }
+
+        private void add(ProjectViewModel projectVM)
+        {
+            projectVM.SelectedSnapshotChanged += () =>
+            {
+                if (projectVM == SelectedProject) SelectedSnapshotPropertyChanged();
+            };
+            projectVM.SnapshotsChanged += () =>
+            {
+                if (projectVM == SelectedProject) SelectedSnapshotPropertyChanged();
+            };
+            // A category check box changes which rows show.
+            projectVM.PropertyChanged += (_, e) =>
+            {
+                if (projectVM == SelectedProject && e.PropertyName != null && e.PropertyName.EndsWith("Checked"))
+                {
+                    projectVM.DisplayedRows?.Refresh();
+                }
+            };
+            Projects.Add(projectVM);
+        }
+    }
+}
