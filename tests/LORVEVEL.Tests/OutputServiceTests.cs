@@ -1,0 +1,55 @@
+using System.Collections.Immutable;
+using System.Drawing;
+using ClosedXML.Excel;
+using LORVEVEL.Core;
+using LORVEVEL.Services;
+using static LORVEVEL.Services.OutputService;
+
+namespace LORVEVEL.Tests;
+
+[Collection("Services")]
+public class OutputServiceTests : SettingsDatabaseTest
+{
+    private static EvaluatedMetricSeries series(GradingScheme scheme, params double[] values) =>
+        new(new Metrics.Logic(), values.Select(v => new EvaluatedMetricSeries.Sample(
+            new ActivityPercentageCalculation(v, ImmutableArray<int>.Empty, 0), scheme.Grade(v), [])).ToImmutableArray(), scheme);
+
+    [Fact]
+    public void OutputExcelWritesTheScorecardAndADetailSheet()
+    {
+        // A graded series that crosses its threshold, as ScorecardBuilder hands it on.
+        var logic = series(GradingScheme.ThreeGradeDecreasing(0.05, true, 0.1, true), 0.02, 0.125, 0.07);
+        Column[] columns = [Column.OriginalDuration, Column.Predecessors];
+        var row = new OutputDetailRow("Design", "A1000", "Task Dependent", DateTime.MinValue, DateTime.MinValue,
+            "CODE:A0900NAME:StartVALUE:FSTITLE:Predecessor Relationship**||**CODE:A0910NAME:PermitVALUE:N/ATITLE:Predecessor Relationship",
+            "", "", "2d", DateTime.MinValue, "2d", "1.1", DateTime.MinValue, DateTime.MinValue, "0d", DateTime.MinValue, DateTime.MinValue,
+            "", "", "", "", "", "", "", DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, "", "", "", "", []);
+        List<OutputItem> items =
+        [
+            new(false, true, new SolidBrush(Color.Red), "Logic", "7.00%", logic, "DCMA", [.. columns], [], ""),
+            new(false, true, new SolidBrush(Color.White), "Total Activity Count", "2", series(GradingScheme.NoGrade(), 2, 2, 2), "Belrovel", [], [], ""),
+            new(true, false, new SolidBrush(Color.Red), "Logic", "7.00%", logic, "DCMA", [.. columns], [row], ""),
+        ];
+        var project = new Project("Tower", [Categories.DCMA], [], 1);
+        var snapshot = new Snapshot(new DateTime(2024, 3, 31), "tower.xer", "Tower", "T1", 1, null!, false);
+        var output = new OutputService("LORVEVEL", OutputType.Excel, project, snapshot, items, 2, "yyyy-MM-dd") { FileName = Path.Combine(Folder, "scorecard.xlsx") };
+
+        output.OutputExcel();
+
+        using var workbook = new XLWorkbook(output.FileName);
+        var main = workbook.Worksheet("LORVEVEL Scorecard");
+        Assert.Equal("Project: Tower", main.Cell("B2").GetString());
+        Assert.Equal("Data Date: 2024-03-31", main.Cell("D2").GetString());
+        Assert.Equal(["Logic", "7.00%", "DCMA"], new[] { "C7", "D7", "F7" }.Select(c => main.Cell(c).GetString()));
+        Assert.Equal(["Total Activity Count", "2", "Belrovel"], new[] { "C8", "D8", "F8" }.Select(c => main.Cell(c).GetString()));
+        // Sparklines for both rows, a threshold bar only for the graded one.
+        Assert.Equal(3, main.Pictures.Count);
+
+        var detail = workbook.Worksheet("Logic");
+        Assert.Equal("⬤ Logic: 7.00%", detail.Cell("B5").GetString());
+        Assert.Equal(["Activity Name", "Activity ID", "Activity Type", "Original Duration", "Predecessors"], new[] { "D7", "E7", "F7", "G7", "H7" }.Select(c => detail.Cell(c).GetString()));
+        Assert.Equal(["Design", "A1000", "Task Dependent", "2d", "Activity ID: A0900, Predecessor Relationship: FS; Activity ID: A0910, Predecessor Relationship: --"],
+            new[] { "D8", "E8", "F8", "G8", "H8" }.Select(c => detail.Cell(c).GetString()));
+        Assert.Equal(2, detail.Pictures.Count);
+    }
+}
