@@ -53,6 +53,11 @@ namespace LORVEVEL
 
             ClosingCommand = new RelayCommand(_ => ExecuteClosing(), CanExecute);
             OpenDetailCommand = new RelayCommand(p => _ = OpenDetail(p as ScorecardRowViewModel), CanExecute);
+            NewProjectCommand = new RelayCommand(_ => _ = NewProject(), CanExecute);
+            ManageProjectCommand = new RelayCommand(_ => ManageProject(), CanExecute);
+            PreferencesCommand = new RelayCommand(_ => Preferences(), CanExecute);
+            ExportExcelCommand = new RelayCommand(_ => _ = ExportExcel(), CanExecute);
+            UserGuideCommand = new RelayCommand(_ => UserGuide(), CanExecute);
 
             load();
         }
@@ -130,9 +135,179 @@ namespace LORVEVEL
         /// </summary>
         public ICommand OpenDetailCommand { get; }
 
+        public ICommand NewProjectCommand { get; }
+        public ICommand ManageProjectCommand { get; }
+        public ICommand PreferencesCommand { get; }
+        public ICommand ExportExcelCommand { get; }
+        public ICommand UserGuideCommand { get; }
+
         private bool CanExecute(object parameter)
         {
             return true;
+        }
+
+        private string DateFormatString => persistenceService.ReadSetting(new PersistenceService.AP6Setting("DateFormat")) ?? "g";
+
+        /// <summary>
+        /// Builds a project from chosen .xer files, saves it, and selects it. The database assigns
+        /// the id, so the project is read back by name after the save.
+        /// </summary>
+        private async Task NewProject()
+        {
+            try
+            {
+                var project = await ManageProjectDialogViewModel.CreateProject(dataProcurer, Projects.Select(p => p.Name).ToList(), DateFormatString);
+                if (project == null) return;
+
+                // A saved project that did not load (none of its snapshots could be read) would
+                // otherwise share the name.
+                persistenceService.DeleteProjectIfFound(project.Name);
+                persistenceService.SaveNewProject(project);
+                var id = persistenceService.ReadProjectByName(project.Name)?.Id ?? 0;
+                var projectVM = new ProjectViewModel(new Project(project.Name, project.SelectedCategories, project.Snapshots, id));
+                projectVM.SelectedSnapshot = project.Snapshots.Last();
+                add(projectVM);
+                SelectedProjectName = project.Name;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "NewProject error");
+                MessageBox.Show("Unable to create the project.", "Error", MessageBoxButton.OK);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        /// <summary>
+        /// Opens the selected project in the manage dialog on a copy, so a cancel changes
+        /// nothing; then saves the result, or deletes the project, and rescores.
+        /// </summary>
+        private void ManageProject()
+        {
+            var projectVM = SelectedProject;
+            if (projectVM == null) return;
+
+            try
+            {
+                var copy = new ProjectViewModel(projectVM.Project);
+                copy.SelectedSnapshot = projectVM.SelectedSnapshot;
+                var (canceled, confirmDelete, name, snapshots, modified) =
+                    new ManageProjectDialogViewModel(copy, dataProcurer, Projects.Select(p => p.Name).ToList(), DateFormatString).ShowDialog(copy);
+                Mouse.OverrideCursor = null;
+                if (canceled) return;
+
+                if (confirmDelete)
+                {
+                    persistenceService.DeleteProject(projectVM.Project);
+                    incompleteProjects.Remove(projectVM.Name);
+                    Projects.Remove(projectVM);
+                    SelectedProjectName = Projects.FirstOrDefault()?.Name ?? "";
+                    return;
+                }
+                if (!modified) return;
+
+                var incomplete = incompleteProjects.Remove(projectVM.Name);
+                projectVM.Project = new Project(name, projectVM.GetSelectedCategories(), snapshots.OrderBy(s => s.DataDate).ToImmutableList(), projectVM.Project.Id);
+                if (copy.SelectedSnapshot != null) projectVM.SelectedSnapshot = copy.SelectedSnapshot;
+                // Snapshots that did not load stay saved until the project is complete again.
+                if (incomplete)
+                    incompleteProjects.Add(name);
+                else
+                    persistenceService.SaveProjects(new List<(Project, DateTime)> { (projectVM.Project, projectVM.SelectedSnapshot?.DataDate ?? DateTime.MinValue) });
+                // Selecting by the new name rescores.
+                SelectedProjectName = name;
+            }
+            catch (Exception ex)
+            {
+                Mouse.OverrideCursor = null;
+                Log.Error(ex, "ManageProject error");
+                MessageBox.Show("Unable to change the project.", "Error - " + projectVM.Name, MessageBoxButton.OK);
+            }
+        }
+
+        /// <summary>
+        /// Date and duration format, hidden metrics and metric settings; saved, then rescored.
+        /// </summary>
+        private void Preferences()
+        {
+            try
+            {
+                var hiddenMetrics = persistenceService.ReadMetricVisibilitySetting();
+                var configs = persistenceService.ReadAllConfigurationSettings() ?? new List<PersistenceService.MetricConfigurationSetting>();
+                var metrics = dataProcurer.GetMetricDictionary().Values
+                    .OrderBy(m => m.Name)
+                    .Select(m =>
+                    {
+                        var settings = configs.Where(c => c.Guid == m.Id.ToString()).ToList();
+                        return new MetricVisibilityValue(m.Id, m.Name, !hiddenMetrics.Contains(m.Id), settings.Count > 0, String.Join(", ", settings.Select(c => c.Value)));
+                    })
+                    .ToList();
+                var durationFormat = persistenceService.ReadSetting(new PersistenceService.AP6Setting("DurationFormat")) ?? "h";
+
+                var dialog = new PreferencesDialogViewModel(durationFormat, DateFormatString, metrics, persistenceService);
+                if (!dialog.ShowDialog()) return;
+
+                persistenceService.SaveSetting(new PersistenceService.AP6Setting("DateFormat", dialog.SelectedDateFormat.Format));
+                persistenceService.SaveSetting(new PersistenceService.AP6Setting("DurationFormat", dialog.SelectedDurationFormat));
+                persistenceService.SaveMetricVisibilitySetting(dialog.MetricVisibilityValues.Where(m => !m.IsSelected).Select(m => m.Item.Id).ToImmutableArray());
+                if (dialog.WasConfigured)
+                {
+                    persistenceService.SaveMetricConfigurationSetting(dialog.ConfigList);
+                }
+                SelectedSnapshotPropertyChanged();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Preferences error");
+                MessageBox.Show("Unable to save the preferences.", "Error", MessageBoxButton.OK);
+            }
+        }
+
+        /// <summary>
+        /// Writes the scorecard of the selected snapshot, with the chosen detail and coach pages,
+        /// to a new workbook and says where it is.
+        /// </summary>
+        private async Task ExportExcel()
+        {
+            var projectVM = SelectedProject;
+            var snapshot = projectVM?.SelectedSnapshot;
+            if (projectVM?.DisplayedRows == null || snapshot == null) return;
+
+            var dialog = new ExcelDialogViewModel();
+            if (!dialog.ShowDialog()) return;
+
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                var project = projectVM.Project;
+                var rows = projectVM.DisplayedRows.SourceCollection.Cast<ScorecardRowViewModel>();
+                var outputItems = await ScorecardBuilder.CreateOutputItems(rows, project, snapshot, projectVM.GetSelectedCategories(), persistenceService.ReadMetricVisibilitySetting(),
+                    dialog.DoDetail, dialog.DoCoach, this, dataProcurer, gradingSchemeService, persistenceService);
+                var output = new OutputService(productName, OutputService.OutputType.Excel, project, snapshot, outputItems, project.Snapshots.IndexOf(snapshot), DateFormatString);
+                output.OutputExcel();
+                Mouse.OverrideCursor = null;
+                MessageBox.Show("The workbook was written to " + output.FileName, "Export to Excel", MessageBoxButton.OK);
+            }
+            catch (Exception ex)
+            {
+                Mouse.OverrideCursor = null;
+                Log.Error(ex, "ExportExcel error");
+                MessageBox.Show("Unable to export to Excel: " + ex.Message, "Error - " + projectVM.Name, MessageBoxButton.OK);
+            }
+        }
+
+        /// <summary>
+        /// The guide page shipped next to the program.
+        /// </summary>
+        private void UserGuide()
+        {
+            var dialog = new UserGuideDialog(System.IO.Path.Combine(AppContext.BaseDirectory, "UserGuide.html"))
+            {
+                Owner = Application.Current.MainWindow
+            };
+            dialog.ShowDialog();
         }
 
         /// <summary>

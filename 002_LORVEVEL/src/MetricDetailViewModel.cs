@@ -118,6 +118,8 @@ namespace LORVEVEL
 
         private bool isThresholdModified;
 
+        private string thresholdValues = "";
+
         public bool IsThresholdEditable { get; }
 
         public MainViewModel Mvm { get; }
@@ -365,8 +367,18 @@ namespace LORVEVEL
             Mvm.DetailMetricVM = null;
         }
 
+        /// <summary>
+        /// The thresholds being edited, in the scheme's order, separated by semicolons.
+        /// </summary>
+        public string ThresholdValues
+        {
+            get { return thresholdValues; }
+            set { SetField(ref thresholdValues, value); }
+        }
+
         private void EditThreshold()
         {
+            ThresholdValues = String.Join("; ", gradingSchemeService.GetGradingScheme(Row.Guid)?.Thresholds.Select(t => t.Value) ?? Enumerable.Empty<double>());
             EditMode = EditModeEnum.edit;
         }
 
@@ -394,6 +406,14 @@ namespace LORVEVEL
         private void OKThreshold()
         {
             EditMode = EditModeEnum.view;
+            // An entry that is not a number is left out, so too short a list reaches the error
+            // message of ExecuteThresholdsEdited.
+            var values = new List<double>();
+            foreach (var text in ThresholdValues.Split(';'))
+            {
+                if (double.TryParse(text, out var value)) values.Add(value);
+            }
+            ExecuteThresholdsEdited(values);
         }
 
         public async Task<ImmutableArray<ActivityRowViewModel>> GetActivityDetails(ImmutableArray<int> ids, Snapshot snapshot, DataProcurer dataProcurer)
