@@ -446,6 +446,13 @@ namespace LORVEVEL
                     if (snapshots.Count == 0) continue;
 
                     var ordered = snapshots.OrderBy(s => s.DataDate).ToImmutableList();
+                    // As when a snapshot is added: each schedule is parsed and cached once here, so
+                    // the metrics, scored in parallel, never parse the same file at the same time.
+                    var validation = await dataProcurer.ValidateSnapshots(ordered);
+                    foreach (var (snapshot, check) in ordered.Zip(validation.Errors).Where(p => p.Second.Error.Length > 0))
+                    {
+                        snapshot.SetProblem(check.Error);
+                    }
                     var projectVM = new ProjectViewModel(new Project(saved.Name, saved.SelectedCategories, ordered, saved.Id));
                     projectVM.SelectedSnapshot = ordered.LastOrDefault(s => s.DataDate == saved.SelectedDataDate) ?? ordered.Last();
                     add(projectVM);
