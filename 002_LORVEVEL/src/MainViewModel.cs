@@ -391,7 +391,7 @@ namespace LORVEVEL
                     MessageBox.Show(string.Join(Environment.NewLine, errors), "Error - " + projectVM.Name, MessageBoxButton.OK);
                 }
 
-                var dateFormatString = persistenceService.ReadSetting(new PersistenceService.AP6Setting("DateFormat")) ?? "g";
+                var dateFormatString = DateFormatString;
                 var rows = analysis.MetricSeries
                     .Select(series => ScorecardBuilder.CreateScorecardRow(series, snapshotIndex, snapshots, doShowTips: true, dateFormatString))
                     .OfType<ScorecardRowViewModel>()

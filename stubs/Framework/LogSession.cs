@@ -18,7 +18,8 @@ public sealed class LogSessionOptions(BelrovelFolders folders, Guid machineId, P
     public UsageDataSettings UsageData { get; } = usageData;
     public string? LicenseKey { get; init; }
     public string? ActivationId { get; init; }
-    public bool WriteToConsole { get; init; } = true;
+    /// <summary>The only caller turns console output off; the stand-in writes to its log file alone.</summary>
+    public bool WriteToConsole { get; init; }
 }
 
 public sealed class LogSession
@@ -38,10 +39,6 @@ public sealed class LogSession
             .Enrich.WithProperty("Product", options.Product)
             .Enrich.WithProperty("Version", options.Version)
             .WriteTo.File(Path.Combine(options.Folders.Logs, "session-.log"), rollingInterval: RollingInterval.Day, shared: true);
-
-        if (options.WriteToConsole) {
-            configuration.WriteTo.Sink(new ConsoleSink());
-        }
 
         logger = configuration.CreateLogger();
     }
@@ -79,11 +76,6 @@ public sealed class LogSession
             logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("Licensed", LicenseKey is not null));
             logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("ActivationId", ActivationId));
         }
-    }
-
-    private sealed class ConsoleSink : ILogEventSink
-    {
-        public void Emit(LogEvent logEvent) => Console.Error.WriteLine(logEvent.RenderMessage());
     }
 }
 
