@@ -83,10 +83,10 @@ public sealed record Relationship(int PredActId, int SuccActId, RelationshipType
 public enum ActivityType
 {
     TaskDependent,
-    ResourceDependent, Independent = ResourceDependent,
+    ResourceDependent,
     LOE, LoE = LOE,
     StartMilestone, ApMilestone = StartMilestone, Milestone = StartMilestone,
-    FinishMilestone, FinMilestone = FinishMilestone, FreeFloatingMilestone = FinishMilestone,
+    FinishMilestone, FinMilestone = FinishMilestone, FreeFloatingMilestone = FinishMilestone, Independent = FinishMilestone,
     WBS, WBSSummary = WBS, SummaryLevel = WBS, Summary = WBS, WbsMilestone = WBS,
 }
 

@@ -33,6 +33,8 @@ public class DataProcurerTests : SettingsDatabaseTest
         var validation = await procurer.ValidateSnapshots(snapshots.ToImmutableList());
         Assert.Equal([(Severity.Error, "Some dates are out of date - run 'Schedule' in Primavera and re-export."), (Severity.Error, "This schedule is missing a data date.")],
             validation.Errors.Select(e => (e.SeverityType, e.Error)));
+        var badCalendar = await procurer.ValidateSnapshots((await procurer.ProcureSnapshots(Xer("badcalendar.xer"))).ToImmutableList());
+        Assert.Equal((Severity.Error, "Bad calendar data found."), (badCalendar.Errors.Single().SeverityType, badCalendar.Errors.Single().Error));
 
         Assert.Equal("no snapshots found", (await Assert.ThrowsAsync<Exception>(() => procurer.ProcureSnapshots(Xer("empty.xer")))).Message);
         var missing = await Assert.ThrowsAsync<Exception>(() => procurer.ProcureSnapshots(Xer("missing.xer")));

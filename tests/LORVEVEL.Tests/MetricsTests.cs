@@ -69,7 +69,7 @@ public class MetricsTests
     [InlineData(typeof(MissingPredecessors), 2.0 / 10, "A130 A310")]
     [InlineData(typeof(MissingSuccessors), 4.0 / 10, "A130 A220 A320 M950")]
     [InlineData(typeof(Leads), 1.0 / 8, "A320")]
-    [InlineData(typeof(Lags), 1.0 / 8, "A200")]
+    [InlineData(typeof(Lags), 2.0 / 8, "A200 A330")]
     [InlineData(typeof(Lags06A205a), 2.0 / 10, "A200 A330")]
     [InlineData(typeof(FSRelations), 4.0 / 9, "A200 A210 A220 A320")]
     [InlineData(typeof(NoFinishToStartPred), 2.0 / 10, "A200 A320")]
@@ -103,7 +103,7 @@ public class MetricsTests
     // is 440 h: A300's 400 h of float is not high, as it would be at 8 hours a day.
     [Theory]
     [InlineData(typeof(HighFloat), 2.0 / 9, "A320 A330")]
-    [InlineData(typeof(HighFloatBelrovel), 1.0 / 9, "A320")]
+    [InlineData(typeof(HighFloatBelrovel), 2.0 / 9, "A320 A330")]
     [InlineData(typeof(NegativeFloat), 1, "A310")]
     [InlineData(typeof(HighDuration), 1.0 / 8, "A320")]
     [InlineData(typeof(HighDurationBelrovel), 1.0 / 8, "A320")]
@@ -116,7 +116,7 @@ public class MetricsTests
 
     [Theory]
     [InlineData(typeof(FSOutOfSequence), "IncludeComplete", false, 1, "A210")]
-    [InlineData(typeof(HighFloatBelrovel), "HighFloat", 20, 3.0 / 9, "A130 A300 A320")]
+    [InlineData(typeof(HighFloatBelrovel), "HighFloat", 20, 4.0 / 9, "A130 A300 A320 A330")]
     [InlineData(typeof(HighDurationBelrovel), "HighDuration", 15, 3.0 / 8, "A200 A300 A320")]
     public void ConfigurableMetricsReadTheirSettings(Type metric, string parameter, object setting, double value, string codes)
     {
