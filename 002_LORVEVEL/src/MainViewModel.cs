@@ -26,12 +26,6 @@ namespace LORVEVEL
         private readonly string version;
         private readonly AppManager appManager;
 
-        /// <summary>
-        /// Projects with a saved snapshot whose file could not be read. They are left out of the
-        /// save on closing, so the database keeps the snapshots that were not loaded.
-        /// </summary>
-        private readonly HashSet<string> incompleteProjects = new HashSet<string>();
-
         private string selectedProjectName = "";
         private MetricDetailViewModel? detailMetricVM;
         private bool isDetailOpen;
@@ -159,8 +153,8 @@ namespace LORVEVEL
                 var project = await ManageProjectDialogViewModel.CreateProject(dataProcurer, Projects.Select(p => p.Name).ToList(), DateFormatString);
                 if (project == null) return;
 
-                // A saved project that did not load (none of its snapshots could be read) would
-                // otherwise share the name.
+                // A saved project left out of this session at the start-up review would otherwise
+                // share the name.
                 persistenceService.DeleteProjectIfFound(project.Name);
                 persistenceService.SaveNewProject(project);
                 var id = persistenceService.ReadProjectByName(project.Name)?.Id ?? 0;
@@ -201,21 +195,15 @@ namespace LORVEVEL
                 if (confirmDelete)
                 {
                     persistenceService.DeleteProject(projectVM.Project);
-                    incompleteProjects.Remove(projectVM.Name);
                     Projects.Remove(projectVM);
                     SelectedProjectName = Projects.FirstOrDefault()?.Name ?? "";
                     return;
                 }
                 if (!modified) return;
 
-                var incomplete = incompleteProjects.Remove(projectVM.Name);
                 projectVM.Project = new Project(name, projectVM.GetSelectedCategories(), snapshots.OrderBy(s => s.DataDate).ToImmutableList(), projectVM.Project.Id);
                 if (copy.SelectedSnapshot != null) projectVM.SelectedSnapshot = copy.SelectedSnapshot;
-                // Snapshots that did not load stay saved until the project is complete again.
-                if (incomplete)
-                    incompleteProjects.Add(name);
-                else
-                    persistenceService.SaveProjects(new List<(Project, DateTime)> { (projectVM.Project, projectVM.SelectedSnapshot?.DataDate ?? DateTime.MinValue) });
+                persistenceService.SaveProjects(new List<(Project, DateTime)> { (projectVM.Project, projectVM.SelectedSnapshot?.DataDate ?? DateTime.MinValue) });
                 // Selecting by the new name rescores.
                 SelectedProjectName = name;
             }
@@ -288,7 +276,8 @@ namespace LORVEVEL
                 var output = new OutputService(productName, OutputService.OutputType.Excel, project, snapshot, outputItems, project.Snapshots.IndexOf(snapshot), DateFormatString);
                 output.OutputExcel();
                 Mouse.OverrideCursor = null;
-                MessageBox.Show("The workbook was written to " + output.FileName, "Export to Excel", MessageBoxButton.OK);
+                // With no row shown, OutputExcel writes no file.
+                MessageBox.Show(System.IO.File.Exists(output.FileName) ? "The workbook was written to " + output.FileName : "There was nothing to export.", "Export to Excel", MessageBoxButton.OK);
             }
             catch (Exception ex)
             {
@@ -319,7 +308,6 @@ namespace LORVEVEL
             try
             {
                 persistenceService.SaveProjects(Projects
-                    .Where(p => !incompleteProjects.Contains(p.Name))
                     .Select(p => (p.Project, p.SelectedSnapshot?.DataDate ?? DateTime.MinValue))
                     .ToList());
             }
@@ -421,7 +409,9 @@ namespace LORVEVEL
 
         /// <summary>
         /// Loads the grading schemes, then the saved projects, each snapshot rebuilt from its
-        /// file, and selects the first project.
+        /// file, and selects the first project. A project with snapshots that can't be read or
+        /// fail validation is reviewed first: OK keeps the chosen snapshots and saves the project
+        /// so, Delete project deletes it, Cancel leaves it out of this session as it was saved.
         /// </summary>
         private async void load()
         {
@@ -438,23 +428,42 @@ namespace LORVEVEL
                         if (info == null)
                         {
                             Log.Warning("saved snapshot not loaded: {error}", s.Path + ": " + error);
-                            incompleteProjects.Add(saved.Name);
+                            // A row of the review below, without project info; it can't be chosen.
+                            var unread = new Snapshot(s.DataDate, s.Path, s.LongName ?? "", s.XerProjectId, s.XerId, null!, s.Rebaselined);
+                            unread.SetProblem(error);
+                            snapshots.Add(unread);
                             continue;
                         }
                         snapshots.Add(new Snapshot(s.DataDate, s.Path, info.ProjectName, info.ProjectId, s.XerId, new ProjectInfoForLORVEVEL(info), s.Rebaselined));
                     }
-                    if (snapshots.Count == 0) continue;
 
                     var ordered = snapshots.OrderBy(s => s.DataDate).ToImmutableList();
+                    var readable = ordered.Where(s => s.ProjectInfo != null).ToImmutableList();
                     // As when a snapshot is added: each schedule is parsed and cached once here, so
                     // the metrics, scored in parallel, never parse the same file at the same time.
-                    var validation = await dataProcurer.ValidateSnapshots(ordered);
-                    foreach (var (snapshot, check) in ordered.Zip(validation.Errors).Where(p => p.Second.Error.Length > 0))
+                    var validation = await dataProcurer.ValidateSnapshots(readable);
+                    foreach (var (snapshot, check) in readable.Zip(validation.Errors).Where(p => p.Second.Error.Length > 0))
                     {
                         snapshot.SetProblem(check.Error);
                     }
+                    var failed = ordered.Where(s => !string.IsNullOrEmpty(s.Problem)).ToList();
+                    if (failed.Count > 0)
+                    {
+                        var rows = ordered.Select(s => new SelectionViewModel<Snapshot>(!failed.Contains(s), s, failed.Contains(s)) { Problem = s.Problem ?? "" }).ToList();
+                        var (canceled, _, chosen, _, deleteProject) = new AddSnapshotDialogViewModel(false, dataProcurer, DateFormatString, "Snapshots of \"" + saved.Name + "\" that could not be loaded")
+                            .ShowDialog(false, ordered, saved.Name, null, rows);
+                        if (deleteProject)
+                        {
+                            persistenceService.DeleteProject(new Project(saved.Name, saved.SelectedCategories, ordered, saved.Id));
+                            continue;
+                        }
+                        if (canceled) continue;
+                        ordered = chosen.OrderBy(s => s.DataDate).ToImmutableList();
+                    }
                     var projectVM = new ProjectViewModel(new Project(saved.Name, saved.SelectedCategories, ordered, saved.Id));
                     projectVM.SelectedSnapshot = ordered.LastOrDefault(s => s.DataDate == saved.SelectedDataDate) ?? ordered.Last();
+                    if (failed.Count > 0)
+                        persistenceService.SaveProjects(new List<(Project, DateTime)> { (projectVM.Project, projectVM.SelectedSnapshot?.DataDate ?? DateTime.MinValue) });
                     add(projectVM);
                 }
 

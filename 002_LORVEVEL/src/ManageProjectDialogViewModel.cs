@@ -227,15 +227,21 @@ namespace LORVEVEL
             // The rebaselined flags are captured before the dialog opens so that a change made
             // only by re-baselining still counts as a modification.
             var initialSnapshots = project.Snapshots.Select(s => s.Rebaselined).ToImmutableList();
+            var snapshotsBefore = project.Snapshots;
 
             dialog.Owner = Application.Current.MainWindow;
             dialog.DataContext = this;
             dialog.ShowDialog();
 
             // Closing or cancelling yields canceled=true together with empty defaults, and the
-            // caller must not use the other fields in that case.
+            // caller must not use the other fields in that case. The snapshots are shared with the
+            // caller's project, so their rebaselined flags are put back.
             if (!dialog.DialogResult.GetValueOrDefault())
+            {
+                foreach (var (snapshot, rebaselined) in snapshotsBefore.Zip(initialSnapshots))
+                    snapshot.Rebaselined = rebaselined;
                 return (true, false, "", new List<Snapshot>(), false);
+            }
 
             List<Snapshot> snaps = project.Snapshots.ToList();
 

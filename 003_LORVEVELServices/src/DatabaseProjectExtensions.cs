@@ -21,7 +21,7 @@ namespace LORVEVEL.Services
                            .Query<(int, string, string, DateTime)>(
                                "Select ID, Name, SelectedCategories, SelectedDataDate from Projects")
                            .Select(v => new UnverifiedProject(v.Item1, v.Item2,
-                               v.Item3.Split(',').Select(itm => (Categories) Enum.Parse(typeof(Categories), itm, true))
+                               v.Item3.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(itm => (Categories) Enum.Parse(typeof(Categories), itm, true))
                                    .ToImmutableList(), v.Item4, ImmutableList<UnverifiedSnapshot>.Empty)).ToList() ?? new List<UnverifiedProject>();
             }
             catch (Exception)
@@ -43,7 +43,7 @@ namespace LORVEVEL.Services
             // match.
             return result.Any()
                 ? result.Select(v => new UnverifiedProject(v.Item1, v.Item2,
-                    v.Item3.Split(',').Select(itm => (Categories) Enum.Parse(typeof(Categories), itm, true))
+                    v.Item3.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(itm => (Categories) Enum.Parse(typeof(Categories), itm, true))
                         .ToImmutableList(), v.Item4, ImmutableList<UnverifiedSnapshot>.Empty)).FirstOrDefault()
                 : null;
         }

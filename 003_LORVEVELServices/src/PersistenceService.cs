@@ -46,7 +46,7 @@ public class PersistenceService
     }
 
     /// <summary>
-    /// This runs both scripts in order, tables first, because the populate script inserts into
+    /// This runs the scripts in order, tables first, because both populate scripts insert into
     /// MetricConfigurationSettings.
     /// </summary>
     private void CreateDatabase()
@@ -55,6 +55,7 @@ public class PersistenceService
             DeployChanges.To
                 .SqliteDatabase(SqLiteBaseRepository.SqliteConnectionString(dbFile))
                 .WithScripts(migrations)
+                .WithScripts(newConfigurations)
                 .LogToConsole();
         // The engine is kept in the shared static field. Each later build overwrites it.
         DbUpEngine = upgradeEngineBuilder.Build();
@@ -456,7 +457,8 @@ public class PersistenceService
         new("populate_metric_configurations.sql", addConfigRowsScript)
     };
     /// <summary>
-    /// This array holds the same script as the one built locally in ValidateDatabase.
+    /// This array holds the same script as the one built locally in ValidateDatabase; CreateDatabase
+    /// runs it on a new database.
     /// </summary>
     private static SqlScript[] newConfigurations =
     {

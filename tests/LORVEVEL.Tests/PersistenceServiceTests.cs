@@ -53,13 +53,14 @@ public class PersistenceServiceTests : SettingsDatabaseTest
         service.SaveMetricVisibilitySetting(ImmutableArray<Guid>.Empty);
         Assert.Empty(service.ReadMetricVisibilitySetting());
 
-        // Creation writes the first configuration rows; opening the file again validates it and
-        // adds the later ones. Saving a setting replaces only its own row.
-        Assert.Equal(4, service.ReadAllConfigurationSettings()!.Count);
+        // Creation writes every configuration row, the HighDuration setting among them; opening
+        // the file again validates it and adds none. Saving a setting replaces only its own row.
+        Assert.Equal(6, service.ReadAllConfigurationSettings()!.Count);
+        var guid = MetricIds.HighDurationBelrovel.ToString();
+        Assert.Equal("44", Assert.Single(service.ReadMetricConfigurationSettings(new MetricConfigurationSetting(guid))!).Value);
         var reopened = new PersistenceService(DbPath);
         Assert.True(reopened.Validated);
         Assert.Equal(6, reopened.ReadAllConfigurationSettings()!.Count);
-        var guid = MetricIds.HighDurationBelrovel.ToString();
         Assert.True(reopened.SaveMetricConfigurationSetting([new MetricConfigurationSetting(guid, "HighDuration", "Numeric", "High Duration threshold (in days)", "20")]));
         var saved = Assert.Single(reopened.ReadMetricConfigurationSettings(new MetricConfigurationSetting(guid))!);
         Assert.Equal(("HighDuration", "Numeric", "20"), (saved.ConfigurationName, saved.Type, saved.Value));
@@ -98,11 +99,12 @@ public class PersistenceServiceTests : SettingsDatabaseTest
             read.Snapshots.Select(s => (s.XerId, s.Path, s.XerProjectId, s.LongName, s.Rebaselined)));
         Assert.Equal(new DateTime(2024, 1, 1), read.Snapshots[0].DataDate);
 
-        // An update rewrites the snapshot list and keeps the project's id.
-        var updated = new Project("Tower", [Categories.GAO], [snapshot(2, true), snapshot(3)], read.Id);
+        // An update rewrites the snapshot list and keeps the project's id; no category ticked reads back as none.
+        var updated = new Project("Tower", [], [snapshot(2, true), snapshot(3)], read.Id);
         service.SaveProjects([(updated, new DateTime(2024, 1, 3))]);
+        Assert.Empty(Assert.Single(service.ReadSavedProjects()).SelectedCategories);
         var byName = service.ReadProjectByName("Tower")!;
-        Assert.Equal((read.Id, Categories.GAO, new DateTime(2024, 1, 3)), (byName.Id, byName.SelectedCategories.Single(), byName.SelectedDataDate));
+        Assert.Equal((read.Id, 0, new DateTime(2024, 1, 3)), (byName.Id, byName.SelectedCategories.Count, byName.SelectedDataDate));
         Assert.Equal([(2, true), (3, false)], byName.Snapshots.Select(s => (s.XerId, s.Rebaselined)));
 
         service.DeleteProject(updated);
