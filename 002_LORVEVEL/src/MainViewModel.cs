@@ -62,7 +62,7 @@ namespace LORVEVEL
 
         /// <summary>
         /// The project named by SelectedProjectName, so a project taken out of Projects and added
-        /// again (MetricDetailViewModel does so) is selected again.
+        /// again is selected again.
         /// </summary>
         public ProjectViewModel? SelectedProject
         {
@@ -140,7 +140,7 @@ namespace LORVEVEL
             return true;
         }
 
-        private string DateFormatString => persistenceService.ReadSetting(new PersistenceService.AP6Setting("DateFormat")) ?? "g";
+        public string DateFormatString => persistenceService.ReadSetting(new PersistenceService.AP6Setting("DateFormat")) ?? "g";
 
         /// <summary>
         /// Builds a project from chosen .xer files, saves it, and selects it. The database assigns

@@ -78,7 +78,7 @@ namespace LORVEVEL
         {
             GridViewColumnHeader headerClicked = e.OriginalSource as GridViewColumnHeader;
 
-            if (headerClicked == null)
+            if (headerClicked?.Column == null)
                 return;
             if ((((Binding)headerClicked.Column.DisplayMemberBinding)?.Path.Path) == null)
             {
@@ -165,6 +165,11 @@ namespace LORVEVEL
         }
 
         private GridViewColumnHeader sortingColumn;
+
+        private void Window_KeyDown(object sender, KeyEventArgs e)
+        {
+            ((MainViewModel)DataContext).DetailMetricVM?.EscapeCloseDetailCommand.Execute(e);
+        }
 
         private void SparklineControlData_MouseLeave(object sender, MouseEventArgs e)
         {
@@ -256,7 +261,7 @@ namespace LORVEVEL
             TextBlock controlTextBlock = (TextBlock)sender;
             string s = controlTextBlock.Tag.ToString();
 
-            if (s == null)
+            if (s == null || !s.Contains("CODE:"))
                 return;
 
             // The element Name, split at camel-case boundaries, becomes the field label in the

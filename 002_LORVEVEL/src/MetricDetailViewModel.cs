@@ -339,11 +339,8 @@ namespace LORVEVEL
 
                 gradingSchemeService.SetGradingScheme(metricGuid, newGradingScheme);
                 Log.Logger.IncrementCounter("Edit threshold");
-                // The project list is reduced to the selected project and the snapshot change is
-                // re-raised, so the scorecard is recomputed with the new scheme.
-                var updatedProject = Mvm.Projects.Where(p => p.Name == Mvm.SelectedProjectName).FirstOrDefault();
-                Mvm.Projects.Clear();
-                Mvm.Projects.Add(updatedProject);
+                // The snapshot change is re-raised, so the scorecard is recomputed with the new
+                // scheme.
                 Mvm.SelectedSnapshotPropertyChanged();
             }
             catch (Exception ex)
@@ -385,12 +382,9 @@ namespace LORVEVEL
         private void ResetThreshold()
         {
             // Deleting the stored scheme makes the metric fall back to its default grading. The
-            // same reduce-and-refresh sequence as an edit then recomputes the scorecard.
+            // snapshot change is then re-raised, as after an edit, to recompute the scorecard.
             gradingSchemeService.DeleteGradingScheme(Row.Guid);
             Log.Logger.IncrementCounter("Reset threshold");
-            var updatedProject = Mvm.Projects.Where(p => p.Name == Mvm.SelectedProjectName).FirstOrDefault();
-            Mvm.Projects.Clear();
-            Mvm.Projects.Add(updatedProject);
             Mvm.SelectedSnapshotPropertyChanged();
         }
 
@@ -519,7 +513,7 @@ namespace LORVEVEL
                             columns.Contains(Core.Column.WBS) ? GetWBSFullCode(schedule, activity.WbsId) : "",
                             columns.Contains(Core.Column.CalculatedFieldsStart) && activity.Id < calculatedFields.Length ? calculatedFields[activity.Id].Start.IsNone ? DateTime.MinValue : calculatedFields[activity.Id].Start.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.CalculatedFieldsFinish) && activity.Id < calculatedFields.Length ? calculatedFields[activity.Id].Finish.IsNone ? DateTime.MinValue : calculatedFields[activity.Id].Finish.Value : DateTime.MinValue,
-                            columns.Contains(Core.Column.CalculatedFieldsTotalFloat) && activity.Id < calculatedFields.Length ? getDurationString(calculatedFields[activity.Id].TotalFloat.Value, durationString, dayDuration) : "",
+                            columns.Contains(Core.Column.CalculatedFieldsTotalFloat) && activity.Id < calculatedFields.Length ? calculatedFields[activity.Id].TotalFloat.IsNone ? "" : getDurationString(calculatedFields[activity.Id].TotalFloat.Value, durationString, dayDuration) : "",
                             columns.Contains(Core.Column.BaselinePlannedFinish) && basicBaselineActivity != null ? basicBaselineActivity.PlannedFinish.IsNone ? DateTime.MinValue : basicBaselineActivity.PlannedFinish.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.BaselinePlannedStart) && basicBaselineActivity != null ? basicBaselineActivity.PlannedStart.IsNone ? DateTime.MinValue : basicBaselineActivity.PlannedStart.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.PredecessorActivityType) && activity.Id < preds.Length ? String.Join("**||** ", ReturnPredecessorValues(schedule, preds[activity.Id], Core.Column.PredecessorActivityType, durationString, dayDuration)) : "",
@@ -536,8 +530,8 @@ namespace LORVEVEL
                             columns.Contains(Core.Column.PreviousRemainingDuration) && previousSnapshotActivity != null ?getDurationString(previousSnapshotActivity.RemainingDuration,durationString,dayDuration) : "",
                             columns.Contains(Core.Column.PreviousOriginalDuration) && previousSnapshotActivity != null ? getDurationString(previousSnapshotActivity.OriginalDuration, durationString, dayDuration) : "",
 
-                            columns.Contains(Core.Column.PreviousPredecessors) && previousSnapshotActivity != null && activity.Id < previousPreds.Length ? String.Join("**||** ", ReturnPredecessorValues(previousSchedule, previousPreds[activity.Id], Core.Column.Predecessors, durationString, dayDuration)) : "",
-                            columns.Contains(Core.Column.PreviousSuccessors) && previousSnapshotActivity != null && activity.Id < previousSuccs.Length ? String.Join("**||** ", ReturnSuccessorValues(previousSchedule, previousSuccs[activity.Id], Core.Column.Successors, durationString, dayDuration)) : "",
+                            columns.Contains(Core.Column.PreviousPredecessors) && previousSnapshotActivity != null && previousSnapshotActivity.Id < previousPreds.Length ? String.Join("**||** ", ReturnPredecessorValues(previousSchedule, previousPreds[previousSnapshotActivity.Id], Core.Column.Predecessors, durationString, dayDuration)) : "",
+                            columns.Contains(Core.Column.PreviousSuccessors) && previousSnapshotActivity != null && previousSnapshotActivity.Id < previousSuccs.Length ? String.Join("**||** ", ReturnSuccessorValues(previousSchedule, previousSuccs[previousSnapshotActivity.Id], Core.Column.Successors, durationString, dayDuration)) : "",
 
                             GetSparkline(activity.Code),
                             getTooltip(activity, durationString, dateString, dayDuration)));

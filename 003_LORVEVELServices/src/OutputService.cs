@@ -1076,23 +1076,23 @@ namespace LORVEVEL.Services {
                     return r.PreviousRemainingDuration;
 
                 case Column.Predecessors:
-                    return this.convertMessageToActivityValues(r.Predecessors, "Predecessor Relationship");
+                    return convertMessageToActivityValues(r.Predecessors, "Predecessor Relationship");
                 case Column.PredecessorActivityType:
-                    return this.convertMessageToActivityValues(r.PredecessorActivityType, "Predecessor Activity Type");
+                    return convertMessageToActivityValues(r.PredecessorActivityType, "Predecessor Activity Type");
                 case Column.PredecessorActualFinish:
-                    return this.convertMessageToActivityValues(r.PredecessorActualFinish, "Predecessor Actual Finish");
+                    return convertMessageToActivityValues(r.PredecessorActualFinish, "Predecessor Actual Finish");
                 case Column.Successors:
-                    return this.convertMessageToActivityValues(r.Successors, "Successor Relationship");
+                    return convertMessageToActivityValues(r.Successors, "Successor Relationship");
                 case Column.SuccessorActualFinish:
-                    return this.convertMessageToActivityValues(r.SuccessorActualFinish, "Successor Actual Finish");
+                    return convertMessageToActivityValues(r.SuccessorActualFinish, "Successor Actual Finish");
                 case Column.SuccessorActualStart:
-                    return this.convertMessageToActivityValues(r.SuccessorActualStart, "Successor Actual Start");
+                    return convertMessageToActivityValues(r.SuccessorActualStart, "Successor Actual Start");
                 case Column.SuccessorCalculatedFieldsStart:
-                    return this.convertMessageToActivityValues(r.SuccessorCalculatedFieldsStart, "Successor Start");
+                    return convertMessageToActivityValues(r.SuccessorCalculatedFieldsStart, "Successor Start");
                 case Column.SuccessorCalculatedFieldsFinish:
-                    return this.convertMessageToActivityValues(r.SuccessorCalculatedFieldsFinish, "Successor Finish");
+                    return convertMessageToActivityValues(r.SuccessorCalculatedFieldsFinish, "Successor Finish");
                 case Column.SuccessorActivityType:
-                    return this.convertMessageToActivityValues(r.SuccessorActivityType, "Successor Activity Type");
+                    return convertMessageToActivityValues(r.SuccessorActivityType, "Successor Activity Type");
 
                 case Column.ActivityConstraint:
                     return r.ActivityConstraint;
@@ -1103,7 +1103,7 @@ namespace LORVEVEL.Services {
             }
         }
 
-        private string convertMessageToActivityValues(string x, string title) {
+        public static string convertMessageToActivityValues(string x, string title) {
             var messages = new List<String>();
             // Related-activity entries are joined with "**||**". Each entry is matched
             // independently, and the matching ones are joined with "; ".
