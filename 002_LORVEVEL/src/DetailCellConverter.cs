@@ -7,7 +7,8 @@ using System.Windows.Data;
 namespace LORVEVEL
 {
     /// <summary>
-    /// Shows a detail list cell as the Excel export does: a date in the saved DateFormat, blank
+    /// Shows a detail list cell as the Excel export does: a date in the saved DateFormat (as the
+    /// open detail read it for its rows), blank
     /// for DateTime.MinValue; related-activity text through OutputService, with the
     /// ConverterParameter as its value title.
     /// </summary>
@@ -16,7 +17,7 @@ namespace LORVEVEL
         public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
             if (value is DateTime date)
-                return date != DateTime.MinValue ? date.ToString(((MainViewModel)Application.Current.MainWindow.DataContext).DateFormatString) : string.Empty;
+                return date != DateTime.MinValue ? date.ToString(((MainViewModel)Application.Current.MainWindow.DataContext).DetailMetricVM!.DateFormatString) : string.Empty;
             return OutputService.convertMessageToActivityValues((string)value!, (string)parameter!);
         }
 

@@ -140,7 +140,7 @@ namespace LORVEVEL
             return true;
         }
 
-        public string DateFormatString => persistenceService.ReadSetting(new PersistenceService.AP6Setting("DateFormat")) ?? "g";
+        private string DateFormatString => persistenceService.ReadSetting(new PersistenceService.AP6Setting("DateFormat")) ?? "g";
 
         /// <summary>
         /// Builds a project from chosen .xer files, saves it, and selects it. The database assigns

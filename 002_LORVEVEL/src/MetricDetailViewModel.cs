@@ -123,6 +123,9 @@ namespace LORVEVEL
         public bool IsThresholdEditable { get; }
 
         public MainViewModel Mvm { get; }
+
+        /// <summary>The date format the rows were built with; the date columns show it too.</summary>
+        public string DateFormatString { get; private set; } = "g";
         public ICommand DetailSparklineDoubleClickedCommand { get; set; }
         public ICommand DetailSparklineSingleClickedCommand { get; set; }
 
@@ -485,7 +488,7 @@ namespace LORVEVEL
                     var idxToCode = acts.ToDictionary(a => a.Id, a => a.Code);
                     var list = new List<ActivityRowViewModel>();
                     // Missing settings fall back to the "g" date format and hours for durations.
-                    var dateString = persistenceService.ReadSetting(new AP6Setting("DateFormat")) ?? "g";
+                    var dateString = DateFormatString = persistenceService.ReadSetting(new AP6Setting("DateFormat")) ?? "g";
                     var durationString = persistenceService.ReadSetting(new AP6Setting("DurationFormat")) ?? "h";
                     foreach (var activity in filtered)
                     {
