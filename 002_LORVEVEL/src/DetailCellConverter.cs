@@ -8,9 +8,8 @@ namespace LORVEVEL
 {
     /// <summary>
     /// Shows a detail list cell as the Excel export does: a date in the saved DateFormat (as the
-    /// open detail read it for its rows), blank
-    /// for DateTime.MinValue; related-activity text through OutputService, with the
-    /// ConverterParameter as its value title.
+    /// open detail read it for its rows), blank for DateTime.MinValue; related-activity text
+    /// through OutputService, with the ConverterParameter as its value title.
     /// </summary>
     public class DetailCellConverter : IValueConverter
     {
