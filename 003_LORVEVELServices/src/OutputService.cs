@@ -1074,6 +1074,8 @@ namespace LORVEVEL.Services {
                     return r.CalculatedFieldsTotalFloat;
                 case Column.PreviousRemainingDuration:
                     return r.PreviousRemainingDuration;
+                case Column.PreviousOriginalDuration:
+                    return r.PreviousOriginalDuration;
 
                 case Column.Predecessors:
                     return convertMessageToActivityValues(r.Predecessors, "Predecessor Relationship");
@@ -1083,6 +1085,10 @@ namespace LORVEVEL.Services {
                     return convertMessageToActivityValues(r.PredecessorActualFinish, "Predecessor Actual Finish");
                 case Column.Successors:
                     return convertMessageToActivityValues(r.Successors, "Successor Relationship");
+                case Column.PreviousPredecessors:
+                    return convertMessageToActivityValues(r.PreviousPredecessors, "Predecessor Relationship");
+                case Column.PreviousSuccessors:
+                    return convertMessageToActivityValues(r.PreviousSuccessors, "Successor Relationship");
                 case Column.SuccessorActualFinish:
                     return convertMessageToActivityValues(r.SuccessorActualFinish, "Successor Actual Finish");
                 case Column.SuccessorActualStart:

@@ -19,11 +19,11 @@ public class OutputServiceTests : SettingsDatabaseTest
     {
         // A graded series that crosses its threshold, as ScorecardBuilder hands it on.
         var logic = series(GradingScheme.ThreeGradeDecreasing(0.05, true, 0.1, true), 0.02, 0.125, 0.07);
-        Column[] columns = [Column.OriginalDuration, Column.Predecessors];
+        Column[] columns = [Column.OriginalDuration, Column.Predecessors, Column.PreviousPredecessors];
         var row = new OutputDetailRow("Design", "A1000", "Task Dependent", DateTime.MinValue, DateTime.MinValue,
             "CODE:A0900NAME:StartVALUE:FSTITLE:Predecessor Relationship**||**CODE:A0910NAME:PermitVALUE:N/ATITLE:Predecessor Relationship",
             "", "", "2d", DateTime.MinValue, "2d", "1.1", DateTime.MinValue, DateTime.MinValue, "0d", DateTime.MinValue, DateTime.MinValue,
-            "", "", "", "", "", "", "", DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, "", "", "", "", []);
+            "", "", "", "", "", "", "", DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, "", "", "CODE:A0900NAME:StartVALUE:SSTITLE:Predecessor Relationship", "", []);
         List<OutputItem> items =
         [
             new(false, true, new SolidBrush(Color.Red), "Logic", "7.00%", logic, "DCMA", [.. columns], [], ""),
@@ -47,9 +47,10 @@ public class OutputServiceTests : SettingsDatabaseTest
 
         var detail = workbook.Worksheet("Logic");
         Assert.Equal("⬤ Logic: 7.00%", detail.Cell("B5").GetString());
-        Assert.Equal(["Activity Name", "Activity ID", "Activity Type", "Original Duration", "Predecessors"], new[] { "D7", "E7", "F7", "G7", "H7" }.Select(c => detail.Cell(c).GetString()));
-        Assert.Equal(["Design", "A1000", "Task Dependent", "2d", "Activity ID: A0900, Predecessor Relationship: FS; Activity ID: A0910, Predecessor Relationship: --"],
-            new[] { "D8", "E8", "F8", "G8", "H8" }.Select(c => detail.Cell(c).GetString()));
+        Assert.Equal(["Activity Name", "Activity ID", "Activity Type", "Original Duration", "Predecessors", "Previous Predecessors"], new[] { "D7", "E7", "F7", "G7", "H7", "I7" }.Select(c => detail.Cell(c).GetString()));
+        Assert.Equal(["Design", "A1000", "Task Dependent", "2d", "Activity ID: A0900, Predecessor Relationship: FS; Activity ID: A0910, Predecessor Relationship: --",
+                "Activity ID: A0900, Predecessor Relationship: SS"],
+            new[] { "D8", "E8", "F8", "G8", "H8", "I8" }.Select(c => detail.Cell(c).GetString()));
         Assert.Equal(2, detail.Pictures.Count);
     }
 }
