@@ -930,7 +930,7 @@ namespace LORVEVEL
             var notFoundString = "";
             var foundColor = Brushes.Gray;
             var notFoundColor = Brushes.Gray;
-            // A metric whose highest reachable grade is not A is treated as pass/fail. Being
+            // A metric whose highest reachable grade is not None is treated as pass/fail. Being
             // matched in a snapshot is then a failure (red), and not being matched is a pass
             // (green). Otherwise the sample is only informational: grey "found" or "not found".
             if (Row.Series.GradingScheme.HighestGrade != Core.Grade.None)

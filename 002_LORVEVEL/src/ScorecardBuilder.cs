@@ -75,8 +75,8 @@ namespace LORVEVEL
             (double rangeMin, double rangeMax) = selectedSample.Calculation.NumericValueRange;
 
             Media.Brush gradeBrush = GetGradeBrush(selectedSample.Grade);
-            // Ascending sort puts B first and C second, then ungraded rows ahead of D, then F and
-            // anything else last.
+            // Ascending sort puts TooGoodToBeTrue first and Pass second, then ungraded rows ahead
+            // of Borderline, then Fail and anything else last.
             int gradeSortOrder = selectedSample.Grade == Grade.TooGoodToBeTrue ? 0 :
                                 selectedSample.Grade == Grade.Pass ? 1 :
                                 selectedSample.Grade == Grade.None ? 2 :

@@ -586,7 +586,7 @@ namespace LORVEVEL.Services {
 
         private void DrawThreshold(IXLCell cell, IXLWorksheet ws, EvaluatedMetricSeries series, int c, bool isMain) {
             var grading = series.GradingScheme;
-            // A scheme whose top grade is Grey, or one with no thresholds, has no bar to draw.
+            // A scheme whose top grade is None (grey), or one with no thresholds, has no bar to draw.
             if (grading.HighestGrade == Grade.None || grading.Thresholds.Length == 0) {
                 return;
             }
