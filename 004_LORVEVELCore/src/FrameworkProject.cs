@@ -8,7 +8,7 @@ public class FrameworkProject(DateTime selectedDate, string name, List<(string i
 
     /// <summary>
     /// Two projects are equal when their runtime types, Name and snapshot-item counts match and
-    /// every item of the other list appears in this one. Item order and SelectedDate are ignored.
+    /// every item of each list appears in the other. Item order and SelectedDate are ignored.
     /// </summary>
     public override bool Equals(object? obj)
      {
@@ -26,7 +26,8 @@ public class FrameworkProject(DateTime selectedDate, string name, List<(string i
         }
 
         //compare if the tuples items are equal
-        if(project.SnapshotItems.Any(itm => this.SnapshotItems.Contains(itm) == false))
+        if(project.SnapshotItems.Any(itm => this.SnapshotItems.Contains(itm) == false)
+            || this.SnapshotItems.Any(itm => project.SnapshotItems.Contains(itm) == false))
         {
             return false;
         }

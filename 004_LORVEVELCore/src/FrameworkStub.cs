@@ -22,8 +22,8 @@ public class FrameworkStub
 
     /// <summary>
     /// Looks for the product key under HKLM\SOFTWARE\Belrovel Software, then under WOW6432Node. It
-    /// returns the key's Path value, or (false, "") when neither location has it. It reads the
-    /// Windows registry, so it works only on Windows.
+    /// returns the key's Path value, or (false, "") when neither location has it with a Path. It
+    /// reads the Windows registry, so it works only on Windows.
     /// </summary>
     public static (bool installed, string path) IsProductInstalled(KeyLibrary.Products product)
     {
@@ -60,12 +60,12 @@ public class FrameworkStub
                     if ((registry_key.OpenSubKey(ns).GetSubKeyNames().Length != 0) &&
                         (registry_key.OpenSubKey(ns).GetSubKeyNames().Contains(product_name)))
                     {
-                        path = registry_key.OpenSubKey(ns).OpenSubKey(product_name).GetValue("Path").ToString();
-                        is_installed = true;
+                        path = registry_key.OpenSubKey(ns).OpenSubKey(product_name).GetValue("Path")?.ToString() ?? "";
+                        is_installed = path != "";
                     }
                 }
-                // Reached only when the first location had no key, so a hit there wins over the
-                // 32-bit view.
+                // Reached only when the first location had no key with a Path, so a hit there wins
+                // over the 32-bit view.
                 if (!is_installed)
                 {
                     // In a 64-bit process, 32-bit installs are written under WOW6432Node, so this
@@ -76,8 +76,8 @@ public class FrameworkStub
                             if ((registry_key.OpenSubKey("WOW6432Node").OpenSubKey(ns).GetSubKeyNames().Length != 0) &&
                                 (registry_key.OpenSubKey("WOW6432Node").OpenSubKey(ns).GetSubKeyNames().Contains(product_name)))
                             {
-                                path = registry_key.OpenSubKey("WOW6432Node").OpenSubKey(ns).OpenSubKey(product_name).GetValue("Path").ToString();
-                                is_installed = true;
+                                path = registry_key.OpenSubKey("WOW6432Node").OpenSubKey(ns).OpenSubKey(product_name).GetValue("Path")?.ToString() ?? "";
+                                is_installed = path != "";
                             }
                 }
             }
