@@ -41,7 +41,7 @@ namespace LORVEVEL.Metrics
             try
             {
                 int calId = currentSchedule.ProjectInfo.DefaultCalendarXerId.Value;
-                calendar = currentSchedule.Calendars.Where(c => c.XerId == calId).FirstOrDefault();
+                calendar = currentSchedule.Calendars.Where(c => c.XerId == calId).FirstOrDefault() ?? calendar;
             }
             catch (Exception) { }
 
@@ -80,7 +80,7 @@ namespace LORVEVEL.Metrics
                     return new ActivityDoubleCalculation(0, ImmutableArray.ToImmutableArray<int>(Enumerable.Empty<int>()), stopwatch.ElapsedMilliseconds);
                 }
                     // Min float and latest planned finish are read with .Value, so every critical
-                    // activity needs a planned finish and, on the longest-path branch, a total
+                    // activity needs a planned finish; both branches keep only those with a total
                     // float.
                     i = activityassociatedwithcriticalpath.Min(a => calculatedFields[a.Id].TotalFloat.Value);
                     var latestcritutilizedactivity = activityassociatedwithcriticalpath.OrderBy(a => a.PlannedFinish.Value).Last();
@@ -96,7 +96,7 @@ namespace LORVEVEL.Metrics
                 if (currentSchedule.ProjectInfo.CriticalPathType.IsLongestPath)
                 {
                     var activityassociatedwithcriticalpath = incompleteNullifiedActivities.Where(a => calculatedFields[a.Id].IsOnLongestPath.IsValueSome
-                    && calculatedFields[a.Id].IsOnLongestPath.Value == true);
+                    && calculatedFields[a.Id].IsOnLongestPath.Value == true && calculatedFields[a.Id].TotalFloat.IsSome);
                     if (activityassociatedwithcriticalpath.ToImmutableArray().Length == 0)
                     {
                         return new ActivityDoubleCalculation(0, ImmutableArray.ToImmutableArray<int>(Enumerable.Empty<int>()), stopwatch.ElapsedMilliseconds);

@@ -80,13 +80,11 @@ public class ErroneousRelationshipTypes : IMetric
 
             }
 
-        // One entry is added per bad relationship, so an activity can appear several times here.
-        var result = erroneousRelationshipTypes.ToImmutableArray();
+        // One entry is added per bad relationship, so an activity is listed and counted once here.
+        var result = erroneousRelationshipTypes.Distinct().ToImmutableArray();
         var resultCount = result.Length;
 
         stopwatch.Stop();
-        // The count keeps those repeats, while the id list is de-duplicated; the count can
-        // therefore exceed the number of ids.
-        return new ActivityCountCalculation(resultCount, result.Distinct().ToImmutableArray(), stopwatch.ElapsedMilliseconds);
+        return new ActivityCountCalculation(resultCount, result, stopwatch.ElapsedMilliseconds);
     }
 }

@@ -69,6 +69,11 @@ public class FFOutOfSequence : IMetric
                             // compare against, so the link is skipped.
                             if (!activityCalculatedFields[successor.PredActId].Finish.IsNone)
                             {
+                                // Successors with neither an actual nor a calculated finish are
+                                // skipped.
+                                if (actSucessor.ActualFinish.IsNone && activityCalculatedFields[actSucessor.Id].Finish.IsNone)
+                                    continue;
+
                                 // A finished successor is compared by its actual finish, otherwise
                                 // by its calculated finish.
                                 var sucessorFinishDate = actSucessor.ActualFinish.IsNone ? activityCalculatedFields[actSucessor.Id].Finish.Value : actSucessor.ActualFinish.Value;

@@ -61,6 +61,11 @@ public class FFOutOfSequenceActivities06A212a : IMetric
                             // Links are skipped when the predecessor has no calculated finish.
                             if (!activityCalculatedFields[successor.PredActId].Finish.IsNone)
                             {
+                                // Successors with neither an actual nor a calculated finish are
+                                // skipped.
+                                if (actSucessor.ActualFinish.IsNone && activityCalculatedFields[actSucessor.Id].Finish.IsNone)
+                                    continue;
+
                                 // Finished successors compare by actual finish, others by
                                 // calculated finish.
                                 var sucessorFinishDate = actSucessor.ActualFinish.IsNone ? activityCalculatedFields[actSucessor.Id].Finish.Value : actSucessor.ActualFinish.Value;

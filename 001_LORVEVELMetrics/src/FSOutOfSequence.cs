@@ -71,6 +71,10 @@ public class FSOutOfSequence: IMetric
                     if (predecessorFinish.IsNone)
                         continue;
 
+                    // Successors with neither an actual nor a calculated start are skipped.
+                    if (succActivity.ActualStart.IsNone && calculatedFields[succActivity.Id].Start.IsNone)
+                        continue;
+
                     // Our successor's “start” if not actually started
                     var successorStart = succActivity.ActualStart.IsNone
                         ? calculatedFields[succActivity.Id].Start.Value

@@ -65,6 +65,10 @@ public class FSOutOfSequenceActivities06A212a: IMetric
                     if (predecessorFinish.IsNone)
                         continue;
 
+                    // Successors with neither an actual nor a calculated start are skipped.
+                    if (succActivity.ActualStart.IsNone && calculatedFields[succActivity.Id].Start.IsNone)
+                        continue;
+
                     // Our successor's “start” if not actually started
                     var successorStart = succActivity.ActualStart.IsNone
                         ? calculatedFields[succActivity.Id].Start.Value

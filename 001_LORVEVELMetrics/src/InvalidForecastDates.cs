@@ -14,10 +14,11 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.InvalidForecastDates;
         public string Name => "09. Invalid Forecast Dates";
-        public Categories Category => category;
+        public ImmutableArray<Categories> Categories => categories;
+        public bool IsConfigurable => false;
         public ImmutableArray<Column> Columns => ImmutableArray.Create( Column.Id, Column.Name );
 
-        public Calculation Calculate( MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput )
+        public Calculation Calculate( MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput, MetricSettings metricSettings )
         {
             var sw = Stopwatch.StartNew();
 
@@ -33,7 +34,7 @@ namespace LORVEVEL.Metrics
                 {
                     //VALID CHECKS
 
-                    if( activity.ActualFinish != null )
+                    if( activity.ActualFinish.IsSome )
                         return false;
 
                     // Milestones, WBS summaries, level-of-effort and zero-duration activities are
@@ -50,8 +51,8 @@ namespace LORVEVEL.Metrics
                     // A forecast start counts only while there is no actual start, but a forecast
                     // finish counts even after work has started. A date equal to the status date
                     // passes.
-                    if(( activity.ActualStart == null && fields.Start != null && fields.Start.Value < statusDate ) ||
-                       ( fields.Finish != null && fields.Finish.Value < statusDate ))
+                    if(( activity.ActualStart.IsNone && fields.Start.IsSome && fields.Start.Value < statusDate.Value ) ||
+                       ( fields.Finish.IsSome && fields.Finish.Value < statusDate.Value ))
                         return true;
 
                     return false;
@@ -66,6 +67,6 @@ namespace LORVEVEL.Metrics
             return new ActivityCountCalculation( count, badForecastActs, sw.ElapsedMilliseconds );
         }
 
-        private readonly Categories category;
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create( Core.Categories.DCMA );
     }
 }

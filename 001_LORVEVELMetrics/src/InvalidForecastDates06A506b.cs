@@ -15,10 +15,11 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.InvalidForecastDates06A506b;
         public string Name => "06A506b Invalid Forecast Dates";
-        public Categories Category => category;
+        public ImmutableArray<Categories> Categories => categories;
+        public bool IsConfigurable => false;
         public ImmutableArray<Column> Columns => ImmutableArray.Create( Column.Id, Column.Name );
 
-        public Calculation Calculate( MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput )
+        public Calculation Calculate( MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput, MetricSettings metricSettings )
         {
             var sw = Stopwatch.StartNew();
 
@@ -33,10 +34,10 @@ namespace LORVEVEL.Metrics
                     if (a.ActivityType != ActivityType.Milestone_Finish &&
                         a.ActivityType != ActivityType.WBS_Summary )
                     {
-                        if (a.ActualStart == null)
+                        if (a.ActualStart.IsNone)
                         {
                             // Started activities are never flagged for their start date.
-                            return (calculatedFields[a.Id].Start != null && calculatedFields[a.Id].Start.Value < statusDate);
+                            return (calculatedFields[a.Id].Start.IsSome && calculatedFields[a.Id].Start.Value < statusDate.Value);
                         }
                     }
                     return false;
@@ -54,9 +55,9 @@ namespace LORVEVEL.Metrics
                     {
                         // Finish is checked whether or not the activity has started. A finish
                         // equal to the status date passes.
-                        if( a.ActualFinish == null )
+                        if( a.ActualFinish.IsNone )
                         {
-                            return (calculatedFields[a.Id].Finish != null && calculatedFields[a.Id].Finish.Value < statusDate);
+                            return (calculatedFields[a.Id].Finish.IsSome && calculatedFields[a.Id].Finish.Value < statusDate.Value);
                         }
                     }
                     return false;
@@ -75,6 +76,6 @@ namespace LORVEVEL.Metrics
             return new ActivityCountCalculation( Count, lst, sw.ElapsedMilliseconds );
         }
 
-        private readonly Categories category = Categories.Relationships;
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create( Core.Categories.DECM );
     }
 }

@@ -64,13 +64,10 @@ public class LOEActivitiesWithSuccessors06A210a : IMetric
             var succ = successors[activity.Id];
             if (succ != null)
             {
-                // LOE activities whose successors are all LOE are skipped, and so are those whose
-                // successors are all milestones.
+                // LOE activities whose successors are all LOE are skipped.
                 if (succ.All(relationship => activities[relationship.SuccActId].ActivityType == ActivityType.LOE))
                     continue;
-                if (succ.All(relationship => activities[relationship.SuccActId].ActivityType == ActivityType.Milestone))
-                    continue;
-                // A mixed set of successors that includes any other type is counted.
+                // A set of successors that includes any other type, milestones too, is counted.
                 resultActivityIDs.Add(activity.Id);
             }
         }

@@ -75,7 +75,7 @@ public class ModifiedActualFinishes06A504b : IMetric
                 .Where(a => a.ActivityType != ActivityType.LOE
                     && a.ActivityType != ActivityType.WBS
                     && previousMonthActualFinishDictionary.ContainsKey(a.Code)
-                    && DiffDays(previousMonthActualFinishDictionary[a.Code], a.ActualFinish!.Value))
+                    && (a.ActualFinish.IsNone || DiffDays(previousMonthActualFinishDictionary[a.Code], a.ActualFinish.Value)))
                 .Select(t => t.Id));
 
         var count = previousMonthActualFinishDictionary.Count;

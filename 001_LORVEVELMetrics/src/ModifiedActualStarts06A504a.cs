@@ -71,7 +71,7 @@ public class ModifiedActualStarts06A504a : IMetric
             currentActivities
                 .Where(a => a.ActivityType != ActivityType.WBS &&
                     previousMonthActualStartDictionary.ContainsKey(a.Code) &&
-                    DiffDays(previousMonthActualStartDictionary[a.Code], a.ActualStart!.Value))
+                    (a.ActualStart.IsNone || DiffDays(previousMonthActualStartDictionary[a.Code], a.ActualStart.Value)))
                 .Select(t => t.Id));
 
         var count = previousMonthActualStartDictionary.Count;

@@ -68,9 +68,12 @@ namespace LORVEVEL.Metrics
                             if (calculatedFields[successor.PredActId].Start.IsNone)
                                 continue;
 
+                            // Successors with neither an actual nor a calculated finish are skipped.
+                            if (succAct.ActualFinish.IsNone && calculatedFields[succAct.Id].Finish.IsNone)
+                                continue;
+
                             DateTime succFinish;
-                            // Actual finish wins over calculated finish; with neither, reading the
-                            // value throws.
+                            // Actual finish wins over calculated finish.
                             if (succAct.ActualFinish.IsNone)
                                 succFinish = calculatedFields[succAct.Id].Finish.Value;
                             else

@@ -71,9 +71,13 @@ namespace LORVEVEL.Metrics
                             if (calculatedFields[successor.PredActId].Start.IsNone)
                                 continue;
 
+                            // Successors with neither an actual nor a calculated start are skipped.
+                            if (succAct.ActualStart.IsNone && calculatedFields[succAct.Id].Start.IsNone)
+                                continue;
+
                             DateTime succFinish;
                             // Despite the variable name, this holds the successor's start: actual
-                            // start if recorded, else calculated start, which throws when absent.
+                            // start if recorded, else calculated start.
                             if (succAct.ActualStart.IsNone)
                                 succFinish = calculatedFields[succAct.Id].Start.Value;
                             else

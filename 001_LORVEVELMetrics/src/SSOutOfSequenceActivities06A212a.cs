@@ -68,9 +68,12 @@ namespace LORVEVEL.Metrics
                             if (calculatedFields[successor.PredActId].Start.IsNone)
                                 continue;
 
+                            // Successors with neither an actual nor a calculated start are skipped.
+                            if (succAct.ActualStart.IsNone && calculatedFields[succAct.Id].Start.IsNone)
+                                continue;
+
                             DateTime succFinish;
-                            // Holds the successor's start, actual if recorded else calculated; a
-                            // missing calculated start throws.
+                            // Holds the successor's start, actual if recorded else calculated.
                             if (succAct.ActualStart.IsNone)
                                 succFinish = calculatedFields[succAct.Id].Start.Value;
                             else

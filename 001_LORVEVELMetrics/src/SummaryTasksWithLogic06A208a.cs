@@ -14,10 +14,11 @@ namespace LORVEVEL.Metrics
     {
         public Guid Id => MetricIds.SummaryTasksWithLogic06A208a;
         public string Name => "06A208a Summary Tasks With Logic";
-        public Categories Category => category;
+        public ImmutableArray<Categories> Categories => categories;
+        public bool IsConfigurable => false;
         public ImmutableArray<Column> Columns => ImmutableArray.Create( Column.Id, Column.Name );
 
-        public Calculation Calculate( MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput )
+        public Calculation Calculate( MetricInput currentInput, MetricInput previousInput, MetricInput baselineInput, MetricSettings metricSettings )
         {
             var sw = Stopwatch.StartNew();
 
@@ -50,6 +51,6 @@ namespace LORVEVEL.Metrics
             return new ActivityCountCalculation( count, over, sw.ElapsedMilliseconds );
         }
 
-        private readonly Categories category = Categories.Relationships;
+        private readonly ImmutableArray<Categories> categories = ImmutableArray.Create( Core.Categories.DECM );
     }
 }

@@ -28,10 +28,12 @@ public class MetricsTests
     }
 
     /// <summary>Runs the metric on a snapshot: no previous input for the first, the first as baseline.</summary>
-    private static void Check(Type metricType, int snapshot, double value, string codes, MetricSettings? settings = null)
+    private static void Check(Type metricType, int snapshot, double value, string codes, MetricSettings? settings = null,
+        MetricInput[]? snapshots = null)
     {
+        snapshots ??= Snapshots;
         var metric = (IMetric)Activator.CreateInstance(metricType)!;
-        var calculation = metric.Calculate(Snapshots[snapshot], snapshot == 0 ? null : Snapshots[snapshot - 1], Snapshots[0],
+        var calculation = metric.Calculate(snapshots[snapshot], snapshot == 0 ? null : snapshots[snapshot - 1], snapshots[0],
             settings ?? new MetricSettings());
         var ids = calculation switch
         {
@@ -40,7 +42,7 @@ public class MetricsTests
             ActivityDoubleCalculation d => d.MatchedIds,
             _ => ImmutableArray<int>.Empty,
         };
-        var activities = Snapshots[snapshot].Schedule.Activities;
+        var activities = snapshots[snapshot].Schedule.Activities;
         Assert.Equal((Math.Round(value, 6), codes),
             (Math.Round(calculation.NumericValue, 6), string.Join(" ", ids.Select(i => activities[i].Code).Order(StringComparer.Ordinal))));
     }
@@ -74,8 +76,8 @@ public class MetricsTests
     [InlineData(typeof(FSRelations), 4.0 / 9, "A200 A210 A220 A320")]
     [InlineData(typeof(NoFinishToStartPred), 2.0 / 10, "A200 A320")]
     [InlineData(typeof(PredecessorsCompleteNotStarted), 1.0 / 10, "A300")]
-    // One count per relationship that the milestone rules retype, ids listed once.
-    [InlineData(typeof(ErroneousRelationshipTypes), 6, "A200 A300 A330 M900")]
+    // One count per activity with a relationship that the milestone rules retype.
+    [InlineData(typeof(ErroneousRelationshipTypes), 4, "A200 A300 A330 M900")]
     [InlineData(typeof(LOEActivitiesWithSuccessors06A210a), 1, "L500")]
     [InlineData(typeof(CriticalPathTest), 4, "A130 A220 A320 M900")]
     public void LogicAndRelationshipChecks(Type metric, double value, string codes) => Check(metric, 2, value, codes);
@@ -155,6 +157,27 @@ public class MetricsTests
         Check(metric, 2, value, codes);
         Check(metric, 0, 0, "");
     }
+
+    // faults1 and faults2: a longest-path project whose second update reopens A110, resets A120,
+    // keeps A200 on the longest path without a total float, links A200 to the unscheduled A300 to
+    // A330 (SS, FS, FF and SF), and gives the LOE L500 only the milestone M900 as successor.
+    private static readonly MetricInput[] FaultSnapshots = new[] { "faults1.xer", "faults2.xer" }.Select(Load).ToArray();
+
+    [Theory]
+    [InlineData(typeof(LOEActivitiesWithSuccessors06A210a), 1, "L500")]
+    [InlineData(typeof(ModifiedActualFinishes06A504b), 1.0 / 3, "A110")]
+    [InlineData(typeof(ModifiedActualStarts06A504a), 1.0 / 6, "A120")]
+    [InlineData(typeof(CriticalPathLengthIndex), 1, "A210")]
+    [InlineData(typeof(SSOutOfSequence), 0, "")]
+    [InlineData(typeof(SSOutOfSequenceActivities06A212a), 0, "")]
+    [InlineData(typeof(FSOutOfSequence), 0, "")]
+    [InlineData(typeof(FSOutOfSequenceActivities06A212a), 0, "")]
+    [InlineData(typeof(FFOutOfSequence), 0, "")]
+    [InlineData(typeof(FFOutOfSequenceActivities06A212a), 0, "")]
+    [InlineData(typeof(SFOutOfSequence), 0, "")]
+    [InlineData(typeof(SFOutOfSequenceActivities06A212a), 0, "")]
+    public void MissingDatesAndFloatAreSkippedOrCounted(Type metric, double value, string codes) =>
+        Check(metric, 1, value, codes, snapshots: FaultSnapshots);
 
     [Theory]
     [InlineData(typeof(BEI), 2, 3.0 / 10, "A100 A110 A120 A130 A200 A210 A220 A300 A310 A330")]
