@@ -527,7 +527,8 @@ public class DataProcurer
         // Results are cached per ProjectInfoForLORVEVEL, failures included. A snapshot that failed to
         // parse keeps returning the same cached error until CloseProject clears the cache. The
         // unsupported-feature warning below is built only on the first parse. Later cache hits
-        // return the stored empty message instead.
+        // return the stored empty message instead. A thread that parsed a snapshot at the same
+        // time as another finds the other's entry cached and goes on.
         if (scheduleDictionary.ContainsKey(pi))
         {
             return scheduleDictionary[pi];
@@ -554,7 +555,7 @@ public class DataProcurer
                 // recalculated before export. This is cached as a failure.
                 if (schedule.ActivityCalculatedFields.Any(flds => flds.Finish.IsNone || flds.Start.IsNone))
                 {
-                    var added = scheduleDictionary.TryAdd(pi, (null, "Some dates are out of date - run 'Schedule' in Primavera and re-export."));
+                    var added = scheduleDictionary.TryAdd(pi, (null, "Some dates are out of date - run 'Schedule' in Primavera and re-export.")) || scheduleDictionary.ContainsKey(pi);
                     if (!added) {
                         throw new Exception("Error caching parsed schedule.");
                     }
@@ -563,7 +564,7 @@ public class DataProcurer
                 // A data date is required, so a schedule without one is cached as a failure.
                 if (schedule.ProjectInfo.DataDate.IsNone)
                 {
-                    var added = scheduleDictionary.TryAdd(pi, (null, "This schedule is missing a data date."));
+                    var added = scheduleDictionary.TryAdd(pi, (null, "This schedule is missing a data date.")) || scheduleDictionary.ContainsKey(pi);
                     if (!added) {
                         throw new Exception("Error caching parsed schedule.");
                     }
@@ -572,7 +573,7 @@ public class DataProcurer
 
                 // The schedule is cached before the feature check, so unsupported features only
                 // add a warning and never block use of the schedule.
-                var addedCorrect = scheduleDictionary.TryAdd(pi, (schedule, ""));
+                var addedCorrect = scheduleDictionary.TryAdd(pi, (schedule, "")) || scheduleDictionary.ContainsKey(pi);
                 if (!addedCorrect) {
                     throw new Exception("Error caching parsed schedule.");
                 }
@@ -636,7 +637,7 @@ public class DataProcurer
             {
                 if (err.IsBadCalendarData)
                 {
-                    var added = scheduleDictionary.TryAdd(pi, (null, "Bad calendar data found."));
+                    var added = scheduleDictionary.TryAdd(pi, (null, "Bad calendar data found.")) || scheduleDictionary.ContainsKey(pi);
                     if (!added) {
                         throw new Exception("Error caching parsed schedule.");
                     }
@@ -644,7 +645,7 @@ public class DataProcurer
                 }
                 else if (err.IsFileNotFound)
                 {
-                    var added = scheduleDictionary.TryAdd(pi, (null, "File not found - please check that it still resides at " + pi.ProjectInfo.ContainingFile));
+                    var added = scheduleDictionary.TryAdd(pi, (null, "File not found - please check that it still resides at " + pi.ProjectInfo.ContainingFile)) || scheduleDictionary.ContainsKey(pi);
                     if (!added) {
                         throw new Exception("Error caching parsed schedule.");
                     }
@@ -652,7 +653,7 @@ public class DataProcurer
                 }
                 else if (err.ToString().Contains("external relationships are not supported yet"))
                 {
-                    var added = scheduleDictionary.TryAdd(pi, (null, "External relationships are not yet supported."));
+                    var added = scheduleDictionary.TryAdd(pi, (null, "External relationships are not yet supported.")) || scheduleDictionary.ContainsKey(pi);
                     if (!added) {
                         throw new Exception("Error caching parsed schedule.");
                     }
@@ -660,7 +661,7 @@ public class DataProcurer
                 }
                 else
                 {
-                    var added = scheduleDictionary.TryAdd(pi, (null, "Unknown error parsing your schedule."));
+                    var added = scheduleDictionary.TryAdd(pi, (null, "Unknown error parsing your schedule.")) || scheduleDictionary.ContainsKey(pi);
                     if (!added) {
                         throw new Exception("Error caching parsed schedule.");
                     }

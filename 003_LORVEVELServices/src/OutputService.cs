@@ -512,7 +512,7 @@ namespace LORVEVEL.Services {
                         segments.Add((prev.Value, getColor(gradingScheme.HighestGrade)));
                     }
                 }
-            } else {
+            } else if (gradingScheme.Thresholds.Length > 0) {
                 // Moving left
                 var last = gradingScheme.Thresholds[gradingScheme.Thresholds.Length - 1];
                 if (nextValue > last.Value ||
@@ -520,13 +520,13 @@ namespace LORVEVEL.Services {
                     return segments;
                 }
                 var lastIndex = gradingScheme.Thresholds.Length;
-                // This finds how many thresholds from the top lie at or above nextValue. The loop
-                // below then walks down from there, adding each crossing with that threshold's
-                // grade colour.
+                // This finds how many thresholds from the top hold firstValue in their band. The
+                // loop below then walks down from there, adding each crossing with that
+                // threshold's grade colour.
                 for (var testIndex = gradingScheme.Thresholds.Length - 1; testIndex >= 0; testIndex--) {
                     var test = gradingScheme.Thresholds[testIndex];
-                    if (test.Value < nextValue ||
-                        (test.Value == nextValue && test.Inclusive)) {
+                    if (test.Value < firstValue ||
+                        (test.Value == firstValue && !test.Inclusive)) {
                         break;
                     }
                     lastIndex -= 1;
@@ -852,15 +852,17 @@ namespace LORVEVEL.Services {
                 var index = markdown.IndexOf('*', startPos);
                 while (index >= 0) {
                     cell.GetRichText().AddText(markdown.Substring(startPos, index - startPos));
-                    // A "*" as the last character, or a marker with no closing "*", makes the
-                    // index or substring throw. The error is rethrown as a coaching-content error.
-                    if (markdown[index + 1] == '*') {
+                    // A marker with no closing "*", such as a "* " bullet, is kept as plain text
+                    // with the rest of the line.
+                    if (index + 1 < markdown.Length && markdown[index + 1] == '*') {
                         endIndex = markdown.IndexOf('*', index + 2);
+                        if (endIndex < 0) { startPos = index; break; }
                         cell.GetRichText().AddText(markdown.Substring(index + 2, endIndex - (index + 2))).SetBold();
                         startPos = endIndex + 2;
                         index = markdown.IndexOf('*', startPos);
                     } else {
                         endIndex = markdown.IndexOf('*', index + 1);
+                        if (endIndex < 0) { startPos = index; break; }
                         cell.GetRichText().AddText(markdown.Substring(index + 1, endIndex - (index + 1))).SetItalic();
                         startPos = endIndex + 1;
                         index = markdown.IndexOf('*', startPos);

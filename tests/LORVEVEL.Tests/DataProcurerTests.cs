@@ -47,6 +47,19 @@ public class DataProcurerTests : SettingsDatabaseTest
         var (persistence, gradingSchemes, procurer) = await Services(DbPath);
         var snapshots = (await procurer.ProcureSnapshots(Xer("snapshots.xer"))).ToImmutableList();
         snapshots[1].Rebaselined = true;
+        // Metrics scored in parallel ask for the same schedule at once, before it is cached.
+        using (var barrier = new Barrier(8))
+        {
+            var parsed = new System.Collections.Concurrent.ConcurrentBag<object?>();
+            var threads = Enumerable.Range(0, 8).Select(_ => new Thread(() =>
+            {
+                barrier.SignalAndWait();
+                try { parsed.Add(procurer.GetScheduleFromProjectInfo(snapshots[0].ProjectInfo).Item1); } catch (Exception e) { parsed.Add(e.Message); }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.All(parsed, p => Assert.IsType<Primavera.Schedule>(p));
+        }
         Assert.All((await procurer.ValidateSnapshots(snapshots)).Errors, e => Assert.Equal((Severity.None, ""), (e.SeverityType, e.Error)));
 
         var result = await procurer.ProcureMetricSeries(snapshots);
