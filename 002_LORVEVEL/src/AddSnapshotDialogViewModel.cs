@@ -274,10 +274,9 @@ namespace LORVEVEL
 			BusyMessage = message.Length > 0 ? message : "";
 			IsNotBusy = !isWaiting;
 			IsBusy = isWaiting;
-			// The window dims to 0.3 while busy; the override cursor is reset to the arrow
-			// afterwards rather than cleared.
+			// The window dims to 0.3 while busy; the override cursor is cleared afterwards.
 			AddSnapshotWindowOpacity = isWaiting ? 0.3 : 1.0;
-			Mouse.OverrideCursor = isWaiting ? Cursors.Wait : Cursors.Arrow;
+			Mouse.OverrideCursor = isWaiting ? Cursors.Wait : null;
 		}
 
         public bool IsAllChecked { 

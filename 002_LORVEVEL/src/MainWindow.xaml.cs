@@ -307,7 +307,8 @@ namespace LORVEVEL
             {
                 if (column == null)
                 {
-                    GridViewColumn gvc = cachedColumns.Where(cc => ((FrameworkElement)cc.Header).Name == c.ToString()).FirstOrDefault();
+                    // The array is longer than the grid, so its last slots stay empty.
+                    GridViewColumn gvc = cachedColumns.Where(cc => cc != null && ((FrameworkElement)cc.Header).Name == c.ToString()).FirstOrDefault();
                     // A column that was not in the snapshot cannot be restored.
                     if (gvc == null)
                         return;

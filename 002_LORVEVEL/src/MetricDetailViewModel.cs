@@ -498,8 +498,8 @@ namespace LORVEVEL
 
 
                         var previousSnapshotActivity = previousSchedule != null ? GetActivityByCode(previousSchedule, activity.Code) : null;
-                        // An id of 0 stands for "not found" here, since FirstOrDefault returns the
-                        // int default when no code matches.
+                        // FirstOrDefault gives 0 when no code matches, but 0 is also a valid id, so
+                        // previousSnapshotActivity tells whether the code was found.
                         var previousSnapshotActivityId = previousSchedule != null ? GetIdFromSchedule(previousSchedule, activity.Code) : 0;
                         list.Add(new ActivityRowViewModel(
                             activity.Name,
@@ -529,7 +529,7 @@ namespace LORVEVEL
 
                             columns.Contains(Core.Column.PreviousActualStart) && previousSnapshotActivity != null ? previousSnapshotActivity.ActualStart.IsNone ? DateTime.MinValue : previousSnapshotActivity.ActualStart.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.PreviousActualFinish) && previousSnapshotActivity != null ? previousSnapshotActivity.ActualFinish.IsNone ? DateTime.MinValue : previousSnapshotActivity.ActualFinish.Value : DateTime.MinValue,
-                            columns.Contains(Core.Column.PreviousCalculatedFieldsStart) && previousSnapshotActivityId != 0 && previousSnapshotActivityId < previousSchedule.ActivityCalculatedFields.Length ? previousSchedule.ActivityCalculatedFields[previousSnapshotActivityId].Start.IsNone ? DateTime.MinValue : previousSchedule.ActivityCalculatedFields[previousSnapshotActivityId].Start.Value : DateTime.MinValue,
+                            columns.Contains(Core.Column.PreviousCalculatedFieldsStart) && previousSnapshotActivity != null && previousSnapshotActivityId < previousSchedule.ActivityCalculatedFields.Length ? previousSchedule.ActivityCalculatedFields[previousSnapshotActivityId].Start.IsNone ? DateTime.MinValue : previousSchedule.ActivityCalculatedFields[previousSnapshotActivityId].Start.Value : DateTime.MinValue,
                             columns.Contains(Core.Column.PreviousRemainingDuration) && previousSnapshotActivity != null ?getDurationString(previousSnapshotActivity.RemainingDuration,durationString,dayDuration) : "",
                             columns.Contains(Core.Column.PreviousOriginalDuration) && previousSnapshotActivity != null ? getDurationString(previousSnapshotActivity.OriginalDuration, durationString, dayDuration) : "",
 

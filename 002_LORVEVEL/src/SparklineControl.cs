@@ -309,7 +309,7 @@ namespace LORVEVEL
                 // does not run off the right edge.
                 if (highlightTuple.Item2.X + 10 > workingWidth / 2)
                 {
-                    ftTextMouseOverPoint.TextAlignment = TextAlignment.Center;
+                    ftTextMouseOverPoint.TextAlignment = TextAlignment.Right;
                     XTextPlacement = highlightTuple.Item2.X - 5;
                     rightAlignedText = true;
                 }
@@ -337,14 +337,14 @@ namespace LORVEVEL
             }
 
             //We dont actually want to render anything. We just want to define the hit region for events.
-            dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, workingWidth, ActualHeight));
+            dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, ActualWidth, ActualHeight));
         }
 
 
         /// <summary>
         /// Ratio is how far the threshold lies from the first value toward the second in raw units;
-        /// values 10 to 30 with threshold 15 give 0.25 of the way. Equal values or a threshold at
-        /// the start use 1% or 99% so the segment is not empty.
+        /// values 10 to 30 with threshold 15 give 0.25 of the way. A threshold at the start uses 1%,
+        /// and equal values 1% or 99%, so the segment is not empty.
         /// </summary>
         private Point interpolateBetweenPoints(Point point1, double firstValue, Point point2, double secondValue, double threshold)
         { 
@@ -353,7 +353,7 @@ namespace LORVEVEL
             bool increasing = firstValue < secondValue;
             if (firstValue == secondValue || threshold == firstValue)
             {
-                ratio = increasing ? .01 : .99;
+                ratio = increasing || threshold == firstValue ? .01 : .99;
             }
             else
             {
