@@ -80,7 +80,7 @@ public class ErroneousRelationshipTypes : IMetric
 
             }
 
-        // One entry is added per bad relationship, so an activity is listed and counted once here.
+        // One entry is added per bad relationship; Distinct lists and counts each activity once.
         var result = erroneousRelationshipTypes.Distinct().ToImmutableArray();
         var resultCount = result.Length;
 
