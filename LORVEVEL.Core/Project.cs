@@ -37,9 +37,9 @@ namespace LORVEVEL.Core
         {
             // Copied once so the caller's dates are not re-enumerated for every snapshot. Dates
             // with no matching snapshot are ignored.
-            var temp = dataDates.ToList();
+            var dates = dataDates.ToList();
             var snapshotsToRemove = Snapshots.Where(
-                    s => temp.Any(s2 => s2 == s.DataDate)
+                    s => dates.Any(d => d == s.DataDate)
                 );
             return new Project(Name, SelectedCategories, Snapshots.RemoveRange(snapshotsToRemove), Id);
         }
