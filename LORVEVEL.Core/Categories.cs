@@ -2,11 +2,11 @@ using System.ComponentModel;
 
 namespace LORVEVEL.Core
 {
+    /// <summary>
+    /// Only DCMA and DECM carry Description text. The other members have none.
+    /// </summary>
     public enum Categories
     {
-        /// <summary>
-        /// Only DCMA and DECM carry Description text. The other members have none.
-        /// </summary>
         [Description("DCMA 14 Point")]
         DCMA,
         [Description("DCMA DECM")]

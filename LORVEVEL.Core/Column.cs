@@ -3,13 +3,13 @@ using System.ComponentModel;
 namespace LORVEVEL.Core
 {
     // contains a subset of activity table columns
+    /// <summary>
+    /// Description gives display text where present. Successors, Predecessors and WBS have
+    /// none. Members are numbered from 0 in declaration order, so inserting one shifts every
+    /// later value.
+    /// </summary>
     public enum Column
     {
-        /// <summary>
-        /// Description gives display text where present. Successors, Predecessors and WBS have
-        /// none. Members are numbered from 0 in declaration order, so inserting one shifts every
-        /// later value.
-        /// </summary>
         [Description("Actual Finish")]
         ActualFinish,
         [Description("Actual Start")]
