@@ -85,13 +85,13 @@ public class PersistenceService
                 //make sure the tables are created but do not modify what is there
                 var settingsTableColumnNames =
                     connection.Query<string>("SELECT UPPER(NAME) FROM pragma_table_info('Settings')");
-                var enumerable = settingsTableColumnNames as string[] ?? settingsTableColumnNames.ToArray();
+                var settingsColumns = settingsTableColumnNames as string[] ?? settingsTableColumnNames.ToArray();
                 // Column names come back upper-cased so these checks match whatever case the
                 // columns were created with. An empty result means the table is absent.
-                if (enumerable.Count() == 0 ||            //table does not exist or has no columns
-                    enumerable.Contains("ID") == false || //one of these 3 is missing
-                    enumerable.Contains("PROPERTYNAME") == false ||
-                    enumerable.Contains("PROPERTYVALUE") == false)
+                if (settingsColumns.Count() == 0 ||            //table does not exist or has no columns
+                    settingsColumns.Contains("ID") == false || //one of these 3 is missing
+                    settingsColumns.Contains("PROPERTYNAME") == false ||
+                    settingsColumns.Contains("PROPERTYVALUE") == false)
                 {
                     if (tableExists(connection, "Settings"))
                     {
@@ -102,33 +102,33 @@ public class PersistenceService
                     }
                 }
 
-                var projectsTableCommand =
+                var projectsTableColumnNames =
                     connection.Query<string>("SELECT UPPER(NAME) FROM pragma_table_info('Projects')");
-                var enumerable1 = projectsTableCommand as string[] ?? projectsTableCommand.ToArray();
+                var projectsColumns = projectsTableColumnNames as string[] ?? projectsTableColumnNames.ToArray();
                 // Projects and Snapshots are never dropped or altered. If either has an unexpected
                 // shape, validation fails and the existing data is left exactly as it is.
-                if (enumerable1.Count() == 0 ||          //table does not exist or has no columns
-                    enumerable1.Contains("ID") == false || //one of these 4 is missing
-                    enumerable1.Contains("NAME") == false ||
-                    enumerable1.Contains("SELECTEDCATEGORIES") == false ||
-                    enumerable1.Contains("SELECTEDDATADATE") == false)
+                if (projectsColumns.Count() == 0 ||          //table does not exist or has no columns
+                    projectsColumns.Contains("ID") == false || //one of these 4 is missing
+                    projectsColumns.Contains("NAME") == false ||
+                    projectsColumns.Contains("SELECTEDCATEGORIES") == false ||
+                    projectsColumns.Contains("SELECTEDDATADATE") == false)
                 {
                     //in this case, do not update the table, just let the user project data get deleted
                     return false;
                 }
 
-                var snapshotsTableCommand =
+                var snapshotsTableColumnNames =
                     connection.Query<string>("SELECT UPPER(NAME) FROM pragma_table_info('Snapshots')");
-                var enumerable2 = snapshotsTableCommand as string[] ?? snapshotsTableCommand.ToArray();
-                if (enumerable2.Count() == 0 ||            //table does not exist or has no columns
-                    enumerable2.Contains("ID") == false || //one of these 8 is missing
-                    enumerable2.Contains("PROJECTID") == false ||
-                    enumerable2.Contains("DATADATE") == false ||
-                    enumerable2.Contains("LONGNAME") == false ||
-                    enumerable2.Contains("PATH") == false ||
-                    enumerable2.Contains("REBASELINED") == false ||
-                    enumerable2.Contains("XERID") == false ||
-                    enumerable2.Contains("XERPROJECTID") == false)
+                var snapshotsColumns = snapshotsTableColumnNames as string[] ?? snapshotsTableColumnNames.ToArray();
+                if (snapshotsColumns.Count() == 0 ||            //table does not exist or has no columns
+                    snapshotsColumns.Contains("ID") == false || //one of these 8 is missing
+                    snapshotsColumns.Contains("PROJECTID") == false ||
+                    snapshotsColumns.Contains("DATADATE") == false ||
+                    snapshotsColumns.Contains("LONGNAME") == false ||
+                    snapshotsColumns.Contains("PATH") == false ||
+                    snapshotsColumns.Contains("REBASELINED") == false ||
+                    snapshotsColumns.Contains("XERID") == false ||
+                    snapshotsColumns.Contains("XERPROJECTID") == false)
                 {
                     //in this case, do not update the table, just let the user project data get deleted
                     return false;
@@ -136,11 +136,11 @@ public class PersistenceService
 
                 var gradingSchemeTableColumnNames =
                     connection.Query<string>("SELECT UPPER(NAME) FROM pragma_table_info('GradingSchemes')");
-                var enumerable3 = gradingSchemeTableColumnNames as string[] ?? gradingSchemeTableColumnNames.ToArray();
-                if (enumerable3.Count() == 0 ||            //table does not exist or has no columns
-                    enumerable3.Contains("ID") == false || //one of these 3 is missing
-                    enumerable3.Contains("GUID") == false ||
-                    enumerable3.Contains("HIGHESTGRADE") == false)
+                var gradingSchemeColumns = gradingSchemeTableColumnNames as string[] ?? gradingSchemeTableColumnNames.ToArray();
+                if (gradingSchemeColumns.Count() == 0 ||            //table does not exist or has no columns
+                    gradingSchemeColumns.Contains("ID") == false || //one of these 3 is missing
+                    gradingSchemeColumns.Contains("GUID") == false ||
+                    gradingSchemeColumns.Contains("HIGHESTGRADE") == false)
                 {
                     if (tableExists(connection, "GradingSchemes"))
                     {
@@ -150,13 +150,13 @@ public class PersistenceService
 
                 var thresholdsTableColumnNames =
                     connection.Query<string>("SELECT UPPER(NAME) FROM pragma_table_info('Thresholds')");
-                var enumerable4 = thresholdsTableColumnNames as string[] ?? thresholdsTableColumnNames.ToArray();
-                if (enumerable4.Count() == 0 ||             //table does not exist or has no columns
-                    enumerable4.Contains("ID") == false ||  //one of these 5 is missing
-                    enumerable4.Contains("GRADINGSCHEMEID") == false ||
-                    enumerable4.Contains("VALUE") == false ||
-                    enumerable4.Contains("INCLUSIVE") == false ||
-                    enumerable4.Contains("GRADE") == false)
+                var thresholdsColumns = thresholdsTableColumnNames as string[] ?? thresholdsTableColumnNames.ToArray();
+                if (thresholdsColumns.Count() == 0 ||             //table does not exist or has no columns
+                    thresholdsColumns.Contains("ID") == false ||  //one of these 5 is missing
+                    thresholdsColumns.Contains("GRADINGSCHEMEID") == false ||
+                    thresholdsColumns.Contains("VALUE") == false ||
+                    thresholdsColumns.Contains("INCLUSIVE") == false ||
+                    thresholdsColumns.Contains("GRADE") == false)
                 {
                     if (tableExists(connection, "Thresholds"))
                     {
@@ -166,10 +166,10 @@ public class PersistenceService
 
                 var metricsHiddenTableColumnNames =
                     connection.Query<string>("SELECT UPPER(NAME) FROM pragma_table_info('MetricVisibilityHiddenSettings')");
-                var enumerable5 = metricsHiddenTableColumnNames as string[] ?? metricsHiddenTableColumnNames.ToArray();
-                if (enumerable5.Count() == 0 ||             //table does not exist or has no columns
-                    enumerable5.Contains("ID") == false ||  //one of these 2 is missing
-                    enumerable5.Contains("METRICGUID") == false)
+                var metricsHiddenColumns = metricsHiddenTableColumnNames as string[] ?? metricsHiddenTableColumnNames.ToArray();
+                if (metricsHiddenColumns.Count() == 0 ||             //table does not exist or has no columns
+                    metricsHiddenColumns.Contains("ID") == false ||  //one of these 2 is missing
+                    metricsHiddenColumns.Contains("METRICGUID") == false)
                 {
                     if (tableExists(connection, "MetricVisibilityHiddenSettings"))
                     {
@@ -182,15 +182,15 @@ public class PersistenceService
                 var populateConfigurationScript = ";";
                 var metricConfigurationTableColumnNames =
                     connection.Query<string>("SELECT UPPER(NAME) FROM pragma_table_info('MetricConfigurationSettings')");
-                var enumerable6 = metricConfigurationTableColumnNames as string[] ?? metricConfigurationTableColumnNames.ToArray();
+                var metricConfigurationColumns = metricConfigurationTableColumnNames as string[] ?? metricConfigurationTableColumnNames.ToArray();
 
-                if (enumerable6.Count() == 0 ||                  //table does not exist or has no columns
-                    enumerable6.Contains("ID") == false ||       //one of these 6 is missing
-                    enumerable6.Contains("CONFIGURATIONNAME") == false ||
-                    enumerable6.Contains("METRICGUID") == false ||
-                    enumerable6.Contains("TYPE") == false ||
-                    enumerable6.Contains("MESSAGE") == false ||
-                    enumerable6.Contains("VALUE") == false)
+                if (metricConfigurationColumns.Count() == 0 ||                  //table does not exist or has no columns
+                    metricConfigurationColumns.Contains("ID") == false ||       //one of these 6 is missing
+                    metricConfigurationColumns.Contains("CONFIGURATIONNAME") == false ||
+                    metricConfigurationColumns.Contains("METRICGUID") == false ||
+                    metricConfigurationColumns.Contains("TYPE") == false ||
+                    metricConfigurationColumns.Contains("MESSAGE") == false ||
+                    metricConfigurationColumns.Contains("VALUE") == false)
                 {
                     if (tableExists(connection, "MetricConfigurationSettings"))
                     {
@@ -203,13 +203,13 @@ public class PersistenceService
                 }
                 else
                 {
-                    var metricsConfigurationTableColumnNames =
+                    var configuredMetricGuidRows =
                         connection.Query<string>("SELECT METRICGUID FROM MetricConfigurationSettings");
-                    var metricsConfigurationCommands = metricsConfigurationTableColumnNames as string[] ?? metricsConfigurationTableColumnNames.ToArray();
+                    var configuredMetricGuids = configuredMetricGuidRows as string[] ?? configuredMetricGuidRows.ToArray();
                     // Four is the number of rows the first populate script inserts. With fewer
                     // rows, the whole script runs again and inserts all four, without checking
                     // which rows already exist.
-                    if (metricsConfigurationCommands.Count() < 4)
+                    if (configuredMetricGuids.Count() < 4)
                     {
                         populateConfigurationScript = addConfigRowsScript;
                     }
@@ -276,18 +276,17 @@ public class PersistenceService
     public void RecreateDatabase()
     {
         //extension of CreateDatabase
-        var configurationDb = dbFile;
-        if (File.Exists(configurationDb))
+        if (File.Exists(dbFile))
         {
             try
             {
-                File.Delete(configurationDb);
+                File.Delete(dbFile);
             }
             catch (Exception)
             {
                 // A locked or protected file ends up here. The original exception is replaced by
                 // this message.
-                throw new Exception($"Unable to delete old LORVEVEL settings: {configurationDb}");
+                throw new Exception($"Unable to delete old LORVEVEL settings: {dbFile}");
             }
         }
 
@@ -332,23 +331,19 @@ public class PersistenceService
     }
     private static string PopulateMetricConfigurationTableSql()
     {
-        var fsOutGuidSql = MetricIds.FFOutOfSequence;
-        var fsInGuidSql = MetricIds.FSOutOfSequence;
-        var sfOutGuidSql = MetricIds.SFOutOfSequence;
-        var ssInGuidSql = MetricIds.SSOutOfSequence;
-        var sqlGuids = new[]
+        var metricGuids = new[]
         {
-            fsOutGuidSql,
-            fsInGuidSql,
-            sfOutGuidSql,
-            ssInGuidSql,
+            MetricIds.FFOutOfSequence,
+            MetricIds.FSOutOfSequence,
+            MetricIds.SFOutOfSequence,
+            MetricIds.SSOutOfSequence,
         };
         // All four inserts are joined into one script text, so DbUp runs them as a single
         // journaled script.
         var retString = "";
-        foreach (var sqlGuid in sqlGuids)
+        foreach (var metricGuid in metricGuids)
         {
-            var guid = sqlGuid.ToString();
+            var guid = metricGuid.ToString();
             var metricConfigurationSettings = new MetricConfigurationSetting(guid, "IncludeComplete", "Boolean",
                 "Include completed activities", "True");
             // The values go straight into the SQL text. They come from the constants above, so
@@ -383,8 +378,7 @@ public class PersistenceService
     {
         // LIKE compares ASCII names without regard to case, and an underscore in tableName would
         // match any single character.
-        var tableExist = connection.Query<object>("SELECT * FROM sqlite_master where type='table' AND name like @tableName", new { tableName });
-        return tableExist.Any();
+        return connection.Query<object>("SELECT * FROM sqlite_master where type='table' AND name like @tableName", new { tableName }).Any();
     }
 
     /// <summary>
@@ -608,15 +602,14 @@ public class PersistenceService
     public GradingScheme? ReadSavedGradingScheme(Guid guid)
     {
         using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
-        var initialGradingScheme = new GradingSchemeSetting(guid.ToString()).GetDbValue(connection);
-        if (initialGradingScheme == null)
+        var gradingSchemeSetting = new GradingSchemeSetting(guid.ToString()).GetDbValue(connection);
+        if (gradingSchemeSetting == null)
         {
             return null;
         }
 
         // A scheme row with no thresholds reads back as null, the same as a missing scheme.
-        var gradingScheme = getGradingSchemeFromDatabase(initialGradingScheme, connection);
-        return gradingScheme;
+        return getGradingSchemeFromDatabase(gradingSchemeSetting, connection);
     }
 
     private GradingScheme? getGradingSchemeFromDatabase(GradingSchemeSetting setting, SqliteConnection conn)
@@ -649,8 +642,7 @@ public class PersistenceService
     public string? ReadSetting(AP6Setting setting)
     {
         using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
-        var response = setting.GetDbValue(connection);
-        return response;
+        return setting.GetDbValue(connection);
     }
 
     public bool SaveSetting(AP6Setting setting)
@@ -706,14 +698,12 @@ public class PersistenceService
     public List<MetricConfigurationSetting>? ReadMetricConfigurationSettings(MetricConfigurationSetting setting)
     {
         using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
-        var response = MetricConfigurationExtensions.GetDbValues(connection, setting);
-        return response;
+        return MetricConfigurationExtensions.GetDbValues(connection, setting);
     }
     public List<MetricConfigurationSetting>? ReadAllConfigurationSettings()
     {
         using var connection = SqLiteBaseRepository.SimpleDbConnection(dbFile);
-        var response = MetricConfigurationExtensions.GetAllDbValues(connection);
-        return response;
+        return MetricConfigurationExtensions.GetAllDbValues(connection);
     }
 
     public bool SaveMetricConfigurationSetting(List<MetricConfigurationSetting> settings)
