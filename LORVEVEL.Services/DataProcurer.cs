@@ -284,36 +284,36 @@ public class DataProcurer
         var metricsConfigurationSettings = persistenceService.ReadAllConfigurationSettings();
         if (metricsConfigurationSettings != null)
         {
-            foreach (var metricconfigurationSetting in metricsConfigurationSettings)
+            foreach (var metricConfigurationSetting in metricsConfigurationSettings)
             {
                 // Settings whose Guid does not parse are ignored.
-                var metricGuidParse = Guid.TryParse(metricconfigurationSetting.Guid, out var tryGuidParse);
-                if (metricGuidParse)
+                var isMetricGuid = Guid.TryParse(metricConfigurationSetting.Guid, out var metricGuid);
+                if (isMetricGuid)
                 {
-                    if (metricconfigurationSetting.Type == "String")
+                    if (metricConfigurationSetting.Type == "String")
                     {
                         
-                         metricSettings.SetStringParameterValue(tryGuidParse, metricconfigurationSetting.ConfigurationName, metricconfigurationSetting.Value);
+                         metricSettings.SetStringParameterValue(metricGuid, metricConfigurationSetting.ConfigurationName, metricConfigurationSetting.Value);
                     }
-                    else if (metricconfigurationSetting.Type == "Numeric")
+                    else if (metricConfigurationSetting.Type == "Numeric")
                     {
                         
                         // A Numeric setting must hold an integer string, because Int32.Parse
                         // throws on anything else, including an empty value.
-                        metricSettings.SetIntParameterValue(tryGuidParse, metricconfigurationSetting.ConfigurationName, Int32.Parse(metricconfigurationSetting.Value));
+                        metricSettings.SetIntParameterValue(metricGuid, metricConfigurationSetting.ConfigurationName, Int32.Parse(metricConfigurationSetting.Value));
                     }
-                    else if (metricconfigurationSetting.Type == "Boolean")
+                    else if (metricConfigurationSetting.Type == "Boolean")
                     {
                         
                         // Convert.ToBoolean accepts "True"/"False" in any case and throws on other
                         // text.
-                        metricSettings.SetBoolParameterValue(tryGuidParse, metricconfigurationSetting.ConfigurationName, Convert.ToBoolean(metricconfigurationSetting.Value));
+                        metricSettings.SetBoolParameterValue(metricGuid, metricConfigurationSetting.ConfigurationName, Convert.ToBoolean(metricConfigurationSetting.Value));
                     }
 
                     // default string
                     else
                     {
-                         metricSettings.SetStringParameterValue(tryGuidParse, metricconfigurationSetting.ConfigurationName, metricconfigurationSetting.Value);
+                         metricSettings.SetStringParameterValue(metricGuid, metricConfigurationSetting.ConfigurationName, metricConfigurationSetting.Value);
                     }
                 }
               
@@ -338,20 +338,20 @@ public class DataProcurer
                 {
                     var sw1 = Stopwatch.StartNew();
                     currentSchedule = new(schedule);
-                    var s = selectPreviousSnapshot(snapshots, snapshot);
+                    var previousSnapshot = selectPreviousSnapshot(snapshots, snapshot);
                     // Returning the same snapshot is how selectPreviousSnapshot signals that there
                     // is no previous one, so metrics receive a null previous input.
-                    if (s == snapshot)
+                    if (previousSnapshot == snapshot)
                     {
                         previousSchedule = null;
                     }
                     else
                     {
-                        var (previousScheduleResult, error0) = GetScheduleFromProjectInfo(s.ProjectInfo);
+                        var (previousScheduleResult, _) = GetScheduleFromProjectInfo(previousSnapshot.ProjectInfo);
                         previousSchedule = new(previousScheduleResult);
                     }
                     var baselineSnapshot = selectBaselineSnapshot(snapshots, snapshot);
-                    var (baseline, error1) = GetScheduleFromProjectInfo(baselineSnapshot.ProjectInfo);
+                    var (baseline, _) = GetScheduleFromProjectInfo(baselineSnapshot.ProjectInfo);
                     baselineSchedule = new(baseline);
                     sw1.Stop();
                     inputsTotal += sw1.ElapsedMilliseconds;
