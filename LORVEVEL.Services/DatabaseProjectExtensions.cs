@@ -91,10 +91,10 @@ namespace LORVEVEL.Services
 
         public static int getIdIfProjectNameFound(this UnverifiedProject project, SqliteConnection connection)
         {
-            var r = connection.Query("Select Id from Projects where Name = @Name", project);
+            var rows = connection.Query("Select Id from Projects where Name = @Name", project);
             // Returns the id only when exactly one row matches the name; zero matches or duplicate
             // names both give -1.
-            return r.Count() == 1 ? (int)r.Select(r => r.ID).FirstOrDefault() : -1;
+            return rows.Count() == 1 ? (int)rows.Select(r => r.ID).FirstOrDefault() : -1;
         }
         
     }

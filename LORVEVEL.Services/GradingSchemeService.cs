@@ -186,7 +186,6 @@ public static class GradingSchemeExtensions
     /// </summary>
     public static async Task LoadScheme(this GradingSchemeService gs)
     {
-        var s = gs.getMetricSchemes();
-        gs.SetMetricSchemes(s);
+        gs.SetMetricSchemes(gs.getMetricSchemes());
     }
 }

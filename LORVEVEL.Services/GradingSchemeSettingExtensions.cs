@@ -29,8 +29,7 @@ public static class GradingSchemeSettingExtensions
             "SELECT Id, GradingSchemeId, Value, Inclusive, Grade FROM Thresholds WHERE GradingSchemeId = @Id",
             setting
         );
-        var settings = rows.Select(v => new ThresholdSetting(v.Id, v.GradingSchemeId, v.Value, v.Inclusive, v.Grade)).ToList();
-        return settings;        
+        return rows.Select(v => new ThresholdSetting(v.Id, v.GradingSchemeId, v.Value, v.Inclusive, v.Grade)).ToList();
     }
 
     /// <summary>
