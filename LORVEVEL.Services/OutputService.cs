@@ -36,8 +36,7 @@ namespace LORVEVEL.Services {
             public OutputItem(bool isDetail, bool doLink, SolidBrush scoreColor, string name, string score, EvaluatedMetricSeries? series, string category, ImmutableArray<Column> columns, ImmutableArray<OutputDetailRow> rows, string coach) {
                 IsDetail = isDetail;
                 DoLink = doLink;
-                var xlScoreColor = XLColor.FromArgb(scoreColor.Color.ToArgb());
-                ScoreColor = xlScoreColor;
+                ScoreColor = XLColor.FromArgb(scoreColor.Color.ToArgb());
                 Name = name;
                 Score = score;
                 MetricSeries = series;
@@ -156,8 +155,7 @@ namespace LORVEVEL.Services {
                     System.IO.Directory.CreateDirectory(folderPath);
                 }
                 // A timestamp down to milliseconds gives every export its own file name.
-                var fileName = System.IO.Path.Combine(folderPath, @"ExcelLORVEVEL-" + System.DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".xlsx");
-                FileName = fileName;
+                FileName = System.IO.Path.Combine(folderPath, @"ExcelLORVEVEL-" + System.DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".xlsx");
             } catch (Exception ex) {
                 throw new Exception("Unable to create output Excel file.");
             }
@@ -170,40 +168,40 @@ namespace LORVEVEL.Services {
                 }
                 var headerDone = false;
                 var workbook = new XLWorkbook();
-                IXLWorksheet? headerws = null;
-                var rowCounter = 1;
-                // rowCounter is the item's position in the full list, detail and summary alike. It
+                IXLWorksheet? summarySheet = null;
+                var itemNumber = 1;
+                // itemNumber is the item's position in the full list, detail and summary alike. It
                 // is only used to give pictures unique names.
                 foreach(var item in ItemsToPrint) {
                     if (item.IsDetail) {
-                        PrintDetail(item, workbook, rowCounter);
+                        PrintDetail(item, workbook, itemNumber);
                     } else {
                         // The summary sheet is created lazily on the first non-detail item. Detail
                         // sheets that come before it end up earlier in the workbook.
                         if (!headerDone) {
-                            headerws = workbook.Worksheets.Add("LORVEVEL Scorecard");
-                            headerws.ShowGridLines = false;
-                            PrintMainHeader(headerws);
+                            summarySheet = workbook.Worksheets.Add("LORVEVEL Scorecard");
+                            summarySheet.ShowGridLines = false;
+                            PrintMainHeader(summarySheet);
                             headerDone = true;
                         }
-                        PrintMain(item, headerws, rowCounter);
+                        PrintMain(item, summarySheet, itemNumber);
                     }
-                    rowCounter++;
+                    itemNumber++;
                 }
-                if (headerws != null) {
+                if (summarySheet != null) {
                     // Row 6 is the table header, and data runs from row 7 for each summary item.
                     // The border ends at 6 + count, the last data row.
-                    headerws.Range("B6", "G" + (6 + ItemsToPrint.Where(i => !i.IsDetail).ToList().Count()).ToString()).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
+                    summarySheet.Range("B6", "G" + (6 + ItemsToPrint.Where(i => !i.IsDetail).ToList().Count()).ToString()).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                     // unlock all cells
-                    foreach (var cell in headerws.Cells(false)) {
+                    foreach (var cell in summarySheet.Cells(false)) {
                         cell.Style.Protection.SetLocked(false);
                     }
                     // lock all cells from the list
                     foreach (var lockCell in mainProtCellNames) {
-                        headerws.Cell(lockCell).Style.Protection.SetLocked(true);
+                        summarySheet.Cell(lockCell).Style.Protection.SetLocked(true);
                     }
                     // protect the worksheet
-                    headerws.Protect();
+                    summarySheet.Protect();
                 }
                 workbook.SaveAs(FileName);
             } catch (Exception ex) {
@@ -227,8 +225,7 @@ namespace LORVEVEL.Services {
                 ws.Column("G").Width = 25;
                 // Project Header
                 var cell = ws.Cell("B2");
-                var header1 = "Project: " + TheProject.Name;
-                cell.Value = header1;
+                cell.Value = "Project: " + TheProject.Name;
                 cell.Style.Font.FontName = "Century Gothic";
                 cell.Style.Font.FontSize = 16d;
                 cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -238,26 +235,25 @@ namespace LORVEVEL.Services {
                 cell.GetRichText().Substring(9).SetBold();
                 ws.Range("B2:C2").Merge();
                 // Data Date Header
-                var cell2 = ws.Cell("D2");
-                var date_key = this.Snapshot.DataDate.ToString(DateFormatString);
-                var formatted_key = "Data Date: " + date_key;
-                cell2.Value = formatted_key;
-                cell2.Style.Font.FontName = "Century Gothic";
-                cell2.Style.Font.FontSize = 14d;
-                cell2.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-                cell2.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
-                cell2.Style.Alignment.ShrinkToFit = true;
-                cell2.GetRichText().Substring(11).SetBold();
+                var dataDateCell = ws.Cell("D2");
+                var dataDate = this.Snapshot.DataDate.ToString(DateFormatString);
+                dataDateCell.Value = "Data Date: " + dataDate;
+                dataDateCell.Style.Font.FontName = "Century Gothic";
+                dataDateCell.Style.Font.FontSize = 14d;
+                dataDateCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                dataDateCell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
+                dataDateCell.Style.Alignment.ShrinkToFit = true;
+                dataDateCell.GetRichText().Substring(11).SetBold();
                 ws.Range("D2:E2").Merge();
                 // Run Date Header
-                var cell5 = ws.Cell("B4");
-                cell5.Value = "Report Run: " + System.DateTime.Now.ToString(this.DateFormatString);
-                cell5.Style.Font.FontName = "Century Gothic";
-                cell5.Style.Font.FontSize = 14d;
-                cell5.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-                cell5.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
-                cell5.GetRichText().Substring(12).SetBold();
-                cell5.Style.Alignment.ShrinkToFit = true;
+                var runDateCell = ws.Cell("B4");
+                runDateCell.Value = "Report Run: " + System.DateTime.Now.ToString(this.DateFormatString);
+                runDateCell.Style.Font.FontName = "Century Gothic";
+                runDateCell.Style.Font.FontSize = 14d;
+                runDateCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                runDateCell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
+                runDateCell.GetRichText().Substring(12).SetBold();
+                runDateCell.Style.Alignment.ShrinkToFit = true;
                 ws.Range("B4:C4").Merge();
                 // Main table header
                 ws.Row(6).Height = 31;
@@ -285,7 +281,7 @@ namespace LORVEVEL.Services {
             }
         }
 
-        private void PrintMain(OutputItem item, IXLWorksheet ws, int rowItem) {
+        private void PrintMain(OutputItem item, IXLWorksheet ws, int itemNumber) {
             try {
                 ws.Row(currentRow).Height = 30;
                 var fullRowRange = "B" + currentRow.ToString() + ":G" + currentRow.ToString();
@@ -306,33 +302,33 @@ namespace LORVEVEL.Services {
                 ws.Range(fullRowRange).Style.Font.FontName = "Century Gothic";
                 ws.Range(fullRowRange).Style.Font.FontSize = 12d;
                 // Score Color box
-                var scColor = ws.Cell("B" + currentRow.ToString());
+                var symbolCell = ws.Cell("B" + currentRow.ToString());
                 // White means no grade, so no dot is drawn and no threshold bar is drawn.
                 if (item.ScoreColor != XLColor.White) {
-                    DrawScoreSymbol(scColor, item.ScoreColor);
+                    DrawScoreSymbol(symbolCell, item.ScoreColor);
                 }
                 mainProtCellNames.Add("B" + currentRow.ToString());
                 // Name
                 ws.Cell("C" + currentRow.ToString()).Value = item.Name;
                 // Score
-                var cell4 = ws.Cell("D" + currentRow.ToString());
-                cell4.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-                cell4.SetValue(item.Score.ToString());
+                var scoreCell = ws.Cell("D" + currentRow.ToString());
+                scoreCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
+                scoreCell.SetValue(item.Score.ToString());
                 mainProtCellNames.Add("D" + currentRow.ToString());
                 // Sparkline history
-                var cell6 = ws.Cell("E" + currentRow.ToString());
-                cell6.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-                DrawScoreHistory(cell6, ws, item.MetricSeries!, rowItem);
+                var historyCell = ws.Cell("E" + currentRow.ToString());
+                historyCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                DrawScoreHistory(historyCell, ws, item.MetricSeries!, itemNumber);
                 mainProtCellNames.Add("E" + currentRow.ToString());
                 // Category
-                var cell3 = ws.Cell("F" + currentRow.ToString());
-                cell3.Style.Alignment.Indent = 1;
-                cell3.Value = item.Category;
+                var categoryCell = ws.Cell("F" + currentRow.ToString());
+                categoryCell.Style.Alignment.Indent = 1;
+                categoryCell.Value = item.Category;
                 // Grading scheme
-                var cell7 = ws.Cell("G" + currentRow.ToString());
+                var thresholdCell = ws.Cell("G" + currentRow.ToString());
                 ws.Cell("G" + currentRow.ToString()).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
                 if (item.ScoreColor != XLColor.White) {
-                    DrawThreshold(cell7, ws, item.MetricSeries!, rowItem, true);
+                    DrawThreshold(thresholdCell, ws, item.MetricSeries!, itemNumber, true);
                 }
                 mainProtCellNames.Add("G" + currentRow.ToString());
                 currentRow++;
@@ -351,7 +347,7 @@ namespace LORVEVEL.Services {
             }
         }
 
-        private void DrawScoreHistory(IXLCell cell, IXLWorksheet ws, EvaluatedMetricSeries series, int c) {
+        private void DrawScoreHistory(IXLCell cell, IXLWorksheet ws, EvaluatedMetricSeries series, int itemNumber) {
             // A history needs at least two samples to draw a line. With one or none, the cell
             // stays empty.
             if (series == null || series.Samples.Length <= 1) {
@@ -420,14 +416,14 @@ namespace LORVEVEL.Services {
                                         graphics.DrawLine(pen, point, secondPoint);
                                     } else {
                                         foreach (var segment in segments) {
-                                            var thtVal = segment.threshold;
+                                            var thresholdValue = segment.threshold;
                                             // Each split starts from the previous crossing, so
                                             // firstPoint and val move forward and the pen switches
                                             // to the colour of the band just entered.
-                                            var thtPt = interpolateBetweenPoints(firstPoint, val, secondPoint, nextVal, thtVal);
-                                            graphics.DrawLine(pen, firstPoint, thtPt);
-                                            firstPoint = thtPt;
-                                            val = thtVal;
+                                            var thresholdPoint = interpolateBetweenPoints(firstPoint, val, secondPoint, nextVal, thresholdValue);
+                                            graphics.DrawLine(pen, firstPoint, thresholdPoint);
+                                            firstPoint = thresholdPoint;
+                                            val = thresholdValue;
                                             pen = new Pen(new SolidBrush(segment.color), 2);
                                         }
                                         graphics.DrawLine(pen, firstPoint, secondPoint);
@@ -584,7 +580,7 @@ namespace LORVEVEL.Services {
             }
         }
 
-        private void DrawThreshold(IXLCell cell, IXLWorksheet ws, EvaluatedMetricSeries series, int c, bool isMain) {
+        private void DrawThreshold(IXLCell cell, IXLWorksheet ws, EvaluatedMetricSeries series, int itemNumber, bool isMain) {
             var grading = series.GradingScheme;
             // A scheme whose top grade is None (grey), or one with no thresholds, has no bar to draw.
             if (grading.HighestGrade == Grade.None || grading.Thresholds.Length == 0) {
@@ -612,7 +608,7 @@ namespace LORVEVEL.Services {
             // The scale's lower bound comes from the first sample's value range. A threshold at or
             // below it gets no coloured band to its left.
             var minVal = series.Samples.FirstOrDefault().Calculation.NumericValueRange.Item1;
-            var drawDot = new Pen(Brushes.Gray, 2);
+            var labelPen = new Pen(Brushes.Gray, 2);
             using (var bitmap = new Bitmap(baseWidth, baseHeight)) {
                 using (var stream = new MemoryStream()) {
                     using (var graphics = System.Drawing.Graphics.FromImage(bitmap)) {
@@ -630,12 +626,12 @@ namespace LORVEVEL.Services {
                             var widthVariance = widthPerThreshold * i + 8;
                             var drawLine = new Pen(getColor(bottomColor), 4);
                             var botPoint = new Point(widthPerThreshold + widthVariance, 25);
-                            var val = new Point(widthPerThreshold + widthVariance, 7);
+                            var labelPoint = new Point(widthPerThreshold + widthVariance, 7);
                             var topPoint = new Point(widthPerThreshold + widthVariance, baseHeight);
                             graphics.DrawLine(drawLine, botPoint, topPoint);
                             var format = new StringFormat();
                             format.Alignment = StringAlignment.Center;
-                            graphics.DrawString(textBlockText, new Font("Titillium", 8), drawDot.Brush, val, format);
+                            graphics.DrawString(textBlockText, new Font("Titillium", 8), labelPen.Brush, labelPoint, format);
                             if (isLine) {
                                 var leftPoint = new Point(widthVariance, baseHeight);
                                 var rightPoint = new Point(widthPerThreshold + widthVariance, baseHeight);
@@ -651,7 +647,7 @@ namespace LORVEVEL.Services {
                     bitmap.Save(stream, ImageFormat.Png);
                     // The picture name uses the item's position in the list, which keeps it unique
                     // within a sheet.
-                    ws.AddPicture(stream, XLPictureFormat.Png, "thold" + c.ToString()).MoveTo(cell);
+                    ws.AddPicture(stream, XLPictureFormat.Png, "thold" + itemNumber.ToString()).MoveTo(cell);
                 }
             }
         }
@@ -676,7 +672,7 @@ namespace LORVEVEL.Services {
         /// text is at row 6, and below that the score history and threshold boxes sit in column B
         /// beside the activity table, which starts at column D.
         /// </summary>
-        private void PrintDetail(OutputItem item, XLWorkbook workbook, int rowItem) {
+        private void PrintDetail(OutputItem item, XLWorkbook workbook, int itemNumber) {
             try {
                 var sheetName = item.Name;
                 if (sheetName.Length > 30) {
@@ -693,28 +689,28 @@ namespace LORVEVEL.Services {
 
                 if (item.Coach.Length > 0) {
                     // Coach header
-                    var cell8 = ws.Cell("B" + rowCounter.ToString());
+                    var coachCell = ws.Cell("B" + rowCounter.ToString());
                     // Coaching text is also rendered into hidden column N, which is 135 wide with
                     // wrapping on. Row auto-fit then measures the text at a usable width, because
                     // merged cells are not auto-fitted.
-                    var cellCoach = ws.Cell("N" + rowCounter.ToString());
+                    var hiddenCoachCell = ws.Cell("N" + rowCounter.ToString());
                     ws.Column("N").Width = 135;
-                    cellCoach.Style.Alignment.WrapText = true;
-                    cellCoach.Style.Font.FontSize++; // need to manually bump as WPF seems to always increase text by 1
-                    renderMarkdown(readCoach(item.Coach), cellCoach);
+                    hiddenCoachCell.Style.Alignment.WrapText = true;
+                    hiddenCoachCell.Style.Font.FontSize++; // need to manually bump as WPF seems to always increase text by 1
+                    renderMarkdown(readCoach(item.Coach), hiddenCoachCell);
                     ws.Row(rowCounter).AdjustToContents();
                     ws.Row(rowCounter).ClearHeight();
                     // With no activity table, the coaching block spans B:M. Otherwise it stops at
                     // F.
                     var stopRange = item.Rows.Length == 0 ? "M" : "F";
                     ws.Range("B" + rowCounter.ToString() + ":" + stopRange + rowCounter.ToString()).Row(1).Merge();
-                    cell8.Style.Alignment.WrapText = true;
-                    cell8.Style.Font.FontName = "Calibri";
-                    cell8.Style.Font.FontSize = 12;
-                    cell8.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-                    cell8.Style.Alignment.Vertical = XLAlignmentVerticalValues.Top;
-                    cell8.Style.Fill.BackgroundColor = XLColor.FromArgb(0xFFF1FF);
-                    renderMarkdown(readCoach(item.Coach), cell8);
+                    coachCell.Style.Alignment.WrapText = true;
+                    coachCell.Style.Font.FontName = "Calibri";
+                    coachCell.Style.Font.FontSize = 12;
+                    coachCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                    coachCell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Top;
+                    coachCell.Style.Fill.BackgroundColor = XLColor.FromArgb(0xFFF1FF);
+                    renderMarkdown(readCoach(item.Coach), coachCell);
                     ws.Column("N").Hide();
                     rowCounter++;
                 }
@@ -723,7 +719,7 @@ namespace LORVEVEL.Services {
                 // share the same start row.
                 rowCounter++;
                 ws.Row(rowCounter).Height = 16;
-                var cellss = new List<string>();
+                var lockedCellNames = new List<string>();
                 ws.Column("A").Width = 3;
                 ws.Column("B").Width = 35;
                 if (item.Rows.Length > 0) {
@@ -734,8 +730,7 @@ namespace LORVEVEL.Services {
 
                 // Project
                 var cell = ws.Cell("B2");
-                var header1 = "Project: " + TheProject.Name;
-                cell.Value = header1;
+                cell.Value = "Project: " + TheProject.Name;
                 cell.Style.Font.FontName = "Century Gothic";
                 cell.Style.Font.FontSize = 12d;
                 cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -747,22 +742,21 @@ namespace LORVEVEL.Services {
                 var alterRange = ws.Range("C2:E2");
                 alterRange.Merge();
                 // Data Date
-                var cell2 = ws.Cell("B3");
-                var formattedKey = "Data Date: " + this.Snapshot.DataDate.ToString(this.DateFormatString);
-                cell2.Value = formattedKey;
-                cell2.Style.Font.FontName = "Century Gothic";
-                cell2.Style.Font.FontSize = 12d;
-                cell2.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-                cell2.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
-                cell2.GetRichText().Substring(11).SetBold();
+                var dataDateCell = ws.Cell("B3");
+                dataDateCell.Value = "Data Date: " + this.Snapshot.DataDate.ToString(this.DateFormatString);
+                dataDateCell.Style.Font.FontName = "Century Gothic";
+                dataDateCell.Style.Font.FontSize = 12d;
+                dataDateCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                dataDateCell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
+                dataDateCell.GetRichText().Substring(11).SetBold();
                 // Run Date
-                var cell3 = ws.Cell("C3");
-                cell3.Value = "Report Run: " + System.DateTime.Now.ToString(this.DateFormatString);
-                cell3.Style.Font.FontName = "Century Gothic";
-                cell3.Style.Font.FontSize = 12d;
-                cell3.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-                cell3.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
-                cell3.GetRichText().Substring(12).SetBold();
+                var runDateCell = ws.Cell("C3");
+                runDateCell.Value = "Report Run: " + System.DateTime.Now.ToString(this.DateFormatString);
+                runDateCell.Style.Font.FontName = "Century Gothic";
+                runDateCell.Style.Font.FontSize = 12d;
+                runDateCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                runDateCell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
+                runDateCell.GetRichText().Substring(12).SetBold();
                 if (item.Rows.Length > 0) {
                     alterRange = ws.Range("C3:D3");
                 } else {
@@ -770,42 +764,42 @@ namespace LORVEVEL.Services {
                 }
                 alterRange.Merge();
                 // Metric Name
-                var cell4 = ws.Cell("B5");
-                DrawScoreSymbol(cell4, item.ScoreColor);
+                var nameCell = ws.Cell("B5");
+                DrawScoreSymbol(nameCell, item.ScoreColor);
                 // The name and score are appended after the grade dot. For an ungraded item the
                 // cell value starts empty, so the text begins with a space.
-                cell4.Value = cell4.Value + " " + item.Name;
-                cell4.Value = cell4.Value + ": " + item.Score;
-                cell4.Style.Font.FontName = "Century Gothic";
-                cell4.Style.Font.FontSize = 14d;
-                cell4.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-                cell4.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
-                cell4.Style.Font.Bold = true;
-                cellss.Add("B5");
+                nameCell.Value = nameCell.Value + " " + item.Name;
+                nameCell.Value = nameCell.Value + ": " + item.Score;
+                nameCell.Style.Font.FontName = "Century Gothic";
+                nameCell.Style.Font.FontSize = 14d;
+                nameCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                nameCell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Bottom;
+                nameCell.Style.Font.Bold = true;
+                lockedCellNames.Add("B5");
                 // Score History header
-                var cell5 = ws.Cell("B" + rowCounter.ToString());
-                cell5.Value = "Score History";
-                cell5.Style.Font.FontName = "Century Gothic";
-                cell5.Style.Font.FontSize = 12d;
-                cell5.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-                cell5.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
+                var historyHeaderCell = ws.Cell("B" + rowCounter.ToString());
+                historyHeaderCell.Value = "Score History";
+                historyHeaderCell.Style.Font.FontName = "Century Gothic";
+                historyHeaderCell.Style.Font.FontSize = 12d;
+                historyHeaderCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                historyHeaderCell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
                 // Sparkline history
-                var cell6 = ws.Cell("B" + (rowCounter + 1).ToString());
-                DrawScoreHistory(cell6, ws, item.MetricSeries!, rowItem);
-                cellss.Add("B" + (rowCounter + 1).ToString());
+                var historyCell = ws.Cell("B" + (rowCounter + 1).ToString());
+                DrawScoreHistory(historyCell, ws, item.MetricSeries!, itemNumber);
+                lockedCellNames.Add("B" + (rowCounter + 1).ToString());
                 // Sparkline Graphic
                 ws.Range("B" + rowCounter.ToString(), "B" + (rowCounter + 2).ToString()).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                 if (!item.ScoreColor.Equals(XLColor.White)) {
                     // Grading scheme graphic
-                    var cell7 = ws.Cell("B" + (rowCounter + 4).ToString());
-                    cell7.Value = "Threshold";
-                    cell7.Style.Font.FontName = "Century Gothic";
-                    cell7.Style.Font.FontSize = 12d;
-                    cell7.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-                    cell7.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
-                    var cell8 = ws.Cell("B" + (rowCounter + 5).ToString());
-                    DrawThreshold(cell8, ws, item.MetricSeries!, rowItem, false);
-                    cellss.Add("B" + (rowCounter + 5).ToString());
+                    var thresholdHeaderCell = ws.Cell("B" + (rowCounter + 4).ToString());
+                    thresholdHeaderCell.Value = "Threshold";
+                    thresholdHeaderCell.Style.Font.FontName = "Century Gothic";
+                    thresholdHeaderCell.Style.Font.FontSize = 12d;
+                    thresholdHeaderCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                    thresholdHeaderCell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
+                    var thresholdCell = ws.Cell("B" + (rowCounter + 5).ToString());
+                    DrawThreshold(thresholdCell, ws, item.MetricSeries!, itemNumber, false);
+                    lockedCellNames.Add("B" + (rowCounter + 5).ToString());
                     ws.Range("B" + (rowCounter + 4).ToString(), "B" + (rowCounter + 6).ToString()).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                 }
                 // unlock all cells
@@ -813,7 +807,7 @@ namespace LORVEVEL.Services {
                     unlockCell.Style.Protection.SetLocked(false);
                 }
                 // lock from list
-                foreach (var lockCell in cellss) {
+                foreach (var lockCell in lockedCellNames) {
                     ws.Cell(lockCell).Style.Protection.SetLocked(true);
                 }
                 ws.Protect();
@@ -906,18 +900,18 @@ namespace LORVEVEL.Services {
             detailws.Cell("F" + startrow.ToString()).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
             var currColumn = "";
             var colWidth = 30;
-            var modifyHAlign = false;
-            var colHA = XLAlignmentHorizontalValues.Left;
+            var wrapText = false;
+            var colAlignment = XLAlignmentHorizontalValues.Left;
             foreach (var column in columns) {
                 currColumn = this.GetColumnLetter(colCounter);
-                (colWidth, colHA, modifyHAlign) = GetColumnWidthAndAlignment(column);
+                (colWidth, colAlignment, wrapText) = GetColumnWidthAndAlignment(column);
                 detailws.Column(currColumn).Width = colWidth;
                 detailws.Cell(currColumn + startrow.ToString()).Value = GetDescriptionFromEnum(column);
-                detailws.Cell(currColumn + startrow.ToString()).Style.Alignment.Horizontal = colHA;
+                detailws.Cell(currColumn + startrow.ToString()).Style.Alignment.Horizontal = colAlignment;
                 colCounter++;
             }
             // Print out table data
-            foreach (var i in rows) {
+            foreach (var row in rows) {
                 detailws.Row(currentRow).Height = 30;
                 var rowDetailstring = "D" + currentRow.ToString() + ":" + colString + currentRow.ToString();
                 // Zebra striping is keyed to the absolute worksheet row, not the row's index in
@@ -928,30 +922,30 @@ namespace LORVEVEL.Services {
                 detailws.Range(rowDetailstring).Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
                 detailws.Range(rowDetailstring).Style.Font.FontName = "Century Gothic";
                 detailws.Range(rowDetailstring).Style.Font.FontSize = 12;
-                detailws.Cell("D" + currentRow.ToString()).Value = i.ActivityName;
-                detailws.Cell("E" + currentRow.ToString()).SetValue(i.ActivityId);
-                detailws.Cell("F" + currentRow.ToString()).SetValue(i.ActivityType);
+                detailws.Cell("D" + currentRow.ToString()).Value = row.ActivityName;
+                detailws.Cell("E" + currentRow.ToString()).SetValue(row.ActivityId);
+                detailws.Cell("F" + currentRow.ToString()).SetValue(row.ActivityType);
                 colCounter = 7;
                 foreach (var column in columns) {
                     currColumn = GetColumnLetter(colCounter);
-                    (colWidth, colHA, modifyHAlign) = GetColumnWidthAndAlignment(column);
+                    (colWidth, colAlignment, wrapText) = GetColumnWidthAndAlignment(column);
                     var cell = detailws.Cell(currColumn + currentRow.ToString());
                     try {
-                        cell.SetValue(GetRowValue(i, column));
+                        cell.SetValue(GetRowValue(row, column));
                     } catch (Exception ex) {
                         // Excel holds at most 32767 characters per cell. Overlong text is cut to
                         // 32760 characters plus "...", which keeps it under the limit. Any other
                         // SetValue failure leaves the cell empty.
-                        if (GetRowValue(i, column).Length > 32767) {
-                            cell.Value = GetRowValue(i, column).Substring(0, 32760) + "...";
+                        if (GetRowValue(row, column).Length > 32767) {
+                            cell.Value = GetRowValue(row, column).Substring(0, 32760) + "...";
                         }
                     }
-                    cell.Style.Alignment.Horizontal = colHA;
-                    cell.Style.Alignment.WrapText = modifyHAlign;
+                    cell.Style.Alignment.Horizontal = colAlignment;
+                    cell.Style.Alignment.WrapText = wrapText;
                     // Wrapped columns need the row to grow. AdjustToContents followed by
                     // ClearHeight drops the fixed 30-point height, so Excel can size the row
                     // itself on open.
-                    if (modifyHAlign == true) {
+                    if (wrapText == true) {
                         detailws.Row(currentRow).AdjustToContents();
                         detailws.Row(currentRow).ClearHeight();
                     }
@@ -963,8 +957,8 @@ namespace LORVEVEL.Services {
             colCounter = 7;
             foreach (var column in columns) {
                 currColumn = this.GetColumnLetter(colCounter);
-                (colWidth, colHA, modifyHAlign) = GetColumnWidthAndAlignment(column);
-                if (modifyHAlign) {
+                (colWidth, colAlignment, wrapText) = GetColumnWidthAndAlignment(column);
+                if (wrapText) {
                     detailws.Column(currColumn).AdjustToContents();
                 }
                 colCounter++;
@@ -980,11 +974,11 @@ namespace LORVEVEL.Services {
         /// is none.
         /// </summary>
         private static string GetDescriptionFromEnum(Enum value) {
-            DescriptionAttribute[] attribute = (DescriptionAttribute[])value
+            DescriptionAttribute[] attributes = (DescriptionAttribute[])value
     .GetType()
     .GetField(value.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false);
 
-            return attribute.Length > 0 ? attribute[0].Description : value.ToString();
+            return attributes.Length > 0 ? attributes[0].Description : value.ToString();
         }
 
         public string SplitCamelCaseString(string input) {
@@ -1047,90 +1041,90 @@ namespace LORVEVEL.Services {
             }
         }
 
-        private string GetRowValue(OutputDetailRow r, Column column) {
+        private string GetRowValue(OutputDetailRow row, Column column) {
             switch (column) {
                 case Column.ActualStart:
-                    return r.ActualStart != DateTime.MinValue ? r.ActualStart.ToString(DateFormatString) : string.Empty;
+                    return row.ActualStart != DateTime.MinValue ? row.ActualStart.ToString(DateFormatString) : string.Empty;
                 case Column.ActualFinish:
-                    return r.ActualFinish != DateTime.MinValue ? r.ActualFinish.ToString(DateFormatString) : string.Empty;
+                    return row.ActualFinish != DateTime.MinValue ? row.ActualFinish.ToString(DateFormatString) : string.Empty;
                 case Column.PlannedFinish:
-                    return r.PlannedFinish != DateTime.MinValue ? r.PlannedFinish.ToString(DateFormatString) : string.Empty;
+                    return row.PlannedFinish != DateTime.MinValue ? row.PlannedFinish.ToString(DateFormatString) : string.Empty;
                 case Column.CalculatedFieldsFinish:
-                    return r.CalculatedFieldsFinish != DateTime.MinValue ? r.CalculatedFieldsFinish.ToString(DateFormatString) : string.Empty;
+                    return row.CalculatedFieldsFinish != DateTime.MinValue ? row.CalculatedFieldsFinish.ToString(DateFormatString) : string.Empty;
                 case Column.CalculatedFieldsStart:
-                    return r.CalculatedFieldsStart != DateTime.MinValue ? r.CalculatedFieldsStart.ToString(DateFormatString) : string.Empty;
+                    return row.CalculatedFieldsStart != DateTime.MinValue ? row.CalculatedFieldsStart.ToString(DateFormatString) : string.Empty;
                 case Column.BaselinePlannedFinish:
-                    return r.BaselinePlannedFinish != DateTime.MinValue ? r.BaselinePlannedFinish.ToString(DateFormatString) : string.Empty;
+                    return row.BaselinePlannedFinish != DateTime.MinValue ? row.BaselinePlannedFinish.ToString(DateFormatString) : string.Empty;
                 case Column.BaselinePlannedStart:
-                    return r.BaselinePlannedStart != DateTime.MinValue ? r.BaselinePlannedStart.ToString(DateFormatString) : string.Empty;
+                    return row.BaselinePlannedStart != DateTime.MinValue ? row.BaselinePlannedStart.ToString(DateFormatString) : string.Empty;
                 case Column.PreviousActualFinish:
-                    return r.PreviousActualFinish != DateTime.MinValue ? r.PreviousActualFinish.ToString(DateFormatString) : string.Empty;
+                    return row.PreviousActualFinish != DateTime.MinValue ? row.PreviousActualFinish.ToString(DateFormatString) : string.Empty;
                 case Column.PreviousActualStart:
-                    return r.PreviousActualStart != DateTime.MinValue ? r.PreviousActualStart.ToString(DateFormatString) : string.Empty;
+                    return row.PreviousActualStart != DateTime.MinValue ? row.PreviousActualStart.ToString(DateFormatString) : string.Empty;
 
                 case Column.OriginalDuration:
-                    return r.OriginalDuration;
+                    return row.OriginalDuration;
                 case Column.RemainingDuration:
-                    return r.RemainingDuration;
+                    return row.RemainingDuration;
                 case Column.CalculatedFieldsTotalFloat:
-                    return r.CalculatedFieldsTotalFloat;
+                    return row.CalculatedFieldsTotalFloat;
                 case Column.PreviousRemainingDuration:
-                    return r.PreviousRemainingDuration;
+                    return row.PreviousRemainingDuration;
                 case Column.PreviousOriginalDuration:
-                    return r.PreviousOriginalDuration;
+                    return row.PreviousOriginalDuration;
 
                 case Column.Predecessors:
-                    return convertMessageToActivityValues(r.Predecessors, "Predecessor Relationship");
+                    return convertMessageToActivityValues(row.Predecessors, "Predecessor Relationship");
                 case Column.PredecessorActivityType:
-                    return convertMessageToActivityValues(r.PredecessorActivityType, "Predecessor Activity Type");
+                    return convertMessageToActivityValues(row.PredecessorActivityType, "Predecessor Activity Type");
                 case Column.PredecessorActualFinish:
-                    return convertMessageToActivityValues(r.PredecessorActualFinish, "Predecessor Actual Finish");
+                    return convertMessageToActivityValues(row.PredecessorActualFinish, "Predecessor Actual Finish");
                 case Column.Successors:
-                    return convertMessageToActivityValues(r.Successors, "Successor Relationship");
+                    return convertMessageToActivityValues(row.Successors, "Successor Relationship");
                 case Column.PreviousPredecessors:
-                    return convertMessageToActivityValues(r.PreviousPredecessors, "Predecessor Relationship");
+                    return convertMessageToActivityValues(row.PreviousPredecessors, "Predecessor Relationship");
                 case Column.PreviousSuccessors:
-                    return convertMessageToActivityValues(r.PreviousSuccessors, "Successor Relationship");
+                    return convertMessageToActivityValues(row.PreviousSuccessors, "Successor Relationship");
                 case Column.SuccessorActualFinish:
-                    return convertMessageToActivityValues(r.SuccessorActualFinish, "Successor Actual Finish");
+                    return convertMessageToActivityValues(row.SuccessorActualFinish, "Successor Actual Finish");
                 case Column.SuccessorActualStart:
-                    return convertMessageToActivityValues(r.SuccessorActualStart, "Successor Actual Start");
+                    return convertMessageToActivityValues(row.SuccessorActualStart, "Successor Actual Start");
                 case Column.SuccessorCalculatedFieldsStart:
-                    return convertMessageToActivityValues(r.SuccessorCalculatedFieldsStart, "Successor Start");
+                    return convertMessageToActivityValues(row.SuccessorCalculatedFieldsStart, "Successor Start");
                 case Column.SuccessorCalculatedFieldsFinish:
-                    return convertMessageToActivityValues(r.SuccessorCalculatedFieldsFinish, "Successor Finish");
+                    return convertMessageToActivityValues(row.SuccessorCalculatedFieldsFinish, "Successor Finish");
                 case Column.SuccessorActivityType:
-                    return convertMessageToActivityValues(r.SuccessorActivityType, "Successor Activity Type");
+                    return convertMessageToActivityValues(row.SuccessorActivityType, "Successor Activity Type");
 
                 case Column.ActivityConstraint:
-                    return r.ActivityConstraint;
+                    return row.ActivityConstraint;
                 case Column.WBS:
-                    return r.WBS;
+                    return row.WBS;
                 default:
                     return "";
             }
         }
 
-        public static string convertMessageToActivityValues(string x, string title) {
+        public static string convertMessageToActivityValues(string message, string title) {
             var messages = new List<String>();
             // Related-activity entries are joined with "**||**". Each entry is matched
             // independently, and the matching ones are joined with "; ".
-            foreach (var m in x.Split("**||**").ToList()) {
+            foreach (var entry in message.Split("**||**").ToList()) {
                 var rx = new Regex("^CODE:(.*)NAME:(.*)VALUE:(.*)TITLE:(.*)");
-                var matches = rx.Match(m.Trim());
+                var match = rx.Match(entry.Trim());
                 // The pattern has four capture groups, so a successful match always reports 5
                 // groups and a failed match still reports 5. The Count == 4 branch is never taken,
                 // and an entry that does not match still lands in the 5-group branch with empty
                 // captures.
-                if (matches.Groups.Count == 4) {
-                    messages.Add("Activity ID: " + matches.Groups[1].Value + ", " + title + ": --");
-                } else if (matches.Groups.Count == 5) {
+                if (match.Groups.Count == 4) {
+                    messages.Add("Activity ID: " + match.Groups[1].Value + ", " + title + ": --");
+                } else if (match.Groups.Count == 5) {
 
-                    messages.Add("Activity ID: " + matches.Groups[1].Value + ", " + title + ": " + (matches.Groups[3].Value.Trim() == "N/A" ? "--" : matches.Groups[3].Value.Trim()));
+                    messages.Add("Activity ID: " + match.Groups[1].Value + ", " + title + ": " + (match.Groups[3].Value.Trim() == "N/A" ? "--" : match.Groups[3].Value.Trim()));
                 } else {
                     // If an entry lands here, its trimmed text replaces the whole cell value and
                     // the messages gathered so far are dropped.
-                    return m.Trim();
+                    return entry.Trim();
                 }
             }
             return string.Join("; ", messages);
