@@ -279,7 +279,7 @@ public class DataProcurer
 
         var inputsTotal = 0.0;
         var calculationTotal = 0.0;
-        var snapshotstotal = 0.0;
+        var snapshotsTotal = 0.0;
         MetricSettings metricSettings = new MetricSettings();
         var metricsConfigurationSettings = persistenceService.ReadAllConfigurationSettings();
         if (metricsConfigurationSettings != null)
@@ -336,7 +336,7 @@ public class DataProcurer
 
                 if (schedule != null)
                 {
-                    var sw1 = Stopwatch.StartNew();
+                    var inputsStopwatch = Stopwatch.StartNew();
                     currentSchedule = new(schedule);
                     var previousSnapshot = selectPreviousSnapshot(snapshots, snapshot);
                     // Returning the same snapshot is how selectPreviousSnapshot signals that there
@@ -353,13 +353,13 @@ public class DataProcurer
                     var baselineSnapshot = selectBaselineSnapshot(snapshots, snapshot);
                     var (baseline, _) = GetScheduleFromProjectInfo(baselineSnapshot.ProjectInfo);
                     baselineSchedule = new(baseline);
-                    sw1.Stop();
-                    inputsTotal += sw1.ElapsedMilliseconds;
+                    inputsStopwatch.Stop();
+                    inputsTotal += inputsStopwatch.ElapsedMilliseconds;
 
-                    var sw2 = Stopwatch.StartNew();
+                    var calculationStopwatch = Stopwatch.StartNew();
                     var calculation = metric.Calculate(currentSchedule, previousSchedule, baselineSchedule, metricSettings);
-                    sw2.Stop();
-                    calculationTotal += sw2.ElapsedMilliseconds;
+                    calculationStopwatch.Stop();
+                    calculationTotal += calculationStopwatch.ElapsedMilliseconds;
 
                     var grade = gradingScheme.Grade(calculation.NumericValue);
                     return new EvaluatedMetricSeries.Sample(calculation, grade, currentSchedule.MappedCodeToId);
@@ -375,7 +375,7 @@ public class DataProcurer
 
             sw.Stop();
             Console.WriteLine(">>> snapshots in metric " + metric.Name + ": " + sw.ElapsedMilliseconds.ToString());
-            snapshotstotal += sw.ElapsedMilliseconds;
+            snapshotsTotal += sw.ElapsedMilliseconds;
 
             lock (listErrors)
             {
