@@ -67,13 +67,13 @@ namespace LORVEVEL.Metrics
 
             // Only unfinished work activities are considered; WBS, LOE and both milestone types
             // are excluded.
-            var incompleteNullifiedActivities = activities.Where(a => a.ActualFinish.IsNone && a.ActivityType != ActivityType.WBS && a.ActivityType != ActivityType.LOE && a.ActivityType != ActivityType.Milestone
+            var incompleteActivities = activities.Where(a => a.ActualFinish.IsNone && a.ActivityType != ActivityType.WBS && a.ActivityType != ActivityType.LOE && a.ActivityType != ActivityType.Milestone
                         && a.ActivityType != ActivityType.FreeFloatingMilestone).ToImmutableArray();
-            double i = 0;
+            double minTotalFloat = 0;
             //check the project's critical path setting: total float threshold, else longest path.
             if (LanguageInterop.IsTotalFloatMinutesAtMost(currentSchedule.ProjectInfo.CriticalPathType, out int thresholdValue))
             {
-                var activityassociatedwithcriticalpath = incompleteNullifiedActivities.Where(a => calculatedFields[a.Id].TotalFloat.IsSome
+                var activityassociatedwithcriticalpath = incompleteActivities.Where(a => calculatedFields[a.Id].TotalFloat.IsSome
                  && calculatedFields[a.Id].TotalFloat.Value <= thresholdValue);
                 if (activityassociatedwithcriticalpath.ToImmutableArray().Length == 0)
                 {
@@ -82,32 +82,32 @@ namespace LORVEVEL.Metrics
                     // Min float and latest planned finish are read with .Value, so every critical
                     // activity needs a planned finish; both branches keep only those with a total
                     // float.
-                    i = activityassociatedwithcriticalpath.Min(a => calculatedFields[a.Id].TotalFloat.Value);
+                    minTotalFloat = activityassociatedwithcriticalpath.Min(a => calculatedFields[a.Id].TotalFloat.Value);
                     var latestcritutilizedactivity = activityassociatedwithcriticalpath.OrderBy(a => a.PlannedFinish.Value).Last();
-                    var cols = new List<int>() { latestcritutilizedactivity.Id };
+                    var foundActivityIds = new List<int>() { latestcritutilizedactivity.Id };
                     var numberofworkingmintues = Calendars.getWorkingMinutesBetween(calendar, statusDate, latestcritutilizedactivity.PlannedFinish.Value);
                     // If the working minutes come out as 0, the division yields infinity or NaN.
-                    var metricResult = ((double)numberofworkingmintues + i) / numberofworkingmintues;
+                    var metricResult = ((double)numberofworkingmintues + minTotalFloat) / numberofworkingmintues;
                     stopwatch.Stop();
-                    return new ActivityDoubleCalculation(metricResult, cols.ToImmutableArray(), stopwatch.ElapsedMilliseconds);
+                    return new ActivityDoubleCalculation(metricResult, foundActivityIds.ToImmutableArray(), stopwatch.ElapsedMilliseconds);
             }
             else
             {
                 if (currentSchedule.ProjectInfo.CriticalPathType.IsLongestPath)
                 {
-                    var activityassociatedwithcriticalpath = incompleteNullifiedActivities.Where(a => calculatedFields[a.Id].IsOnLongestPath.IsValueSome
+                    var activityassociatedwithcriticalpath = incompleteActivities.Where(a => calculatedFields[a.Id].IsOnLongestPath.IsValueSome
                     && calculatedFields[a.Id].IsOnLongestPath.Value == true && calculatedFields[a.Id].TotalFloat.IsSome);
                     if (activityassociatedwithcriticalpath.ToImmutableArray().Length == 0)
                     {
                         return new ActivityDoubleCalculation(0, ImmutableArray.ToImmutableArray<int>(Enumerable.Empty<int>()), stopwatch.ElapsedMilliseconds);
                     }
-                    i = activityassociatedwithcriticalpath.Min(a => calculatedFields[a.Id].TotalFloat.Value);
+                    minTotalFloat = activityassociatedwithcriticalpath.Min(a => calculatedFields[a.Id].TotalFloat.Value);
                     var latestcritutilizedactivity = activityassociatedwithcriticalpath.OrderBy(a => a.PlannedFinish.Value).Last();
-                    var cols = new List<int>() { latestcritutilizedactivity.Id };
+                    var foundActivityIds = new List<int>() { latestcritutilizedactivity.Id };
                     var numberofworkingmintues = Calendars.getWorkingMinutesBetween(calendar, statusDate, latestcritutilizedactivity.PlannedFinish.Value);
-                    var metricResult = ((double)numberofworkingmintues + i) / numberofworkingmintues;
+                    var metricResult = ((double)numberofworkingmintues + minTotalFloat) / numberofworkingmintues;
                     stopwatch.Stop();
-                    return new ActivityDoubleCalculation(metricResult, cols.ToImmutableArray(), stopwatch.ElapsedMilliseconds);
+                    return new ActivityDoubleCalculation(metricResult, foundActivityIds.ToImmutableArray(), stopwatch.ElapsedMilliseconds);
 
                 }
                 return new ActivityDoubleCalculation(0, ImmutableArray.ToImmutableArray<int>(Enumerable.Empty<int>()), stopwatch.ElapsedMilliseconds);

@@ -32,7 +32,7 @@ namespace LORVEVEL.Metrics
             var currentSchedule = currentInput.Schedule;
             var activities = currentSchedule.Activities;
             var successors = currentSchedule.Successors;
-            var submetticsIds = new List<int>();
+            var flaggedIds = new List<int>();
             foreach (var activity in activities)
             {
 
@@ -41,7 +41,7 @@ namespace LORVEVEL.Metrics
                     // Mandatory constraints are flagged regardless of their logic.
                     if (activity.ActivityConstraint.IsMandatoryFinish || activity.ActivityConstraint.IsMandatoryStart)
                     {
-                        submetticsIds.Add(activity.Id);
+                        flaggedIds.Add(activity.Id);
                         continue;
                     }
                     var successorsrelationship = successors[activity.Id];
@@ -51,12 +51,12 @@ namespace LORVEVEL.Metrics
                     {
                         if (!successorsrelationship.Any(s => s.RelType == RelationshipType.FinishFinish || s.RelType == RelationshipType.FinishStart))
                         {
-                            submetticsIds.Add(activity.Id);
+                            flaggedIds.Add(activity.Id);
                         }
                     }
                 }
             }
-            var foundActivityIds = submetticsIds.ToImmutableArray();
+            var foundActivityIds = flaggedIds.ToImmutableArray();
             var metricResult = foundActivityIds.Length;
             stopwatch.Stop();
             return new ActivityCountCalculation(metricResult, foundActivityIds, stopwatch.ElapsedMilliseconds);

@@ -66,11 +66,11 @@ public class ForecastDatesRidingStatusDate06A506c : IMetric
 
 
         //Total Activities involved in the calculation
-        var allActivivityIds = currentActivitiesDictionary.Where(a => a.ActivityType != Primavera.ActivityType.WBS && a.ActivityType != Primavera.ActivityType.LOE && a.ActualFinish.IsNone)
+        var openActivities = currentActivitiesDictionary.Where(a => a.ActivityType != Primavera.ActivityType.WBS && a.ActivityType != Primavera.ActivityType.LOE && a.ActualFinish.IsNone)
             .ToImmutableArray();
 
         // This early return also keeps the later division from dividing by zero.
-        if (allActivivityIds.Length == 0)
+        if (openActivities.Length == 0)
         {
             return new ActivityPercentageCalculation(0, ImmutableArray<int>.Empty, 0);
         }
@@ -145,7 +145,7 @@ public class ForecastDatesRidingStatusDate06A506c : IMetric
 
         // The denominator is every open, non-WBS, non-LOE activity, including those excluded for
         // past dates or a missing previous match.
-        var result = (double)activityIdsStartedWithForecastDateStatusDate.Length / allActivivityIds.Length;
+        var result = (double)activityIdsStartedWithForecastDateStatusDate.Length / openActivities.Length;
 
         stopwatch.Stop();
         return new ActivityPercentageCalculation(result, activityIdsStartedWithForecastDateStatusDate, stopwatch.ElapsedMilliseconds);

@@ -45,7 +45,7 @@ public class IncompleteCriticalActivities : IMetric
         TypedIndexArray<ActivityCalculatedFields> calculatedFields = schedule.ActivityCalculatedFields;
         // Activities with no computed total float are dropped here, so both the critical count and
         // the denominator only cover activities that have a float value.
-        var incompleteActivityIDs = 
+        var incompleteActivities = 
             from a in activities
             where
                 a.ActualFinish.IsNone
@@ -54,8 +54,8 @@ public class IncompleteCriticalActivities : IMetric
                 && calculatedFields[a.Id].TotalFloat.IsSome
             select a;
         
-        var incompleteActivityIDs2 = incompleteActivityIDs.ToImmutableArray();
-        var incompleteActivityCount = incompleteActivityIDs2.Length;
+        var incompleteActivityArray = incompleteActivities.ToImmutableArray();
+        var incompleteActivityCount = incompleteActivityArray.Length;
 
         // Final return
         int thresholdValue;
@@ -67,14 +67,14 @@ public class IncompleteCriticalActivities : IMetric
             out thresholdValue))
         {
             // Total Float <= Value
-            criticalActivityIDs = incompleteActivityIDs2
+            criticalActivityIDs = incompleteActivityArray
                 .Where(a => calculatedFields[a.Id].TotalFloat.Value <= thresholdValue)
                 .Select(a => a.Id).ToList();
         }
         else
         {
             // Longest Path
-            criticalActivityIDs = incompleteActivityIDs2
+            criticalActivityIDs = incompleteActivityArray
                 .Where(a => calculatedFields[a.Id].IsOnLongestPath.IsValueSome && calculatedFields[a.Id].IsOnLongestPath.Value)
                 .Select(a => a.Id).ToList();
         }

@@ -31,15 +31,15 @@ namespace LORVEVEL.Metrics
 
             // Every LoE activity is returned, including completed ones and with no WBS filter, so
             // the count always equals the array length.
-            var fossilFuelDependents = currentInput.Schedule.Activities
+            var loeActivityIds = currentInput.Schedule.Activities
                 .Where(a => a.ActivityType == ActivityType.LoE)
                 .Select(t => t.Id).ToImmutableArray();
             
-            var count = fossilFuelDependents.Length;
+            var count = loeActivityIds.Length;
             
             watch.Stop();
 
-            return new ActivityCountCalculation(count, fossilFuelDependents, watch.ElapsedMilliseconds);
+            return new ActivityCountCalculation(count, loeActivityIds, watch.ElapsedMilliseconds);
         }
     }
 }

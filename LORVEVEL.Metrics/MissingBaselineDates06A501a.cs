@@ -29,7 +29,7 @@ public class MissingBaselineDates06A501a : IMetric
         var scheduleBaseline = baselineInput.Schedule;
         // Maps an activity code to an index into the baseline activity array, which is how current
         // activities are paired with baseline ones.
-        var oldToNewCodeDictionary = baselineInput.MappedCodeToId;
+        var baselineCodeDictionary = baselineInput.MappedCodeToId;
         
         var activities = scheduleCurrent.Activities;
         var baselineActivities = scheduleBaseline.Activities;
@@ -45,7 +45,7 @@ public class MissingBaselineDates06A501a : IMetric
 
         // The deferred query runs once for this count and once for the loop, so both use the same
         // filter.
-        var difScheduleActivityCount = activitiesInSchedule.ToImmutableArray().Length;
+        var scheduleActivityCount = activitiesInSchedule.ToImmutableArray().Length;
         
         
         List<int> activitiesWithoutBaselineData = new List<int>();
@@ -55,7 +55,7 @@ public class MissingBaselineDates06A501a : IMetric
                 
             // A code missing from the map counts as missing baseline data, just like a matched
             // activity with a missing date.
-            if (oldToNewCodeDictionary.TryGetValue(activity.Code, out activityIndexBaseline))
+            if (baselineCodeDictionary.TryGetValue(activity.Code, out activityIndexBaseline))
             {
                 // If exists in the baseline. Check dates
                 var activityBaseline = baselineActivities[activityIndexBaseline];
@@ -80,7 +80,7 @@ public class MissingBaselineDates06A501a : IMetric
 
 
         // For example, 2 of 40 activities lacking baseline dates gives 0.05.
-        var resultsPercentage = difScheduleActivityCount == 0 ? 0 : (double)totalMissingActivitiesCount / (double)difScheduleActivityCount;
+        var resultsPercentage = scheduleActivityCount == 0 ? 0 : (double)totalMissingActivitiesCount / (double)scheduleActivityCount;
         watch.Stop();
         return new ActivityPercentageCalculation(resultsPercentage, activitiesWithoutBaselineData.ToImmutableArray(), watch.ElapsedMilliseconds);
     }

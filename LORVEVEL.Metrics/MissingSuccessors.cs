@@ -37,30 +37,30 @@ public class MissingSuccessors : IMetric
         var successors = currentSchedule.Successors;
 
         var activities = currentSchedule.Activities;
-        var activitiesWithCount = new List<int>();
+        var activitiesWithoutSuccessors = new List<int>();
 
         // Counts the denominator: activities with no actual finish that are not LOE or WBS, the
         // same filter EvaluateActivity applies.
-        var meps = 0;
+        var openActivityCount = 0;
 
         foreach (var activity in activities)
         {
             if (EvaluateActivity(activity))
-                activitiesWithCount.Add(activity.Id);
+                activitiesWithoutSuccessors.Add(activity.Id);
 
             if (activity.ActualFinish.IsNone
                 && activity.ActivityType != ActivityType.LOE
                 && activity.ActivityType != ActivityType.WBS)
             {
-                meps += 1;
+                openActivityCount += 1;
             }
         }
 
-        var result = ImmutableArray.ToImmutableArray(activitiesWithCount);
+        var result = ImmutableArray.ToImmutableArray(activitiesWithoutSuccessors);
 
         // With no open activities the share is 0 instead of a division by zero; 3 flagged of 12
         // open gives 0.25.
-        var percent = meps == 0 ? 0 : (double)result.Length / meps;
+        var percent = openActivityCount == 0 ? 0 : (double)result.Length / openActivityCount;
 
         sw.Stop();
         return new ActivityPercentageCalculation(percent, result, sw.ElapsedMilliseconds);

@@ -40,15 +40,15 @@ namespace LORVEVEL.Metrics
             DateTime statusDate = schedule.ProjectInfo.DataDate.IsSome ? 
                 schedule.ProjectInfo.DataDate.Value : DateTime.MinValue;
 
-            ImmutableArray<Activity> setB = activities
+            ImmutableArray<Activity> nonWbsActivities = activities
                 .Where(a => a.ActivityType != ActivityType.WBS)
                 .ToImmutableArray();
-            ImmutableArray<int> baseline = setB.Select(t => t.Id).ToImmutableArray();
-            int denominator = baseline.Length;
+            ImmutableArray<int> nonWbsActivityIds = nonWbsActivities.Select(t => t.Id).ToImmutableArray();
+            int denominator = nonWbsActivityIds.Length;
 
             // Activities with no calculated start never count; a start equal to the data date does
             // not count either.
-            ImmutableArray<int> subset = baseline.Where(a => 
+            ImmutableArray<int> subset = nonWbsActivityIds.Where(a => 
                 calculatedFields[a].Start.IsSome && 
                 calculatedFields[a].Start.Value.CompareTo(statusDate) < 0
             ).ToImmutableArray();

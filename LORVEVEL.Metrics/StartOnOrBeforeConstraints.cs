@@ -33,12 +33,12 @@ namespace LORVEVEL.Metrics
 
             // Kept lazy, so the filter runs once here for the subset and again for the
             // denominator.
-            IEnumerable<Activity> setB = currentInput.Schedule.Activities
+            IEnumerable<Activity> openActivities = currentInput.Schedule.Activities
                 .Where(a => a.ActualFinish.IsNone
                     && a.ActivityType != ActivityType.Milestone
                     && a.ActivityType != ActivityType.WBS);
 
-            ImmutableArray<int> filteredByStartOnOrBeforeConstraints = setB
+            ImmutableArray<int> filteredByStartOnOrBeforeConstraints = openActivities
                 .Where(a =>
                 {
                     switch (a.ActivityConstraint)
@@ -57,7 +57,7 @@ namespace LORVEVEL.Metrics
                 .Select(t => t.Id)
                 .ToImmutableArray();
 
-            int denominator = setB.ToImmutableArray().Length;
+            int denominator = openActivities.ToImmutableArray().Length;
 
             // For example, 2 of 8 gives 0.25; no eligible activities gives 0.
             double metric = denominator == 0 ? 0 : (double)filteredByStartOnOrBeforeConstraints.Length / (double)denominator;
