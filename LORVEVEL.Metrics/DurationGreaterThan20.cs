@@ -31,9 +31,9 @@ namespace LORVEVEL.Metrics
 
         public bool IsConfigurable => false;
 
-        public DurationGreaterThan20(int floatTH)
+        public DurationGreaterThan20(int durationTH)
         {
-            durationThreshold = floatTH;
+            durationThreshold = durationTH;
         }
 
         public DurationGreaterThan20()
@@ -68,16 +68,16 @@ namespace LORVEVEL.Metrics
 
             // Durations are stored in minutes, so the threshold converts days to minutes: 20 days
             // at 8 hours is 20 * 8 * 60 = 9600, and only durations strictly above that count.
-            var actCountWithDurationHigherThanXDays = activities
+            var activityIdsWithDurationHigherThanXDays = activities
                 .Where(a => a.OriginalDuration > (durationThreshold * hoursPerDay * 60)).Select(t => t.Id).ToImmutableArray();
 
             var total = activities.ToImmutableArray().Length;
 
             // With no open activities the share is 0 rather than a division by zero.
-            var result = total == 0 ? 0 : (double)actCountWithDurationHigherThanXDays.Length / total;
+            var result = total == 0 ? 0 : (double)activityIdsWithDurationHigherThanXDays.Length / total;
 
             stopwatch.Stop();
-            return new ActivityPercentageCalculation(result, actCountWithDurationHigherThanXDays, stopwatch.ElapsedMilliseconds);
+            return new ActivityPercentageCalculation(result, activityIdsWithDurationHigherThanXDays, stopwatch.ElapsedMilliseconds);
         }
     }
 }

@@ -32,9 +32,9 @@ namespace LORVEVEL.Metrics
 
         public bool IsConfigurable => false;
 
-        public DurationLessThan5(int floatTH)
+        public DurationLessThan5(int durationTH)
         {
-            durationThreshold = floatTH;
+            durationThreshold = durationTH;
         }
 
         public DurationLessThan5()
@@ -69,16 +69,16 @@ namespace LORVEVEL.Metrics
 
             // Minutes comparison: 5 days at 8 hours is 5 * 8 * 60 = 2400, and only durations
             // strictly below that count, so zero-duration activities are included.
-            var actCountWithDurationHigherThanXDays = activities
+            var activityIdsWithDurationLowerThanXDays = activities
                 .Where(a => a.OriginalDuration < (durationThreshold * hoursPerDay * 60)).Select(t => t.Id).ToImmutableArray();
 
             var total = activities.ToImmutableArray().Length;
 
             // An empty set of open activities yields 0 instead of dividing by zero.
-            var result = total == 0 ? 0 : (double)actCountWithDurationHigherThanXDays.Length / total;
+            var result = total == 0 ? 0 : (double)activityIdsWithDurationLowerThanXDays.Length / total;
 
             stopwatch.Stop();
-            return new ActivityPercentageCalculation(result, actCountWithDurationHigherThanXDays, stopwatch.ElapsedMilliseconds);
+            return new ActivityPercentageCalculation(result, activityIdsWithDurationLowerThanXDays, stopwatch.ElapsedMilliseconds);
         }
 
     }

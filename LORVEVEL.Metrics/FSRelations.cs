@@ -27,7 +27,7 @@ public class FSRelations: IMetric
     {
         var stopwatch = Stopwatch.StartNew();
         // This query is lazy, so it runs again for the id set and again for the flagged list.
-        var relationshipsNotSFOrFSActivities = currentInput
+        var activitiesToCheck = currentInput
             .Schedule
             .Activities
             .Where(a =>
@@ -38,11 +38,11 @@ public class FSRelations: IMetric
                 && a.ActivityType != ActivityType.LOE
             );
 
-        var activityIdsToCheck = relationshipsNotSFOrFSActivities
+        var activityIdsToCheck = activitiesToCheck
             .Select(t => t.Id)
             .ToHashSet();
 
-        var calculatedIds = relationshipsNotSFOrFSActivities
+        var calculatedIds = activitiesToCheck
             .Select(a => a)
             .Where(activity => 
                 currentInput

@@ -27,7 +27,7 @@ public class HardConstraints: IMetric
         MetricSettings metricSettings)
     {
         var stopwatch = Stopwatch.StartNew();
-        var taskNotFSActivities = currentInput
+        var openActivities = currentInput
             .Schedule
             .Activities
             .Where(a =>
@@ -38,12 +38,12 @@ public class HardConstraints: IMetric
                 && a.ActivityType != ActivityType.LOE
             );
 
-        var calculatedIds = taskNotFSActivities
+        var calculatedIds = openActivities
             .Where(a => a.ActivityConstraint.IsMandatoryFinish || a.ActivityConstraint.IsMandatoryStart)
             .Select(t => t.Id).ToImmutableArray();
 
         // The filter query is enumerated a second time to get the denominator.
-        var totalAct = taskNotFSActivities.ToImmutableArray().Length;
+        var totalAct = openActivities.ToImmutableArray().Length;
 
         // For example, 3 constrained out of 60 gives 0.05. An empty set gives 0.
         var result = totalAct == 0 ? 0.00 : (double)calculatedIds.Length / (double)totalAct;

@@ -27,7 +27,7 @@ public class HardConstraints06A209a: IMetric
         MetricSettings metricSettings)
     {
         var stopwatch = Stopwatch.StartNew();
-        var taskNotFSActivities = currentInput
+        var openActivities = currentInput
             .Schedule
             .Activities
             .Where(a =>
@@ -36,11 +36,11 @@ public class HardConstraints06A209a: IMetric
                 && a.ActivityType != ActivityType.SummaryLevel
             );
 
-        var calculatedIds = taskNotFSActivities
+        var calculatedIds = openActivities
             .Where(a => a.ActivityConstraint.IsMandatoryFinish || a.ActivityConstraint.IsMandatoryStart)
             .Select(t => t.Id).ToImmutableArray();
 
-        var totalAct = taskNotFSActivities.ToImmutableArray().Length;
+        var totalAct = openActivities.ToImmutableArray().Length;
 
         // For example, 4 constrained out of 80 gives 0.05. With no qualifying activities the
         // result is 0.

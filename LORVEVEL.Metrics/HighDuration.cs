@@ -20,9 +20,9 @@ public class HighDuration: IMetric
     public bool IsConfigurable => false;
     private int durationThreshold;
 
-    public HighDuration(int floatTH)
+    public HighDuration(int durationTH)
     {
-        durationThreshold = floatTH;
+        durationThreshold = durationTH;
     }
 
     public HighDuration()
@@ -52,7 +52,7 @@ public class HighDuration: IMetric
         {
         }
 
-        var taskNotFSActivities = schedule
+        var openActivities = schedule
             .Activities
             .Where(a =>
                 a.ActualFinish.IsNone
@@ -62,11 +62,11 @@ public class HighDuration: IMetric
                 && a.ActivityType != ActivityType.LOE
             );
 
-        var calculatedIds = taskNotFSActivities
+        var calculatedIds = openActivities
             .Where(a => a.OriginalDuration > durationThreshold * hoursPerDay * 60)
             .Select(t => t.Id).ToImmutableArray();
 
-        var totalAct = taskNotFSActivities.ToImmutableArray().Length;
+        var totalAct = openActivities.ToImmutableArray().Length;
 
         // Share of qualifying activities over the threshold. Returns 0 when none qualify.
         var result = totalAct == 0 ? 0.00 : (double)calculatedIds.Length / (double)totalAct;

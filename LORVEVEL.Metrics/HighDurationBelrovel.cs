@@ -45,7 +45,7 @@ public class HighDurationBelrovel: IMetric
         {
         }
 
-        var taskNotFSActivities = schedule
+        var openActivities = schedule
             .Activities
             .Where(a =>
                 a.ActualFinish.IsNone
@@ -55,11 +55,11 @@ public class HighDurationBelrovel: IMetric
                 && a.ActivityType != ActivityType.LOE
             );
 
-        var calculatedIds = taskNotFSActivities
+        var calculatedIds = openActivities
             .Where(a => a.OriginalDuration > durationThreshold * hoursPerDay * 60)
             .Select(t => t.Id).ToImmutableArray();
 
-        var totalAct = taskNotFSActivities.ToImmutableArray().Length;
+        var totalAct = openActivities.ToImmutableArray().Length;
 
         // Fraction of qualifying activities over the threshold. Returns 0 when the set is empty.
         var result = totalAct == 0 ? 0.00 : (double)calculatedIds.Length / (double)totalAct;

@@ -103,10 +103,10 @@ public class ModifiedPredecessors : IMetric
 
                     // Build comparison keys including relationship type and lag
                     var previousKeys = previousPreds.Select(rel =>
-                        (PredId: previousIdToCodeDictionary[rel.PredActId], rel.RelType, rel.Lag)).ToHashSet();
+                        (PredCode: previousIdToCodeDictionary[rel.PredActId], rel.RelType, rel.Lag)).ToHashSet();
 
                     var currentKeys = currentPreds.Select(rel =>
-                        (PredId: thisIdToCodeDictionary[rel.PredActId], rel.RelType, rel.Lag)).ToHashSet();
+                        (PredCode: thisIdToCodeDictionary[rel.PredActId], rel.RelType, rel.Lag)).ToHashSet();
 
                     // With equal lengths, any current key absent from the previous set means a
                     // change. Duplicate relationships collapse in the sets and can hide a change.

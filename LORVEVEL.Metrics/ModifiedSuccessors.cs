@@ -82,10 +82,10 @@ public class ModifiedSuccessors : IMetric
                 return true;
             }
 
-            var successor = thisMonthSuccessorDictionary[a.Code];
+            var currentSuccessors = thisMonthSuccessorDictionary[a.Code];
 
             // A different relationship count is a change without comparing contents.
-            if (successor.Length != previousSuccessors.Length)
+            if (currentSuccessors.Length != previousSuccessors.Length)
             {
                 return true;
             }
@@ -97,7 +97,7 @@ public class ModifiedSuccessors : IMetric
                 RelType: rel.RelType,
                 rel.Lag)).ToHashSet();
 
-            var thisValues = successor.Select(rel => (
+            var thisValues = currentSuccessors.Select(rel => (
                 SuccCode: thisIdToCodeDictionary[rel.SuccActId],
                 RelType: rel.RelType,
                 rel.Lag)).ToHashSet();

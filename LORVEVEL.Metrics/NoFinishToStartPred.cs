@@ -46,7 +46,7 @@ public class NoFinishToStartPred : IMetric
                         a.ActualFinish.IsNone).Select(t => t.Id)
             .ToImmutableArray();
 
-        var monitoredActivitiesWithStartToStartPredecessor = predecessors
+        var monitoredActivitiesWithoutFinishToStartPredecessor = predecessors
             .Select(x => x.First().SuccActId)
             .ToList()
             .Intersect(incompleteActivities)
@@ -54,8 +54,8 @@ public class NoFinishToStartPred : IMetric
 
         // Share of incomplete activities, e.g. 3 flagged out of 12 gives 0.25; zero incomplete
         // yields 0 instead of dividing by zero.
-        var percentage = incompleteActivities.Length == 0 ? 0.0 : (double)monitoredActivitiesWithStartToStartPredecessor.Length / incompleteActivities.Length;
+        var percentage = incompleteActivities.Length == 0 ? 0.0 : (double)monitoredActivitiesWithoutFinishToStartPredecessor.Length / incompleteActivities.Length;
         sw.Stop();
-        return new ActivityPercentageCalculation(percentage, monitoredActivitiesWithStartToStartPredecessor, sw.ElapsedMilliseconds);
+        return new ActivityPercentageCalculation(percentage, monitoredActivitiesWithoutFinishToStartPredecessor, sw.ElapsedMilliseconds);
     }
 }

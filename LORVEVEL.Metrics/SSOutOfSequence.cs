@@ -75,16 +75,15 @@ namespace LORVEVEL.Metrics
                             if (succAct.ActualStart.IsNone && calculatedFields[succAct.Id].Start.IsNone)
                                 continue;
 
-                            DateTime succFinish;
-                            // Despite the variable name, this holds the successor's start: actual
-                            // start if recorded, else calculated start.
+                            DateTime succStart;
+                            // Actual start wins over the calculated start.
                             if (succAct.ActualStart.IsNone)
-                                succFinish = calculatedFields[succAct.Id].Start.Value;
+                                succStart = calculatedFields[succAct.Id].Start.Value;
                             else
-                                succFinish = succAct.ActualStart.Value;
+                                succStart = succAct.ActualStart.Value;
 
                             // Strictly earlier only; equal starts are in sequence.
-                            if (succFinish.CompareTo(calculatedFields[successor.PredActId].Start.Value) < 0)
+                            if (succStart.CompareTo(calculatedFields[successor.PredActId].Start.Value) < 0)
                             {
                                 // Each offending link adds the predecessor again, so duplicates
                                 // are possible.

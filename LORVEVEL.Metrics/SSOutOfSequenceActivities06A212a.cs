@@ -72,16 +72,16 @@ namespace LORVEVEL.Metrics
                             if (succAct.ActualStart.IsNone && calculatedFields[succAct.Id].Start.IsNone)
                                 continue;
 
-                            DateTime succFinish;
-                            // Holds the successor's start, actual if recorded else calculated.
+                            DateTime succStart;
+                            // Actual start wins over the calculated start.
                             if (succAct.ActualStart.IsNone)
-                                succFinish = calculatedFields[succAct.Id].Start.Value;
+                                succStart = calculatedFields[succAct.Id].Start.Value;
                             else
-                                succFinish = succAct.ActualStart.Value;
+                                succStart = succAct.ActualStart.Value;
 
                             // Strictly earlier only; each offending link adds the predecessor, so
                             // duplicates are possible.
-                            if (succFinish.CompareTo(calculatedFields[successor.PredActId].Start.Value) < 0)
+                            if (succStart.CompareTo(calculatedFields[successor.PredActId].Start.Value) < 0)
                             {
                                 buffer.Add(activity.Id);
                                 continue;
