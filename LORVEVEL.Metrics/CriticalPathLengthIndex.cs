@@ -87,7 +87,7 @@ namespace LORVEVEL.Metrics
                     var foundActivityIds = new List<int>() { latestcritutilizedactivity.Id };
                     var numberofworkingmintues = Calendars.getWorkingMinutesBetween(calendar, statusDate, latestcritutilizedactivity.PlannedFinish.Value);
                     // If the working minutes come out as 0, the division yields infinity or NaN.
-                    var metricResult = ((double)numberofworkingmintues + minTotalFloat) / numberofworkingmintues;
+                    var metricResult = (numberofworkingmintues + minTotalFloat) / numberofworkingmintues;
                     stopwatch.Stop();
                     return new ActivityDoubleCalculation(metricResult, foundActivityIds.ToImmutableArray(), stopwatch.ElapsedMilliseconds);
             }
@@ -105,7 +105,7 @@ namespace LORVEVEL.Metrics
                     var latestcritutilizedactivity = activityassociatedwithcriticalpath.OrderBy(a => a.PlannedFinish.Value).Last();
                     var foundActivityIds = new List<int>() { latestcritutilizedactivity.Id };
                     var numberofworkingmintues = Calendars.getWorkingMinutesBetween(calendar, statusDate, latestcritutilizedactivity.PlannedFinish.Value);
-                    var metricResult = ((double)numberofworkingmintues + minTotalFloat) / numberofworkingmintues;
+                    var metricResult = (numberofworkingmintues + minTotalFloat) / numberofworkingmintues;
                     stopwatch.Stop();
                     return new ActivityDoubleCalculation(metricResult, foundActivityIds.ToImmutableArray(), stopwatch.ElapsedMilliseconds);
 

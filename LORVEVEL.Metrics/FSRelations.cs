@@ -43,7 +43,6 @@ public class FSRelations: IMetric
             .ToHashSet();
 
         var calculatedIds = activitiesToCheck
-            .Select(a => a)
             .Where(activity => 
                 currentInput
                     .Schedule
