@@ -53,12 +53,12 @@ namespace LORVEVEL.Metrics
             var calculatedFields = currentSchedule.ActivityCalculatedFields;
             var baselineCalculatedFields = baselineSchedule.ActivityCalculatedFields;
 
-            //denominator list will contain all the activities that have been finished at any time during the project
-            var denominatorCodeCollection = new List<string>();
+            //finished list will contain all the activities that have been finished at any time during the project
+            var finishedCodeCollection = new List<string>();
 
-            // This filter also fills the denominator list as a side effect, so it must be
+            // This filter also fills the finished list as a side effect, so it must be
             // materialized before the list is counted.
-            var numeratorActivities = activities.Where(activity =>
+            var dueActivities = activities.Where(activity =>
             {
                 // WBS and milestone rows are skipped before the finished check, so they count in
                 // neither numerator nor denominator.
@@ -68,7 +68,7 @@ namespace LORVEVEL.Metrics
                 }
                 if (activity.ActualFinish.IsSome)
                 {
-                    denominatorCodeCollection.Add(activity.Code);
+                    finishedCodeCollection.Add(activity.Code);
                 }
                 // Activities missing from the baseline are treated as due.
                 if (!baselineCodeDictionary.TryGetValue(activity.Code, out int baselineIndex))
@@ -81,10 +81,10 @@ namespace LORVEVEL.Metrics
                 return false;
             }).ToImmutableArray();
 
-            int denCount = denominatorCodeCollection.Count();
+            int finishedCount = finishedCodeCollection.Count();
             // With nothing due the score is 0 rather than a division by zero.
-            var metricResult = (numeratorActivities.Length == 0) ? 0 : ((double)denCount / numeratorActivities.Length);
-            var foundActivityIDs = numeratorActivities.Select(m => m.Id).ToImmutableArray();
+            var metricResult = (dueActivities.Length == 0) ? 0 : ((double)finishedCount / dueActivities.Length);
+            var foundActivityIDs = dueActivities.Select(m => m.Id).ToImmutableArray();
             stopwatch.Stop();
             return new ActivityDoubleCalculation(metricResult, foundActivityIDs, stopwatch.ElapsedMilliseconds);
         }

@@ -108,8 +108,8 @@ namespace LORVEVEL.Metrics
                         var predecessorActivityType = activities[predecessorRelationship.PredActId].ActivityType;
                         // The relationship type is adjusted for the pair's activity types before
                         // the start-to-start or finish-to-start check.
-                        var optionalrelationship = Helper.GetCorrectRelationshipType(predecessorActivityType, activityType, predecessorRelType);
-                        if (optionalrelationship == RelationshipType.StartStart || optionalrelationship == RelationshipType.FinishStart)
+                        var correctRelationshipType = Helper.GetCorrectRelationshipType(predecessorActivityType, activityType, predecessorRelType);
+                        if (correctRelationshipType == RelationshipType.StartStart || correctRelationshipType == RelationshipType.FinishStart)
                         {
                             hasMatchingPredecessorRelationship = true;
                             break;
@@ -130,8 +130,8 @@ namespace LORVEVEL.Metrics
                         // This reuses activityType for the successor's type; the predecessor side
                         // above reads it before it changes.
                         activityType = activities[successorRelationship.SuccActId].ActivityType;
-                        var optionalrelationship = Helper.GetCorrectRelationshipType(predecessoractivityType, activityType, successorRelationship.RelType);
-                        if (optionalrelationship == RelationshipType.FinishFinish || optionalrelationship == RelationshipType.FinishStart)
+                        var correctRelationshipType = Helper.GetCorrectRelationshipType(predecessoractivityType, activityType, successorRelationship.RelType);
+                        if (correctRelationshipType == RelationshipType.FinishFinish || correctRelationshipType == RelationshipType.FinishStart)
                         {
                             hasSuccessorRelationship = true;
                             break;
