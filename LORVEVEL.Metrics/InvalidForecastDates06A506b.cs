@@ -68,12 +68,12 @@ namespace LORVEVEL.Metrics
 
             // Distinct lists an activity that fails both checks only once. An unstarted task with
             // start and finish before the status date appears in both lists but counts 1.
-            var lst = badStart.Concat(badFinish).Distinct().ToImmutableArray();
+            var badForecastActs = badStart.Concat(badFinish).Distinct().ToImmutableArray();
 
-            int Count = lst.Length;
+            int count = badForecastActs.Length;
 
             sw.Stop();
-            return new ActivityCountCalculation( Count, lst, sw.ElapsedMilliseconds );
+            return new ActivityCountCalculation( count, badForecastActs, sw.ElapsedMilliseconds );
         }
 
         private readonly ImmutableArray<Categories> categories = ImmutableArray.Create( Core.Categories.DECM );

@@ -43,12 +43,12 @@ namespace LORVEVEL.Metrics
                                  .ToList();
 
             // Intersect yields distinct ids, so each summary is listed once, in the order of pred.
-            var over = pred.Intersect( summaryTasks ).Intersect(succ).ToImmutableArray();
+            var summariesWithLogic = pred.Intersect( summaryTasks ).Intersect(succ).ToImmutableArray();
 
-            int count = over.Length;
+            int count = summariesWithLogic.Length;
 
             sw.Stop();
-            return new ActivityCountCalculation( count, over, sw.ElapsedMilliseconds );
+            return new ActivityCountCalculation( count, summariesWithLogic, sw.ElapsedMilliseconds );
         }
 
         private readonly ImmutableArray<Categories> categories = ImmutableArray.Create( Core.Categories.DECM );
