@@ -29,11 +29,11 @@ namespace LORVEVEL.Metrics
 
             // Names are compared by the default string equality, so the match is case-sensitive
             // and exact.
-            var grp = currentInput.Schedule.Activities.GroupBy(
+            var duplicateIds = currentInput.Schedule.Activities.GroupBy(
                 a => a.Name,
                 (k, g) => g).Where(g => g.Count() > 1).SelectMany(g => g.Select(a => a.Id));
 
-            var foundActivityIds = grp.ToImmutableArray();
+            var foundActivityIds = duplicateIds.ToImmutableArray();
             var metricResult = foundActivityIds.Length;
             stopwatch.Stop();
             return new ActivityCountCalculation(metricResult, foundActivityIds, stopwatch.ElapsedMilliseconds);

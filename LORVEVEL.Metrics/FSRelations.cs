@@ -53,16 +53,16 @@ public class FSRelations: IMetric
 
         // Links are counted by successor membership only; the predecessor may be any activity. For
         // example, 30 FS links out of 40 links gives 0.75.
-        var successorsOnPredecessorList =
+        var fsLinkCount =
             currentInput.Schedule.Predecessors.Sum(pList =>
                 pList.Where(p => p.RelType == RelationshipType.FS && activityIdsToCheck.Contains(p.SuccActId))
                     .Count());
             
-        var totalSuccessorsOnPredecessorList =
+        var totalLinkCount =
             currentInput.Schedule.Predecessors.Sum(pList => pList.Where(p => activityIdsToCheck.Contains(p.SuccActId)).Count());
 
         // With no qualifying links the result is 0 rather than a division by zero.
-        var result = totalSuccessorsOnPredecessorList == 0 ? 0.00 : (double)successorsOnPredecessorList / (double)totalSuccessorsOnPredecessorList;
+        var result = totalLinkCount == 0 ? 0.00 : (double)fsLinkCount / (double)totalLinkCount;
         stopwatch.Stop();
         return new ActivityPercentageCalculation(result, calculatedIds, stopwatch.ElapsedMilliseconds);
     }
