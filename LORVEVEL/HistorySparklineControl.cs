@@ -84,17 +84,17 @@ namespace LORVEVEL
             frozenWhiteBrush.Freeze();
             var frozenBlackBrush = new SolidColorBrush(System.Windows.Media.Colors.Black);
             frozenBlackBrush.Freeze();
-            var frozenMatchBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 220, 220));
-            frozenMatchBrush.Freeze();
-            var frozenNonMatchBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(120, 120, 120));
+            var frozenNonMatchBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 220, 220));
             frozenNonMatchBrush.Freeze();
+            var frozenMatchBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(120, 120, 120));
+            frozenMatchBrush.Freeze();
 
             lightGrayBrush = frozenLightGrayBrush;
             grayBrush = frozenGrayBrush;
             whiteBrush = frozenWhiteBrush;
             blackBrush = frozenBlackBrush;
-            matchBrush = frozenNonMatchBrush;
-            nonmatchBrush = frozenMatchBrush;
+            matchBrush = frozenMatchBrush;
+            nonmatchBrush = frozenNonMatchBrush;
         }
 
         private void onSeriesChanged()
@@ -146,7 +146,7 @@ namespace LORVEVEL
             {
                 return;
             }
-            var radiusPlus = pointRadius + 2;
+            var highlightRadius = pointRadius + 2;
 
             // Cleanup our tooltips for hovering
             Tooltips.Clear();
@@ -195,7 +195,7 @@ namespace LORVEVEL
 
                 // The hover text starts with this label, and the date follows on the next line.
                 var fillLabel = sampleValue.Label == "fail" ? "match" : "non-match";
-                if(sampleValue.Selected) dc.DrawEllipse(fillLabel == "match" ? matchBrush : nonmatchBrush, null, new Point(edgePoint.x, edgePoint.y), radiusPlus, radiusPlus);
+                if(sampleValue.Selected) dc.DrawEllipse(fillLabel == "match" ? matchBrush : nonmatchBrush, null, new Point(edgePoint.x, edgePoint.y), highlightRadius, highlightRadius);
                 // The hover strip spans the full height and extends pointRadius + 2 (3.5) either
                 // side of the point.
                 var tooltipRect = new Rect(new Point(edgePoint.x - (pointRadius + 2), 0), new Point(edgePoint.x + (pointRadius + 2), ActualHeight));
@@ -207,14 +207,12 @@ namespace LORVEVEL
 
             
 
-            // Text Highlighting Vars
-            
             DataDateString = "";
             // The highlight is drawn after the line so it sits on top.
             if(highlightTuple.Item1 != null && highlightTuple.Item1 != "")
             {
-                var ft = highlightTuple.Item3;
-                dc.DrawEllipse(ft, null, highlightTuple.Item2, radiusPlus + 1, radiusPlus + 1);
+                var highlightBrush = highlightTuple.Item3;
+                dc.DrawEllipse(highlightBrush, null, highlightTuple.Item2, highlightRadius + 1, highlightRadius + 1);
                 var tf = new FormattedText(highlightTuple.Item1, CultureInfo.GetCultureInfo("en-us"), FlowDirection.LeftToRight, new Typeface("Titillium"), pointRadius + 10.5, (SolidColorBrush)new BrushConverter().ConvertFrom("#444444")!, VisualTreeHelper.GetDpi(this).PixelsPerDip);
                 // Only the first line, up to the carriage return from Environment.NewLine, is
                 // black; the date stays dark grey.
@@ -225,14 +223,14 @@ namespace LORVEVEL
                 // Clamp so the text stays vertically inside the control.
                 if (yPos < 0) yPos = 0.0;
                 var xPos = highlightTuple.Item2.X + 16;
-                var flag = false;
+                var rightAlignedText = false;
                 // Past the middle of the line the text flips to the left of the point,
                 // right-aligned, so it does not run off the right edge.
                 if (highlightTuple.Item2.X + 10 > lineLength / 2)
                 {
                     tf.TextAlignment = TextAlignment.Right;
                     xPos = highlightTuple.Item2.X - 5;
-                    flag = true;
+                    rightAlignedText = true;
                 }
                 
 
@@ -245,7 +243,7 @@ namespace LORVEVEL
 
                 // With right alignment the text extends left from xPos, so the background is built
                 // from xPos minus the text width.
-                var textRect = new Rect(textBackgroundPos,flag ? new Point(xPos - tf.Width,yPos + tf.Height) : new Point(xPos + tf.Width, yPos + tf.Height));
+                var textRect = new Rect(textBackgroundPos,rightAlignedText ? new Point(xPos - tf.Width,yPos + tf.Height) : new Point(xPos + tf.Width, yPos + tf.Height));
                 dc.DrawRectangle(textBackgroundColor, null, textRect);
 
                 dc.DrawText(tf, new Point(xPos,yPos));
@@ -259,7 +257,7 @@ namespace LORVEVEL
             }
 
             // Looks like there needs to be something around edges for accurate calculations, so we draw a transparent rectangle  
-            dc.DrawRectangle(Brushes.Transparent,null, new Rect(0, 0, 0.0 + lineLength, ActualHeight)); 
+            dc.DrawRectangle(Brushes.Transparent,null, new Rect(0, 0, lineLength, ActualHeight)); 
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
@@ -271,15 +269,15 @@ namespace LORVEVEL
                 return;
             }
             var point = ((PointHitTestResult)VisualTreeHelper.HitTest(this,e.GetPosition(this))).PointHit;
-            var rect = Tooltips.Where(r => r.Key.Contains(point));
-            if (rect != null)
+            var matches = Tooltips.Where(r => r.Key.Contains(point));
+            if (matches != null)
             {
                 // With no matching strip, FirstOrDefault yields a default tuple with null text,
                 // which OnRender treats as no highlight.
-                var ret = rect.FirstOrDefault().Value;
+                var highlight = matches.FirstOrDefault().Value;
                 try
                 {
-                    highlightTuple = ret;
+                    highlightTuple = highlight;
                 }
                 catch (Exception)
                 {

@@ -62,15 +62,15 @@ namespace LORVEVEL
         public SparklineControl()
         {
            
-            SolidColorBrush autogradeBrush = new SolidColorBrush(Color.FromArgb(255, 119, 119, 119));
-            autogradeBrush.Freeze();
-
-
-            SolidColorBrush grayBrush = new SolidColorBrush(Color.FromArgb(255, 187, 187, 187));
+            SolidColorBrush grayBrush = new SolidColorBrush(Color.FromArgb(255, 119, 119, 119));
             grayBrush.Freeze();
 
-            this.lightGrayBrush = grayBrush;
-            this.grayBrush = autogradeBrush;
+
+            SolidColorBrush lightGrayBrush = new SolidColorBrush(Color.FromArgb(255, 187, 187, 187));
+            lightGrayBrush.Freeze();
+
+            this.lightGrayBrush = lightGrayBrush;
+            this.grayBrush = grayBrush;
         }
 
         private void onSeriesChanged()
@@ -188,7 +188,7 @@ namespace LORVEVEL
                 //Draw the first of two points.
                 SparklineSample point = points[i];
                 double normalizedValue = point.Value;
-                double normalizedCost = point.NonNormalizedValue;
+                double rawValue = point.NonNormalizedValue;
                 double pointOnX = xValue * i + XAxisShiftRight;
                 // Value is expected to be normalised to 0..1, with 1 at the top; 0.25 on a 20 high
                 // control gives y 15.
@@ -211,7 +211,7 @@ namespace LORVEVEL
                 {
                     SparklineSample nextPoint = points[i + 1];
                     var secondValue = nextPoint.Value;
-                    var secondCost = nextPoint.NonNormalizedValue;
+                    var secondRawValue = nextPoint.NonNormalizedValue;
                     var pointOnX2 = xValue * (i + 1) + XAxisShiftRight;
                     var pointY2 = (singlevaluesparkline ? .5 : 1 - secondValue) * ActualHeight;
 
@@ -223,13 +223,13 @@ namespace LORVEVEL
                     var currentPoint2 = new Point(pointOnX2, pointY2);
 
                     //If any of the points miss the grading scheme thresholds then interpolate the point along the slope between the two plot points.
-                    if (normalizedCost == secondCost || point.GradeBrush == nextPoint.GradeBrush)
+                    if (rawValue == secondRawValue || point.GradeBrush == nextPoint.GradeBrush)
                     {
                         dc.DrawLine(currentPen, currentLocation, currentPoint2);
                     }
                     else
                     {
-                        List<interimSegment> segments = getLineSeries(gradingScheme, normalizedCost, secondCost, point.GradeBrush);
+                        List<interimSegment> segments = getLineSeries(gradingScheme, rawValue, secondRawValue, point.GradeBrush);
                         if(segments.Count == 0)
                         {
                             dc.DrawLine(currentPen, currentLocation, currentPoint2);
@@ -241,18 +241,18 @@ namespace LORVEVEL
                             // segments must come in travel order.
                             foreach (interimSegment segment in segments)
                             {
-                                currentPen = new Pen(new SolidColorBrush(segment.SegmentColor), IsSparkFull ? 2 : 2);
+                                currentPen = new Pen(new SolidColorBrush(segment.SegmentColor), 2);
                                 currentPen.Freeze();
 
                                 double threshold = segment.SegmentValue;
-                                var thresholdPoint = interpolateBetweenPoints(currentPoint1, normalizedCost, currentPoint2, secondCost, threshold);
+                                var thresholdPoint = interpolateBetweenPoints(currentPoint1, rawValue, currentPoint2, secondRawValue, threshold);
                                 dc.DrawLine(currentPen, currentPoint1, thresholdPoint);
                                 currentPoint1 = thresholdPoint;
-                                normalizedCost = threshold;
+                                rawValue = threshold;
                             }
                             // The last piece from the final crossing to the next point takes the
                             // next point's grade colour.
-                            currentPen = new Pen(nextPoint.GradeBrush, IsSparkFull ? 2 : 2);
+                            currentPen = new Pen(nextPoint.GradeBrush, 2);
                             currentPen.Freeze();
 
                             dc.DrawLine(currentPen, currentPoint1, currentPoint2);
@@ -271,12 +271,12 @@ namespace LORVEVEL
 
                 // Hit regions cover the full height and pointRadius + 2 either side of the point,
                 // so 7 px wide; a duplicate rectangle keeps the first sample.
-                var dots = new Rect(new Point(pointOnX - (pointRadius + 2), 0), new Point(pointOnX + (pointRadius + 2), ActualHeight));
-                if (!tooltips.ContainsKey(dots))
+                var hitRegion = new Rect(new Point(pointOnX - (pointRadius + 2), 0), new Point(pointOnX + (pointRadius + 2), ActualHeight));
+                if (!tooltips.ContainsKey(hitRegion))
                 {
                     // The tooltip text is label, newline, short date; the date part is later
                     // copied into DataDateString.
-                    tooltips.Add(dots, (point.Label + Environment.NewLine + point.Date.ToShortDateString(), currentLocation, point.GradeBrush));
+                    tooltips.Add(hitRegion, (point.Label + Environment.NewLine + point.Date.ToShortDateString(), currentLocation, point.GradeBrush));
                 }
             }
 
@@ -288,7 +288,7 @@ namespace LORVEVEL
                 var highlightColor = highlightTuple.Item3 == Brushes.White ? grayBrush : highlightTuple.Item3;
                 dc.DrawEllipse(highlightColor, null, highlightTuple.Item2, highLightRadius + 1, highLightRadius + 1);
 
-                #region overlord rendering
+                #region hover label rendering
 
                 FormattedText ftTextMouseOverPoint = new FormattedText(highlightTuple.Item1, System.Globalization.CultureInfo.GetCultureInfo("en-us"), FlowDirection.LeftToRight, new Typeface("Titillium"), 12, (SolidColorBrush)new BrushConverter().ConvertFrom("#444444")!, VisualTreeHelper.GetDpi(this).PixelsPerDip);
                 // Only the first line, up to the carriage return, is drawn in black; this assumes
@@ -314,18 +314,18 @@ namespace LORVEVEL
                     rightAlignedText = true;
                 }
 
-                Point Point1 = new Point(XTextPlacement, yTextPlacement);
+                Point textOrigin = new Point(XTextPlacement, yTextPlacement);
 
                 SolidColorBrush transparentWhite = new SolidColorBrush(Colors.White);
                 transparentWhite.Opacity = 0.8;
                 transparentWhite.Freeze();
 
-                var bgRect = new Rect(Point1,
+                var bgRect = new Rect(textOrigin,
                     rightAlignedText
                     ? new Point(XTextPlacement - ftTextMouseOverPoint.Width, yTextPlacement + ftTextMouseOverPoint.Height)
                     : new Point(XTextPlacement + ftTextMouseOverPoint.Width, yTextPlacement + ftTextMouseOverPoint.Height));
                 dc.DrawRectangle(transparentWhite, null, bgRect);
-                dc.DrawText(ftTextMouseOverPoint, Point1);
+                dc.DrawText(ftTextMouseOverPoint, textOrigin);
 
                 // DataDateString is reset each render and set only while a point with a date line
                 // is hovered.
@@ -489,7 +489,7 @@ namespace LORVEVEL
         {
             base.OnMouseLeave(e);
 
-            highlightTuple = ("", new Point(-1, -1), grayBrush); ;
+            highlightTuple = ("", new Point(-1, -1), grayBrush);
 
             this.InvalidateVisual();
         }
