@@ -233,20 +233,19 @@ namespace LORVEVEL
             try
             {
                 ImmutableArray<Int32> ids;
-                var calc = Row.ScorecardCalculation;
                 // Only activity-based calculations carry matched ids. Any other calculation yields
                 // an empty list, and so no rows.
-                switch (calc)
+                switch (Row.ScorecardCalculation)
                 {
 
-                    case ActivityCountCalculation asc:
-                        ids = asc.MatchedIds;
+                    case ActivityCountCalculation countCalculation:
+                        ids = countCalculation.MatchedIds;
                         break;
-                    case ActivityDoubleCalculation ph:
-                        ids = ph.MatchedIds;
+                    case ActivityDoubleCalculation doubleCalculation:
+                        ids = doubleCalculation.MatchedIds;
                         break;
-                    case ActivityPercentageCalculation ap:
-                        ids = ap.MatchedIds;
+                    case ActivityPercentageCalculation percentageCalculation:
+                        ids = percentageCalculation.MatchedIds;
                         break;
                     default:
                         ids = ImmutableArray<Int32>.Empty;
@@ -392,8 +391,8 @@ namespace LORVEVEL
         }
 
         /// <summary>
-        /// Canceled is a separate mode from DisplayMode, so the view can tell a discarded edit
-        /// apart from a confirmed one.
+        /// cancel is a separate mode from view, so the view can tell a discarded edit apart from a
+        /// confirmed one.
         /// </summary>
         private void CancelThreshold()
         {
@@ -571,7 +570,7 @@ namespace LORVEVEL
                 // Any format other than "d" or "h" falls back to raw minutes with an "m" suffix,
                 // so an unknown stored setting still renders.
                 default:
-                    return String.Concat((durationValue).ToString(), "m");
+                    return String.Concat(durationValue.ToString(), "m");
             }
 
         }
@@ -607,7 +606,7 @@ namespace LORVEVEL
             var current = wbsList[id];
             var fullCode = new List<string> { current.ShortCode };
 
-            while (!(current.ParentNodeId).IsNone)
+            while (!current.ParentNodeId.IsNone)
             {
                 fullCode.Insert(0, wbsList[current.ParentNodeId.Item].ShortCode);
                 current = wbsList[current.ParentNodeId.Item];
@@ -729,7 +728,6 @@ namespace LORVEVEL
         private List<object> ReturnPredecessorValues(Schedule schedule, Relationship[] predecessors, Core.Column column, String durationString, Double dayDuration)
         {
             List<object> list = new List<object>();
-            var acts = schedule.Activities;
             var count = predecessors.Length;
             foreach (Relationship pred in predecessors)
             {
@@ -768,7 +766,6 @@ namespace LORVEVEL
             {
                 return list;
             }
-            var acts = schedule.Activities;
             var count = predecessors.Length;
             foreach (Relationship pred in predecessors)
             {
@@ -788,7 +785,6 @@ namespace LORVEVEL
         private List<object> ReturnSuccessorValues(Schedule schedule, Relationship[] successors, Core.Column column, String durationString, Double dayDuration)
         {
             List<object> list = new List<object>();
-            var acts = schedule.Activities;
             var calculatedFields = schedule.ActivityCalculatedFields;
             var count = successors.Length;
             foreach (Relationship succ in successors)
@@ -838,7 +834,6 @@ namespace LORVEVEL
             {
                 return list;
             }
-            var acts = schedule.Activities;
             var calculatedFields = schedule.ActivityCalculatedFields;
             var count = successors.Length;
             foreach (Relationship succ in successors)
@@ -890,21 +885,20 @@ namespace LORVEVEL
         {
             // This builds one sample per snapshot in the metric series, recording whether this
             // activity code was among that snapshot's matched ids.
-            var acts = Row.Series.Samples.Select((s, idx) =>
+            var samples = Row.Series.Samples.Select((s, idx) =>
             {
                 ImmutableArray<Int32> ids;
-                var calc = s.Calculation;
-                switch (calc)
+                switch (s.Calculation)
                 {
 
-                    case ActivityCountCalculation asc:
-                        ids = asc.MatchedIds;
+                    case ActivityCountCalculation countCalculation:
+                        ids = countCalculation.MatchedIds;
                         break;
-                    case ActivityDoubleCalculation ph:
-                        ids = ph.MatchedIds;
+                    case ActivityDoubleCalculation doubleCalculation:
+                        ids = doubleCalculation.MatchedIds;
                         break;
-                    case ActivityPercentageCalculation ap:
-                        ids = ap.MatchedIds;
+                    case ActivityPercentageCalculation percentageCalculation:
+                        ids = percentageCalculation.MatchedIds;
                         break;
                     default:
                         ids = ImmutableArray<Int32>.Empty;
@@ -918,10 +912,9 @@ namespace LORVEVEL
                 {
                     containsId = true;
                 }
-                var mappedCodeToId = s.MappedCodeToId;
-                return (MetricSampleToSparklineSample(s, idx, containsId));
+                return MetricSampleToSparklineSample(s, idx, containsId);
             }).ToImmutableArray();
-            return new SparklineSeries(acts, "", "");
+            return new SparklineSeries(samples, "", "");
         }
 
         private SparklineSample MetricSampleToSparklineSample(EvaluatedMetricSeries.Sample metricSample, int idx, Boolean containsId)
@@ -964,7 +957,7 @@ namespace LORVEVEL
             containsId ? 0f : 1f,
             containsId ? 0f : 1f,
             containsId ? foundColor : notFoundColor,
-            !(snapshots[idx].DataDate != snapshot.DataDate), gradingScheme);
+            snapshots[idx].DataDate == snapshot.DataDate, gradingScheme);
         }
 
 
