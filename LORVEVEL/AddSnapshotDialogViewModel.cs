@@ -90,23 +90,23 @@ namespace LORVEVEL
 				setWaiting(false);
 				return;
 			}
-			var valErrs = await procurer.ValidateSnapshots(selectedSnapshots);
+			var validation = await procurer.ValidateSnapshots(selectedSnapshots);
 			// Any non-empty error text keeps the dialog open so the user can review problems; only
 			// a clean result sets DialogResult and closes it.
-			if (valErrs.Errors.Any(e => e.Error.Length > 0))
+			if (validation.Errors.Any(e => e.Error.Length > 0))
 			{
-				var errList = valErrs.Errors;
+				var errors = validation.Errors;
 				// Errors are matched to rows by position among selected rows, so this relies on
 				// ValidateSnapshots returning one entry per selected snapshot in the same order.
 				foreach (var (i, item) in snapshots.Where(s => s.IsSelected).Select((value, i) => (i, value)))
 				{
-					if (errList != null && errList[i].Error.Length > 0)
+					if (errors != null && errors[i].Error.Length > 0)
 					{
-						item.Problem = errList[i].Error;
+						item.Problem = errors[i].Error;
 						// Error severity deselects and flags the row; other severities keep it
 						// selected, with the problem text attached.
-						item.IsSelected = errList[i].SeverityType == Severity.Error ? false : true;
-						item.IsError = errList[i].SeverityType == Severity.Error ? true : false;
+						item.IsSelected = errors[i].SeverityType != Severity.Error;
+						item.IsError = errors[i].SeverityType == Severity.Error;
 					}
 				}
 				setWaiting(false);
@@ -136,10 +136,10 @@ namespace LORVEVEL
 		{
 			try
 			{
-				var dialog = new YesNoDialogViewModel();
+				var confirmDialog = new YesNoDialogViewModel();
 				// this.dialog is passed as owner so the confirmation sits above this dialog rather
 				// than the main window.
-				bool confirm = dialog.ShowDialog("Do you want to delete the project \"" + ProjectName + "\"?" +  "\nThe project and all snapshots will be removed from LORVEVEL, but nothing will be deleted from your filesystem.", "Delete Project", this.dialog, 300, 200);
+				bool confirm = confirmDialog.ShowDialog("Do you want to delete the project \"" + ProjectName + "\"?" +  "\nThe project and all snapshots will be removed from LORVEVEL, but nothing will be deleted from your filesystem.", "Delete Project", this.dialog, 300, 200);
 				if (confirm)
 				{
 					// Recorded so ShowDialog can report the delete request to its caller as the
@@ -210,7 +210,7 @@ namespace LORVEVEL
         /// The first tuple item is true on cancel or when there are no snapshots; on acceptance it
         /// is false and carries the chosen snapshots, their row models and the delete flag.
         /// </summary>
-        public (bool success, string projectName, List<Snapshot>, List<SelectionViewModel<Snapshot>>, bool) ShowDialog(bool isProjectNameEditable, IEnumerable<Snapshot> snapshots, string? name, List<string>? names, List<SelectionViewModel<Snapshot>>? snapshotVMs = null)
+        public (bool canceled, string projectName, List<Snapshot>, List<SelectionViewModel<Snapshot>>, bool) ShowDialog(bool isProjectNameEditable, IEnumerable<Snapshot> snapshots, string? name, List<string>? names, List<SelectionViewModel<Snapshot>>? snapshotVMs = null)
         {
             // Uniqueness is checked only against supplied names and only when the name is
             // editable; otherwise an empty list makes every name unique.
@@ -224,25 +224,25 @@ namespace LORVEVEL
 				// returning the row list from one call restores its state on the next.
 				this.snapshots = snapshotVMs.Select(s =>
 				{
-					var a = new SelectionViewModel<Snapshot>(s.IsSelected, s.Item, s.IsError);
+					var row = new SelectionViewModel<Snapshot>(s.IsSelected, s.Item, s.IsError);
 					// Each row change re-notifies the properties that depend on the current
 					// selection.
-					a.SelectionChanged += () => SignalDerivedPropertyChanged("DuplicatesSelected");
-					a.SelectionChanged += () => SignalDerivedPropertyChanged("SelectedSnapshotsValid");
-					a.SelectionChanged += () => SignalDerivedPropertyChanged("CanAccept");
-					a.Problem = s.Problem;
-					return a;
+					row.SelectionChanged += () => SignalDerivedPropertyChanged("DuplicatesSelected");
+					row.SelectionChanged += () => SignalDerivedPropertyChanged("SelectedSnapshotsValid");
+					row.SelectionChanged += () => SignalDerivedPropertyChanged("CanAccept");
+					row.Problem = s.Problem;
+					return row;
 				}).ToList();
 			}
 			else
 			{
 				this.snapshots = snapshots.Select(s =>
 				{
-					var a = new SelectionViewModel<Snapshot>(true, s, false);
-					a.SelectionChanged += () => SignalDerivedPropertyChanged("DuplicatesSelected");
-					a.SelectionChanged += () => SignalDerivedPropertyChanged("SelectedSnapshotsValid");
-					a.SelectionChanged += () => SignalDerivedPropertyChanged("CanAccept");
-					return a;
+					var row = new SelectionViewModel<Snapshot>(true, s, false);
+					row.SelectionChanged += () => SignalDerivedPropertyChanged("DuplicatesSelected");
+					row.SelectionChanged += () => SignalDerivedPropertyChanged("SelectedSnapshotsValid");
+					row.SelectionChanged += () => SignalDerivedPropertyChanged("CanAccept");
+					return row;
 				}).ToList();
 			}
 			if (Snapshots.Count == 0)

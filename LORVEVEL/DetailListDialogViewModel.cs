@@ -48,33 +48,33 @@ namespace LORVEVEL
         /// Entries are separated by "**||**". Each one must start with "CODE:"; those that do not
         /// match are skipped.
         /// </summary>
-        private List<activityValue> convertMessageToActivityValues(string? x)
+        private List<activityValue> convertMessageToActivityValues(string? message)
         {
-            Regex rx;
-            var a = new List<activityValue>();
-            var b = x.Split("**||**").ToList();
-            foreach (var c in b)
+            Regex pattern;
+            var values = new List<activityValue>();
+            var entries = message.Split("**||**").ToList();
+            foreach (var entry in entries)
             {
                 // The pattern always has four groups, so a match yields Groups.Count 5 and a
                 // non-match yields 1; the Count == 4 branch cannot be reached with this pattern.
-                rx = new Regex("^CODE:(.*)NAME:(.*)VALUE:(.*)TITLE:(.*)");
-                var v = rx.Match(c.Trim());
-                if (v.Groups.Count == 4)
+                pattern = new Regex("^CODE:(.*)NAME:(.*)VALUE:(.*)TITLE:(.*)");
+                var match = pattern.Match(entry.Trim());
+                if (match.Groups.Count == 4)
                 {
-                    a.Add(new activityValue(v.Groups[1].Value, v.Groups[2].Value, "", v.Groups[3].Value.Contains("Start") || v.Groups[3].Value.Contains("Finish") ? true : false));
-                    columnTitle = v.Groups[3].Value;
+                    values.Add(new activityValue(match.Groups[1].Value, match.Groups[2].Value, "", match.Groups[3].Value.Contains("Start") || match.Groups[3].Value.Contains("Finish")));
+                    columnTitle = match.Groups[3].Value;
                 }
-                else if (v.Groups.Count == 5)
+                else if (match.Groups.Count == 5)
                 {
                     // A value of "N/A" is shown as blank. A title containing "Start" or "Finish"
                     // right-aligns the value for date-style columns.
-                    a.Add(new activityValue(v.Groups[1].Value, v.Groups[2].Value, v.Groups[3].Value.Trim() == "N/A" ? "" : v.Groups[3].Value.Trim(), v.Groups[4].Value.Contains("Start") || v.Groups[4].Value.Contains("Finish") ? true : false));
+                    values.Add(new activityValue(match.Groups[1].Value, match.Groups[2].Value, match.Groups[3].Value.Trim() == "N/A" ? "" : match.Groups[3].Value.Trim(), match.Groups[4].Value.Contains("Start") || match.Groups[4].Value.Contains("Finish")));
                     // The column header takes the title of the last matched entry.
-                    columnTitle = v.Groups[4].Value;
+                    columnTitle = match.Groups[4].Value;
                 }
             }
 
-            return a;
+            return values;
         }
 
         public class activityValue

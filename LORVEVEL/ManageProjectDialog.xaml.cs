@@ -24,12 +24,12 @@ public partial class ManageProjectDialog : Window {
    /// are left unchanged.
    /// </summary>
    private void Window_Loaded(object sender, EventArgs e) {
-      GridViewColumn orgColumn = ((GridView)SnapshotListview.View).Columns[0];
+      GridViewColumn firstColumn = ((GridView)SnapshotListview.View).Columns[0];
       int totalWidth = 870;
       double totalActualWidth = ((GridView)SnapshotListview.View).Columns.Sum(c => c.ActualWidth);
 
       if (totalActualWidth > totalWidth) {
-         orgColumn.Width = orgColumn.ActualWidth - (totalActualWidth - totalWidth);
+         firstColumn.Width = firstColumn.ActualWidth - (totalActualWidth - totalWidth);
       }
    }
 

@@ -149,7 +149,7 @@ namespace LORVEVEL
                     // read failure; one bad file aborts the whole import, including files already
                     // read.
                     if (snapshots.Length < 1)
-                        throw new Exception($"No snapshots found.");
+                        throw new Exception("No snapshots found.");
 
                     addedSnapshots.AddRange(snapshots);
                 }
@@ -160,36 +160,36 @@ namespace LORVEVEL
                 }
             }
             Mouse.OverrideCursor = Cursors.Arrow;
-            var (cancelresult, file, addedSnaps, reb, errors) = new AddSnapshotDialogViewModel(false, procurer, dateFormatString).ShowDialog(false, addedSnapshots, ProjectVM.Name, projectNames);
-            if (cancelresult) return;
+            var (canceled, _, addedSnaps, _, deleteProject) = new AddSnapshotDialogViewModel(false, procurer, dateFormatString).ShowDialog(false, addedSnapshots, ProjectVM.Name, projectNames);
+            if (canceled) return;
 
-            if (errors) return;
+            if (deleteProject) return;
             if (addedSnaps == null) return;
 
             // Added snapshots whose data date already exists in the project count as redundant,
             // and the user settles them in the duplicates dialog before anything is replaced.
-            var initial = GetRedundantSnapshots(addedSnaps);
-            var final = addedSnaps.Except(initial);
-            List<DateTime> initialDateCollection = new List<DateTime>();
+            var redundant = GetRedundantSnapshots(addedSnaps);
+            var nonRedundant = addedSnaps.Except(redundant);
+            List<DateTime> replacedDates = new List<DateTime>();
 
-            List<Snapshot> finalAddedSnapshots = new List<Snapshot>(final);
+            List<Snapshot> finalAddedSnapshots = new List<Snapshot>(nonRedundant);
 
-            if (initial.Count > 0)
+            if (redundant.Count > 0)
             {
-                var DSsvm = new DuplicateSnapshotsViewModel(this.DateFormatString);
-                (bool canceled, List<Snapshot> finishedAddedSnapshots) = DSsvm.ShowDialog(initial);
+                var duplicatesDialog = new DuplicateSnapshotsViewModel(this.DateFormatString);
+                (bool duplicatesCanceled, List<Snapshot> finishedAddedSnapshots) = duplicatesDialog.ShowDialog(redundant);
 
-                if (canceled) return;
+                if (duplicatesCanceled) return;
 
                 // Only the dates of the snapshots the user kept are removed, so existing snapshots
                 // are replaced just where a new one takes over their data date.
-                initialDateCollection.AddRange(finishedAddedSnapshots.Select(s => s.DataDate));
+                replacedDates.AddRange(finishedAddedSnapshots.Select(s => s.DataDate));
                 finalAddedSnapshots.AddRange(finishedAddedSnapshots);
             }
 
             // Removal runs before addition so that a replacement with the same data date is not
             // removed again straight after being added.
-            Project newProject = ProjectVM.Project.RemoveSnapshots(initialDateCollection)
+            Project newProject = ProjectVM.Project.RemoveSnapshots(replacedDates)
                                                     .AddSnapshots(finalAddedSnapshots);
 
             // The selected data date is captured before the project is replaced, because assigning
@@ -295,14 +295,14 @@ namespace LORVEVEL
             // The result of Replace is discarded, so the suggested name keeps any apostrophe and
             // the name rules in the add dialog apply to it as it stands.
             projectName?.Replace("'", "''");
-            var (cancelresult, file, addedSnaps, reb, errors) = new AddSnapshotDialogViewModel(true, procurer, dateFormat).ShowDialog(true, addedSnapshots, projectName, existingNames);
-            if (cancelresult) return null;
-            if (errors) return null;
+            var (canceled, chosenName, addedSnaps, _, deleteProject) = new AddSnapshotDialogViewModel(true, procurer, dateFormat).ShowDialog(true, addedSnapshots, projectName, existingNames);
+            if (canceled) return null;
+            if (deleteProject) return null;
             if (addedSnaps == null) return null;
 
             // Snapshots are ordered by data date, oldest first, before the project is built.
             addedSnaps.Sort((s1, s2) => s1.DataDate.CompareTo(s2.DataDate));
-            Project newProject = new Project(file, InitializeSelectedCategories(), addedSnaps.ToImmutableList(), 0);
+            Project newProject = new Project(chosenName, InitializeSelectedCategories(), addedSnaps.ToImmutableList(), 0);
             Log.Logger.IncrementCounter("Project created");
             return newProject;
         }
@@ -326,13 +326,13 @@ namespace LORVEVEL
                 string header = "";
                 if (selectedSnapshots.Count > 1)
                 {
-                    message = $"Do you want to delete the " + selectedSnapshots.Count + " selected snapshots?\nThe snapshots will be removed from LORVEVEL, but nothing will be deleted from your filesystem.";
-                    header = $"Delete Snapshots";
+                    message = "Do you want to delete the " + selectedSnapshots.Count + " selected snapshots?\nThe snapshots will be removed from LORVEVEL, but nothing will be deleted from your filesystem.";
+                    header = "Delete Snapshots";
                 }
                 else
                 {
-                    message = $"Do you want to delete the snapshot \"" + SelectedSnapshot.ProjectId + "\"?\nThe snapshot will be removed from LORVEVEL, but nothing will be deleted from your filesystem.";
-                    header = $"Delete Snapshot";
+                    message = "Do you want to delete the snapshot \"" + SelectedSnapshot.ProjectId + "\"?\nThe snapshot will be removed from LORVEVEL, but nothing will be deleted from your filesystem.";
+                    header = "Delete Snapshot";
                 }
 
                 bool yesNo = new YesNoDialogViewModel().ShowDialog(message, header, dialog, 300, 180);
@@ -365,7 +365,7 @@ namespace LORVEVEL
         {
             try
             {
-                bool yesNo = new YesNoDialogViewModel().ShowDialog($"Do you want to delete the project \"" + ProjectVM.Name + "\"?\nThe project and all snapshots will be removed from LORVEVEL, but nothing will be deleted from your filesystem.", "Delete Project", dialog, 300, 200);
+                bool yesNo = new YesNoDialogViewModel().ShowDialog("Do you want to delete the project \"" + ProjectVM.Name + "\"?\nThe project and all snapshots will be removed from LORVEVEL, but nothing will be deleted from your filesystem.", "Delete Project", dialog, 300, 200);
 
                 if (yesNo)
                 {

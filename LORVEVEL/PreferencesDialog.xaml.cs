@@ -84,7 +84,7 @@ public partial class PreferencesDialog : Window {
                }
             }
             else {
-               ((Image?)((StackPanel?)((GridViewColumnHeader)sortingColumn).Content)?.Children[0])!.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/sort.png"));
+               ((Image?)((StackPanel?)sortingColumn.Content)?.Children[0])!.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/sort.png"));
                direction = ListSortDirection.Ascending;
             }
          }

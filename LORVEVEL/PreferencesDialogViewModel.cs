@@ -153,23 +153,23 @@ namespace LORVEVEL
         private void ToggleVisibility(object args)
         {
             // The command parameter must be a Guid; anything else throws an invalid cast.
-            Guid passedId = (Guid)args;
-            IEnumerable<SelectionViewModel<MetricVisibilityValue>> theItem = metricVisibilityValues.Where(m => m.Item.Id == passedId);
+            Guid metricId = (Guid)args;
+            IEnumerable<SelectionViewModel<MetricVisibilityValue>> matches = metricVisibilityValues.Where(m => m.Item.Id == metricId);
 
-            if (theItem.Any())
+            if (matches.Any())
             {
-                theItem.FirstOrDefault().IsSelected = !theItem.FirstOrDefault().IsSelected;
+                matches.FirstOrDefault().IsSelected = !matches.FirstOrDefault().IsSelected;
             }
         }
 
         private void ConfigureMetric(object args)
         {
-            Guid passedId = (Guid)args;
-            IEnumerable<SelectionViewModel<MetricVisibilityValue>> theItem = metricVisibilityValues.Where(m => m.Item.Id == passedId);
+            Guid metricId = (Guid)args;
+            IEnumerable<SelectionViewModel<MetricVisibilityValue>> matches = metricVisibilityValues.Where(m => m.Item.Id == metricId);
 
-            if (theItem.Any())
+            if (matches.Any())
             {
-                this.editedGuid = passedId;
+                this.editedGuid = metricId;
                 // configList can be null here only if ReadAllConfigurationSettings returned null.
                 if (configList == null)
                 {
@@ -178,17 +178,16 @@ namespace LORVEVEL
                 }
                 // Settings are keyed by the Guid's default string form, so stored keys must match
                 // that format exactly.
-                List<PersistenceService.MetricConfigurationSetting> theConfigs = configList.Where(c => c.Guid == passedId.ToString()).ToList();
-                if (theConfigs == null || theConfigs.Count == 0)
+                List<PersistenceService.MetricConfigurationSetting> configs = configList.Where(c => c.Guid == metricId.ToString()).ToList();
+                if (configs == null || configs.Count == 0)
                 {
                     MessageBox.Show("Nothing to configure for this metric.", "Continue", MessageBoxButton.OK);
                     return;
                 }
                 // Entering configure mode is gated on there being at least one stored setting for
                 // this metric.
-                ConfigurableSettings = theConfigs;
-                editedName = theItem.First().Item.Name;
-                EditedName = editedName;
+                ConfigurableSettings = configs;
+                EditedName = matches.First().Item.Name;
                 DoConfigure = true;
             }
         }
