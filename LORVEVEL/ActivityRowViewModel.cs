@@ -91,8 +91,7 @@ namespace LORVEVEL
             ActivityName = activityName;
             // The enum name is split on capitals for display, so ActivityType holds the spaced
             // text rather than the enum value, and the export row receives that same text.
-            string at = Helper.SplitCamelCaseString(activityType.ToString());
-            ActivityType = at;
+            ActivityType = Helper.SplitCamelCaseString(activityType.ToString());
             ActualFinish = actualFinish;
             ActualStart = actualStart;
             Successors = successors;

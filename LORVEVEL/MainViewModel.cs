@@ -119,8 +119,7 @@ namespace LORVEVEL
         }
 
         #region Commands
-        // Each command is an ICommand property set in the constructor; further commands (the
-        // dialogs) are added here the same way.
+        // Each command is an ICommand property set in the constructor.
 
         public ICommand ClosingCommand { get; }
 

@@ -32,27 +32,27 @@ namespace LORVEVEL
 
         private void SparklineControlData_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            SparklineControl s = (SparklineControl)sender;
+            SparklineControl sparkline = (SparklineControl)sender;
 
             // An Auto width reads as NaN; it is pinned to the rendered width so the column width
             // below is computed from a number.
-            if (double.IsNaN(s.Width))
-                s.Width = s.ActualWidth;
+            if (double.IsNaN(sparkline.Width))
+                sparkline.Width = sparkline.ActualWidth;
 
             // Example: width 100 gives 155, width 200 gives 215.
-            SparklineColumn.Width = s.Width > 140 ? s.Width + 15 : 155;
+            SparklineColumn.Width = sparkline.Width > 140 ? sparkline.Width + 15 : 155;
         }
 
         private void DetailSparklineControlData_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            SparklineControl s = (SparklineControl)sender;
+            SparklineControl sparkline = (SparklineControl)sender;
 
-            if (double.IsNaN(s.Width))
-                s.Width = s.ActualWidth;
+            if (double.IsNaN(sparkline.Width))
+                sparkline.Width = sparkline.ActualWidth;
 
             // Writes the same SparklineColumn, with a wider margin: width 200 gives 260, width 250
             // gives 280.
-            SparklineColumn.Width = s.Width > 230 ? s.Width + 30 : 260;
+            SparklineColumn.Width = sparkline.Width > 230 ? sparkline.Width + 30 : 260;
         }
 
         private void GridSplitter_H_MouseEnter(object sender, MouseEventArgs e)
@@ -92,17 +92,17 @@ namespace LORVEVEL
             if (columnClicked.Tag == null)
                 return;
 
-            string s = columnClicked.Tag.ToString();
-            if (s == null)
+            string tag = columnClicked.Tag.ToString();
+            if (tag == null)
                 return;
 
             try
             {
                 // The header Tag holds "listName,propertyPath". "DetailListview" sorts the detail
                 // list; any other name sorts the results list.
-                string[] parameters = s.Split(',');
-                string id = parameters[0];
-                string param = parameters[1];
+                string[] parameters = tag.Split(',');
+                string listName = parameters[0];
+                string propertyPath = parameters[1];
 
                 ListSortDirection direction;
                 Image sortIcon;
@@ -147,16 +147,16 @@ namespace LORVEVEL
                     sortIcon.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/sortdescending.png"));
                 }
 
-                if (id == "DetailListview")
+                if (listName == "DetailListview")
                 {
                     // Cleared first so the list is sorted by the clicked column alone.
                     DetailListview.Items.SortDescriptions.Clear();
-                    DetailListview.Items.SortDescriptions.Add(new SortDescription(param, direction));
+                    DetailListview.Items.SortDescriptions.Add(new SortDescription(propertyPath, direction));
                 }
                 else
                 {
                     ResultsListview.Items.SortDescriptions.Clear();
-                    ResultsListview.Items.SortDescriptions.Add(new SortDescription(param, direction));
+                    ResultsListview.Items.SortDescriptions.Add(new SortDescription(propertyPath, direction));
                 }
             }
             catch (Exception ex)
@@ -259,16 +259,16 @@ namespace LORVEVEL
         private void TextBlock_Click(object sender, RoutedEventArgs e)
         {
             TextBlock controlTextBlock = (TextBlock)sender;
-            string s = controlTextBlock.Tag.ToString();
+            string tag = controlTextBlock.Tag.ToString();
 
-            if (s == null || !s.Contains("CODE:"))
+            if (tag == null || !tag.Contains("CODE:"))
                 return;
 
             // The element Name, split at camel-case boundaries, becomes the field label in the
             // dialog.
             string fieldName = controlTextBlock.Name != null ? Helper.SplitCamelCaseString(controlTextBlock.Name) : "";
             DetailListDialogViewModel dvm = new DetailListDialogViewModel();
-            dvm.ShowDialog(s, fieldName, this);
+            dvm.ShowDialog(tag, fieldName, this);
         }
 
         private void DetailListview_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -342,13 +342,13 @@ namespace LORVEVEL
 
         private void HistorySparklineControlData_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            HistorySparklineControl s = (HistorySparklineControl)sender;
+            HistorySparklineControl sparkline = (HistorySparklineControl)sender;
 
-            if (double.IsNaN(s.Width))
-                s.Width = s.ActualWidth;
+            if (double.IsNaN(sparkline.Width))
+                sparkline.Width = sparkline.ActualWidth;
 
             // Example: width 100 gives 155, width 200 gives 215.
-            DetailMatchColumn.Width = s.Width > 140 ? s.Width + 15 : 155;
+            DetailMatchColumn.Width = sparkline.Width > 140 ? sparkline.Width + 15 : 155;
         }
     }
 }

@@ -23,7 +23,7 @@ namespace LORVEVEL
         #region scorecard row stuff
 
         /// <summary>
-        /// Fill colour for a grade. D uses a custom hex colour and falls back to Yellow. Any other
+        /// Fill colour for a grade. Borderline uses a custom hex colour and falls back to Yellow. Any other
         /// enum value throws.
         /// </summary>
         public static Media.Brush GetGradeBrush(Grade grade)
@@ -168,7 +168,7 @@ namespace LORVEVEL
         /// </summary>
         public static bool IsRowShown(ScorecardRowViewModel row, ImmutableList<Core.Categories> selectedCategories, ImmutableArray<Guid> hiddenMetrics)
         {
-            return selectedCategories.Any(ck => row.Categories.Any(rowCat => rowCat == ck)) && !hiddenMetrics.Contains(row.Guid);
+            return selectedCategories.Any(category => row.Categories.Any(rowCat => rowCat == category)) && !hiddenMetrics.Contains(row.Guid);
         }
 
         public static async Task<List<OutputService.OutputItem>> CreateOutputItems(IEnumerable<ScorecardRowViewModel> rows, Project project, Snapshot selectedSnapshot, ImmutableList<Core.Categories> selectedCategories, ImmutableArray<Guid> hiddenMetrics, bool doDetail, bool doCoach, MainViewModel mvm, Services.DataProcurer procurer, Services.GradingSchemeService gradingSchemeService, Services.PersistenceService persistenceService, bool throwOnDetailError = false)
@@ -239,7 +239,7 @@ namespace LORVEVEL
                     // An inclusive threshold colours its label with its own grade. An exclusive
                     // one uses the next threshold's grade, or the highest grade when it is the
                     // last threshold.
-                    Grade bg = th.Inclusive ? th.Grade : idx == thresholds.Length - 1 ? gradingScheme.HighestGrade : thresholds[idx + 1].Grade;
+                    Grade labelGrade = th.Inclusive ? th.Grade : idx == thresholds.Length - 1 ? gradingScheme.HighestGrade : thresholds[idx + 1].Grade;
 
                     result.Add(new GradingSchemeElement(
                         th.Value > rangeMin,
@@ -247,8 +247,8 @@ namespace LORVEVEL
                         GetGradeOutlineBrush(th.Grade),
                         true,
                         textValue,
-                        GetGradeBrush(bg),
-                        GetGradeOutlineBrush(bg)
+                        GetGradeBrush(labelGrade),
+                        GetGradeOutlineBrush(labelGrade)
                     ));
                 }
 
@@ -290,7 +290,7 @@ namespace LORVEVEL
                 if (value == 0) return "0";
                 if (value > 999)
                 {
-                    var abbrev = (value / 1000d);
+                    var abbrev = value / 1000d;
                     return "~" + abbrev.ToString("#.#") + "k";
                 }
                 return value.ToString();
@@ -299,11 +299,11 @@ namespace LORVEVEL
             // Parsing uses the current culture. Decimals below 10, negatives included, keep two
             // decimals ("F"). From 10 up they are rounded to a whole number, so 12.6 gives "13".
             // Unparseable text is returned unchanged.
-            if (decimal.TryParse(input, out var value2))
+            if (decimal.TryParse(input, out var decimalValue))
             {
-                if (value2 == decimal.Zero) return "0";
-                if (value2 < 10) return value2.ToString("F");
-                else return value2.ToString("#");
+                if (decimalValue == decimal.Zero) return "0";
+                if (decimalValue < 10) return decimalValue.ToString("F");
+                else return decimalValue.ToString("#");
             }
             return input;
         }

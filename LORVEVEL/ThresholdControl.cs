@@ -100,7 +100,6 @@ namespace LORVEVEL
                     dc.DrawLine(currentPen, pt1, pt2);
 
                     FormattedText text = new FormattedText(element.Text, System.Globalization.CultureInfo.GetCultureInfo("en-us"), FlowDirection.LeftToRight, new Typeface("Titillium"), 10, grayBrush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-                    double textWidth = text.Width;
                     // The label is centred on the tick and placed above y 7, so it may draw above
                     // the control's top.
                     Point point = new Point(segmentWidth + shift - text.Width / 2, 7 - text.Height);
