@@ -271,7 +271,7 @@ namespace LORVEVEL
 		private void setWaiting(bool isWaiting, string message = "")
 		{
 			// An empty message clears any earlier busy text.
-			BusyMessage = message.Length > 0 ? message : "";
+			BusyMessage = message;
 			IsNotBusy = !isWaiting;
 			IsBusy = isWaiting;
 			// The window dims to 0.3 while busy; the override cursor is cleared afterwards.

@@ -166,9 +166,9 @@ namespace LORVEVEL
             {
                 var sampleValue = sampleValues[edgeIdx];
                 // Segment colour comes only from Label; "fail" selects matchBrush.
-                var splitBrushOrPen = sampleValue.Label == "fail" ? matchBrush : nonmatchBrush;
+                var sampleBrush = sampleValue.Label == "fail" ? matchBrush : nonmatchBrush;
                 var edgePoint = (x: distancePerPointAlongLine * edgeIdx + correctionForFirstAndLastOnGraph, y: half);
-                var currentPen = new Pen(splitBrushOrPen, 2.0);
+                var currentPen = new Pen(sampleBrush, 2.0);
                 currentPen.Freeze();
 
                 if (edgeIdx < sampleValues.Length - 1)
@@ -202,7 +202,7 @@ namespace LORVEVEL
                 
                 // If two points share a strip, the first sample's text is kept.
                 if(!Tooltips.ContainsKey(tooltipRect))
-                    Tooltips.Add(tooltipRect, ($"{fillLabel}{Environment.NewLine}{sampleValue.Date.ToShortDateString()}", new Point(edgePoint.x,edgePoint.y), splitBrushOrPen));
+                    Tooltips.Add(tooltipRect, ($"{fillLabel}{Environment.NewLine}{sampleValue.Date.ToShortDateString()}", new Point(edgePoint.x,edgePoint.y), sampleBrush));
             }
 
             

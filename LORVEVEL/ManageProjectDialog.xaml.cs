@@ -25,11 +25,11 @@ public partial class ManageProjectDialog : Window {
    /// </summary>
    private void Window_Loaded(object sender, EventArgs e) {
       GridViewColumn firstColumn = ((GridView)SnapshotListview.View).Columns[0];
-      int totalWidth = 870;
+      int maxTotalWidth = 870;
       double totalActualWidth = ((GridView)SnapshotListview.View).Columns.Sum(c => c.ActualWidth);
 
-      if (totalActualWidth > totalWidth) {
-         firstColumn.Width = firstColumn.ActualWidth - (totalActualWidth - totalWidth);
+      if (totalActualWidth > maxTotalWidth) {
+         firstColumn.Width = firstColumn.ActualWidth - (totalActualWidth - maxTotalWidth);
       }
    }
 

@@ -149,9 +149,9 @@ namespace LORVEVEL
                                                                          {
                                                                              // The hyperlink gets only display text; no
                                                                              // NavigateUri is set here.
-                                                                             System.Windows.Documents.Hyperlink h = new System.Windows.Documents.Hyperlink();
-                                                                             h.Inlines.Add(new System.Windows.Documents.Run { Text = parts[i] });
-                                                                             textBlock.Inlines.Add(h);
+                                                                             System.Windows.Documents.Hyperlink hyperlink = new System.Windows.Documents.Hyperlink();
+                                                                             hyperlink.Inlines.Add(new System.Windows.Documents.Run { Text = parts[i] });
+                                                                             textBlock.Inlines.Add(hyperlink);
                                                                          }
                                                                      }
 
