@@ -391,8 +391,8 @@ namespace LORVEVEL
         }
 
         /// <summary>
-        /// cancel is a separate mode from view, so the view can tell a discarded edit apart from a
-        /// confirmed one.
+        /// EditModeEnum.cancel is a separate mode from view, so the view can tell a discarded edit
+        /// apart from a confirmed one.
         /// </summary>
         private void CancelThreshold()
         {

@@ -23,8 +23,8 @@ namespace LORVEVEL
         #region scorecard row stuff
 
         /// <summary>
-        /// Fill colour for a grade. Borderline uses a custom hex colour and falls back to Yellow. Any other
-        /// enum value throws.
+        /// Fill colour for a grade. Borderline uses a custom hex colour and falls back to Yellow. Any
+        /// other enum value throws.
         /// </summary>
         public static Media.Brush GetGradeBrush(Grade grade)
         {
