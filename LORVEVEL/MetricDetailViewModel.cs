@@ -391,7 +391,7 @@ namespace LORVEVEL
         }
 
         /// <summary>
-        /// EditModeEnum.cancel is a separate mode from view, so the view can tell a discarded edit
+        /// EditModeEnum.cancel is a separate mode from EditModeEnum.view, so the view can tell a discarded edit
         /// apart from a confirmed one.
         /// </summary>
         private void CancelThreshold()
